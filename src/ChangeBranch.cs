@@ -1,0 +1,58 @@
+using FluentResults;
+
+using Mediator;
+
+using Melteria.Pacs.Entities;
+
+using System.Threading;
+using System.Threading.Tasks;
+
+using Volo.Abp.Domain.Entities.Caching;
+using Volo.Abp.Domain.Repositories;
+using Volo.Abp.EventBus.Local;
+
+namespace Melteria.Pacs
+{
+    public class ChangeBranch : ICommandHandler<ChangeBranchCommand, FluentResults.Result<bool>>
+    {
+        private readonly IRepository<Study, System.Guid> Repository;
+        private readonly IEntityCache<Branch, System.Guid> BranchRepository;
+        private readonly ILocalEventBus LocalEventBus;
+
+        public ChangeBranch(ILocalEventBus localEventBus, IEntityCache<Branch, Guid> branchRepository
+            , IRepository<Study, System.Guid> repository)
+        {
+            LocalEventBus = localEventBus;
+            BranchRepository = branchRepository;
+            Repository = repository;
+        }
+
+        public async ValueTask<Result<bool>> Handle(ChangeBranchCommand command, CancellationToken cancellationToken)
+        {
+            // The branch lookup runs even when the study is missing; both must exist before any
+            // change.
+            var study = await Repository.FirstOrDefaultAsync(x => x.Id == command.studyId, cancellationToken).ConfigureAwait(false);
+            var branch = await BranchRepository.GetAsync(command.branchId).ConfigureAwait(false);
+
+            if (study == null)
+            {
+                return Result.Fail<bool>("study is not exists");
+            }
+
+            if (branch == null)
+            {
+                return Result.Fail<bool>("branch is not exists");
+            }
+
+
+            // The study change is not saved explicitly here; the event carries the branch's
+            // tenant, not the caller's.
+            study.SetBranch(command.branchId);
+            await LocalEventBus.PublishAsync(new StudyBranchChanged(
+                command.studyId, command.branchId, branch.TenantId
+            )).ConfigureAwait(false);
+
+            return Result.Ok(true);
+        }
+    }
+}
