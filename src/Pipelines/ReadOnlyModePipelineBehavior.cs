@@ -59,7 +59,7 @@ public partial class ReadOnlyModePipelineBehavior<TMessage, TResponse> : IPipeli
     /// Read-only mode is checked before the handler runs, so a blocked command never reaches its
     /// handler. After a successful run, the binary change may be queued for replication.
     /// </summary>
-    public async ValueTask<TResponse> Handle(TMessage message, CancellationToken cancellationToken, MessageHandlerDelegate<TMessage, TResponse> next)
+    public async ValueTask<TResponse> Handle(TMessage message, MessageHandlerDelegate<TMessage, TResponse> next, CancellationToken cancellationToken)
     {
         if (await IsReadOnlyAsync(cancellationToken))
         {

@@ -1,0 +1,9 @@
+using Volo.Abp.AspNetCore.Mvc;
+using Volo.Abp.Modularity;
+
+namespace Melteria.Pacs;
+
+[DependsOn(typeof(PacsApplicationModule), typeof(AbpAspNetCoreMvcModule))]
+public class PacsHttpApiHostModule : AbpModule
+{
+}

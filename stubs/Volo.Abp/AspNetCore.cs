@@ -1,0 +1,232 @@
+// Stand-in for ABP's Volo.Abp.AspNetCore.Mvc (not served) and for the sign-in server (not rebuilt): application services as
+// HTTP controllers, one unit of work per request, errors as HTTP codes; JWT bearer tokens checked with a configured key,
+// permissions granted to roles by configuration.
+using System.Reflection;
+using System.Text;
+using Microsoft.AspNetCore.Authentication.JwtBearer;
+using Microsoft.AspNetCore.Authorization;
+using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Mvc;
+using Microsoft.AspNetCore.Mvc.ApplicationModels;
+using Microsoft.AspNetCore.Mvc.Controllers;
+using Microsoft.AspNetCore.Mvc.Filters;
+using Microsoft.AspNetCore.Mvc.ModelBinding;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Localization;
+using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.Options;
+using Microsoft.IdentityModel.Tokens;
+using Volo.Abp.Application.Services;
+using Volo.Abp.Authorization;
+using Volo.Abp.Domain.Entities;
+using Volo.Abp.ExceptionHandling;
+using Volo.Abp.Modularity;
+using Volo.Abp.Uow;
+
+namespace Volo.Abp.Authorization
+{
+    public class AbpAuthorizationException : AbpException
+    {
+        public AbpAuthorizationException(string? message = null) : base(message) { }
+    }
+}
+
+namespace Volo.Abp.ExceptionHandling.Localization
+{
+    public class AbpExceptionLocalizationOptions
+    {
+        public Dictionary<string, Type> ErrorCodeNamespaceMappings { get; } = new();
+        public void MapCodeNamespace(string errorCodeNamespace, Type type) => ErrorCodeNamespaceMappings[errorCodeNamespace] = type;
+    }
+}
+
+namespace Volo.Abp.AspNetCore.Mvc
+{
+    using Volo.Abp.ExceptionHandling.Localization;
+
+    /// <summary>A permission name used as a policy: granted when one of the user's roles lists it under <c>PermissionGrants:{role}</c>.</summary>
+    public class PermissionRequirement : IAuthorizationRequirement
+    {
+        public string PermissionName { get; }
+        public PermissionRequirement(string permissionName) { PermissionName = permissionName; }
+    }
+
+    public class PermissionPolicyProvider : DefaultAuthorizationPolicyProvider
+    {
+        public PermissionPolicyProvider(IOptions<AuthorizationOptions> options) : base(options) { }
+
+        public override async Task<AuthorizationPolicy?> GetPolicyAsync(string policyName) =>
+            await base.GetPolicyAsync(policyName)
+            ?? new AuthorizationPolicyBuilder(JwtBearerDefaults.AuthenticationScheme).RequireAuthenticatedUser().AddRequirements(new PermissionRequirement(policyName)).Build();
+    }
+
+    public class PermissionRequirementHandler : AuthorizationHandler<PermissionRequirement>
+    {
+        private readonly IConfiguration _configuration;
+        public PermissionRequirementHandler(IConfiguration configuration) { _configuration = configuration; }
+
+        protected override Task HandleRequirementAsync(AuthorizationHandlerContext context, PermissionRequirement requirement)
+        {
+            var roles = context.User.FindAll("role").Select(c => c.Value);
+            if (roles.Any(role => _configuration.GetSection($"PermissionGrants:{role}").Get<string[]>()?.Contains(requirement.PermissionName) == true))
+            {
+                context.Succeed(requirement);
+            }
+            return Task.CompletedTask;
+        }
+    }
+
+    /// <summary>Classes that implement IApplicationService are controllers.</summary>
+    public class ApplicationServiceControllerFeatureProvider : ControllerFeatureProvider
+    {
+        protected override bool IsController(TypeInfo typeInfo) =>
+            typeInfo is { IsClass: true, IsPublic: true, IsAbstract: false, IsGenericType: false } && typeof(IApplicationService).IsAssignableFrom(typeInfo);
+    }
+
+    /// <summary>
+    /// Routes <c>api/app/{service}/{method}</c> in kebab case (service without AppService/Service, method without Async);
+    /// verb by the method's prefix (Get GET, Delete DELETE, Update PUT, else POST); simple arguments from the query, complex
+    /// ones from the body (from the query for GET and DELETE), streams from the form. The actions are the methods of the
+    /// service's own interfaces, else its public methods.
+    /// </summary>
+    public class ApplicationServiceConvention : IApplicationModelConvention
+    {
+        public void Apply(ApplicationModel application)
+        {
+            foreach (var controller in application.Controllers.Where(c => typeof(IApplicationService).IsAssignableFrom(c.ControllerType)))
+            {
+                var type = controller.ControllerType.AsType();
+                var serviceName = type.Name.RemovePostFix("AppService", "Service").ToKebabCase();
+                var interfaceMethods = type.GetInterfaces()
+                    .Where(i => typeof(IApplicationService).IsAssignableFrom(i) && i != typeof(IApplicationService))
+                    .SelectMany(i => type.GetInterfaceMap(i).TargetMethods).ToHashSet();
+                foreach (var action in controller.Actions.ToList())
+                {
+                    var method = action.ActionMethod;
+                    if (interfaceMethods.Count > 0 ? !interfaceMethods.Contains(method) : method.DeclaringType == typeof(ApplicationService) || method.DeclaringType == typeof(object))
+                    {
+                        controller.Actions.Remove(action);
+                        continue;
+                    }
+                    var name = method.Name.RemovePostFix("Async");
+                    var verb = name.StartsWith("Get") ? "GET" : name.StartsWith("Delete") ? "DELETE" : name.StartsWith("Update") ? "PUT" : "POST";
+                    action.Selectors.Clear();
+                    action.Selectors.Add(new SelectorModel
+                    {
+                        AttributeRouteModel = new AttributeRouteModel(new RouteAttribute($"api/app/{serviceName}/{name.ToKebabCase()}")),
+                        ActionConstraints = { new Microsoft.AspNetCore.Mvc.ActionConstraints.HttpMethodActionConstraint([verb]) }
+                    });
+                    foreach (var parameter in action.Parameters.Where(p => p.BindingInfo?.BindingSource == null))
+                    {
+                        var parameterType = Nullable.GetUnderlyingType(parameter.ParameterType) ?? parameter.ParameterType;
+                        var source = typeof(IFormFile).IsAssignableFrom(parameterType) || typeof(Volo.Abp.Content.IRemoteStreamContent).IsAssignableFrom(parameterType)
+                            ? BindingSource.Form
+                            : IsSimple(parameterType) || verb is "GET" or "DELETE" ? BindingSource.Query : BindingSource.Body;
+                        parameter.BindingInfo = new BindingInfo { BindingSource = source };
+                    }
+                }
+            }
+        }
+
+        private static bool IsSimple(Type type) =>
+            type.IsPrimitive || type.IsEnum || type == typeof(string) || type == typeof(Guid) || type == typeof(decimal)
+            || type == typeof(DateTime) || type == typeof(DateTimeOffset) || type == typeof(TimeSpan)
+            || type.IsArray && IsSimple(type.GetElementType()!)
+            || type.IsGenericType && typeof(System.Collections.IEnumerable).IsAssignableFrom(type) && type.GetGenericArguments().Length == 1 && IsSimple(type.GetGenericArguments()[0]);
+    }
+
+    /// <summary>Each request to an application service runs in a unit of work that completes when the action succeeds.</summary>
+    public class UnitOfWorkActionFilter : IAsyncActionFilter
+    {
+        private readonly IUnitOfWorkManager _unitOfWorkManager;
+        public UnitOfWorkActionFilter(IUnitOfWorkManager unitOfWorkManager) { _unitOfWorkManager = unitOfWorkManager; }
+
+        public async Task OnActionExecutionAsync(ActionExecutingContext context, ActionExecutionDelegate next)
+        {
+            using var uow = _unitOfWorkManager.Begin(requiresNew: true);
+            var result = await next();
+            if (result.Exception == null || result.ExceptionHandled) await uow.CompleteAsync(context.HttpContext.RequestAborted);
+        }
+    }
+
+    /// <summary>Errors as ABP answers them: <c>{"error": {"code", "message", "details"}}</c> with a 4xx code for known kinds.</summary>
+    public class AbpExceptionFilter : IAsyncExceptionFilter
+    {
+        private readonly IStringLocalizerFactory _localizerFactory;
+        private readonly AbpExceptionLocalizationOptions _localizationOptions;
+        private readonly ILogger<AbpExceptionFilter> _logger;
+
+        public AbpExceptionFilter(IStringLocalizerFactory localizerFactory, IOptions<AbpExceptionLocalizationOptions> localizationOptions, ILogger<AbpExceptionFilter> logger)
+        {
+            _localizerFactory = localizerFactory;
+            _localizationOptions = localizationOptions.Value;
+            _logger = logger;
+        }
+
+        public Task OnExceptionAsync(ExceptionContext context)
+        {
+            var exception = context.Exception;
+            var status = exception switch
+            {
+                AbpAuthorizationException => context.HttpContext.User.Identity?.IsAuthenticated == true ? 403 : 401,
+                EntityNotFoundException => 404,
+                IBusinessException => 403,
+                _ => 500
+            };
+            if (status == 500) _logger.LogError(exception, "Request failed");
+            var code = (exception as IHasErrorCode)?.Code;
+            var message = exception.Message;
+            if (code != null && code.Contains(':') && _localizationOptions.ErrorCodeNamespaceMappings.TryGetValue(code.Split(':')[0], out var resource))
+            {
+                var text = _localizerFactory.Create(resource)[code];
+                if (!text.ResourceNotFound) message = text.Value;
+            }
+            context.Result = new ObjectResult(new { error = new { code, message, details = (exception as IHasErrorDetails)?.Details } }) { StatusCode = status };
+            context.ExceptionHandled = true;
+            return Task.CompletedTask;
+        }
+    }
+
+    [DependsOn(typeof(AbpFrameworkStubsModule))]
+    public class AbpAspNetCoreMvcModule : AbpModule
+    {
+        public override void ConfigureServices(ServiceConfigurationContext context)
+        {
+            var configuration = context.Services.GetConfiguration();
+            var assemblies = context.Services.GetTypeFinder().Types.Select(t => t.Assembly).Distinct().ToList();
+            context.Services.AddControllers(options =>
+                {
+                    options.Conventions.Add(new ApplicationServiceConvention());
+                    options.Filters.Add<UnitOfWorkActionFilter>();
+                    options.Filters.Add<AbpExceptionFilter>();
+                })
+                .ConfigureApplicationPartManager(manager =>
+                {
+                    foreach (var assembly in assemblies.Where(a => manager.ApplicationParts.OfType<Microsoft.AspNetCore.Mvc.ApplicationParts.AssemblyPart>().All(p => p.Assembly != a)))
+                    {
+                        manager.ApplicationParts.Add(new Microsoft.AspNetCore.Mvc.ApplicationParts.AssemblyPart(assembly));
+                    }
+                    manager.FeatureProviders.Add(new ApplicationServiceControllerFeatureProvider());
+                })
+                .AddControllersAsServices();
+
+            context.Services.AddAuthentication(JwtBearerDefaults.AuthenticationScheme).AddJwtBearer(options =>
+            {
+                options.MapInboundClaims = false;
+                options.TokenValidationParameters = new TokenValidationParameters
+                {
+                    ValidateIssuer = false,
+                    ValidateAudience = false,
+                    IssuerSigningKey = new SymmetricSecurityKey(Encoding.UTF8.GetBytes(configuration["Jwt:Key"] ?? throw new AbpException("Jwt:Key is not configured"))),
+                    NameClaimType = "name",
+                    RoleClaimType = "role"
+                };
+            });
+            context.Services.AddAuthorization(options =>
+                options.FallbackPolicy = new AuthorizationPolicyBuilder(JwtBearerDefaults.AuthenticationScheme).RequireAuthenticatedUser().Build());
+            context.Services.AddSingleton<IAuthorizationPolicyProvider, PermissionPolicyProvider>();
+            context.Services.AddSingleton<IAuthorizationHandler, PermissionRequirementHandler>();
+        }
+    }
+}
