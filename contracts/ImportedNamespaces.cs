@@ -8,3 +8,13 @@ namespace Melteria.Pacs.DicomEngine
 {
     public static class NamespaceMarker { }
 }
+
+namespace Melteria.Pacs.Access
+{
+    public static class NamespaceMarker { }
+}
+
+namespace Melteria.Pacs.Reporting.WopiCore.Security
+{
+    public static class NamespaceMarker { }
+}

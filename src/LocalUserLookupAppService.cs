@@ -58,13 +58,13 @@ namespace Melteria.Pacs
         public async Task<ResultDto<List<SelectTwoDto<Guid>>>> GetLocalUsersSelectTwoListAsync()
         {
             var result = await Mediator.Send(new GetLocalUsersSelectTwoListQuery()).ConfigureAwait(false);
-            return FinalOkResultDto(result);
+            return result.ToResultDto();
         }
 
         public async Task<ResultDto<List<SelectTwoDto<Guid>>>> GetConsultableUsersSelectTwoListAsync()
         {
             var result = await Mediator.Send(new GetConsultableUsersSelectTwoListQuery()).ConfigureAwait(false);
-            return FinalOkResultDto(result);
+            return result.ToResultDto();
         }
     }
 }

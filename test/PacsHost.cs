@@ -1,5 +1,7 @@
 using System.IdentityModel.Tokens.Jwt;
 using System.Net.Http.Headers;
+using System.Net.Http.Json;
+using Xunit;
 using System.Security.Claims;
 using System.Text;
 using System.Text.Json;
@@ -88,4 +90,40 @@ public sealed class EventQueue : IAsyncDisposable
         await _channel.CloseAsync();
         await _connection.CloseAsync();
     }
+}
+
+public static class Http
+{
+    public static async Task<JsonElement> GetJsonAsync(this HttpClient client, string url)
+    {
+        var response = await client.GetAsync(url);
+        var body = await response.Content.ReadAsStringAsync();
+        Assert.True(response.IsSuccessStatusCode, $"{url}: {(int)response.StatusCode} {body}");
+        return JsonDocument.Parse(body).RootElement;
+    }
+
+    public static async Task<JsonElement> SendJsonAsync(this HttpClient client, HttpMethod method, string url, object? body = null)
+    {
+        var response = await client.SendAsync(new HttpRequestMessage(method, url) { Content = body == null ? null : JsonContent.Create(body) });
+        var text = await response.Content.ReadAsStringAsync();
+        Assert.True(response.IsSuccessStatusCode, $"{url}: {(int)response.StatusCode} {text}");
+        return text.Length == 0 ? default : JsonDocument.Parse(text).RootElement;
+    }
+
+    public static Task<JsonElement> PostJsonAsync(this HttpClient client, string url, object? body = null) => client.SendJsonAsync(HttpMethod.Post, url, body);
+
+    /// <summary>Asks again until the answer satisfies the condition (events arrive through RabbitMQ), for up to ten seconds.</summary>
+    public static async Task<JsonElement> EventuallyAsync(this HttpClient client, string url, Func<JsonElement, bool> condition)
+    {
+        JsonElement last = default;
+        for (var i = 0; i < 100; i++)
+        {
+            last = await client.GetJsonAsync(url);
+            if (condition(last)) return last;
+            await Task.Delay(100);
+        }
+        throw new TimeoutException($"{url} kept answering {last}");
+    }
+
+    public static IEnumerable<JsonElement> Items(this JsonElement page) => page.GetProperty("items").EnumerateArray();
 }

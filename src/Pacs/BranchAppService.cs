@@ -23,17 +23,17 @@ public class BranchAppService : PacsAppService, IBranchAppService
     {
         // The create and delete results are wrapped with ToResultDto here, while update and list
         // results are returned as the handler produced them.
-        return (await Mediator.Send(input).ConfigureAwait(false)).ToResultDto();
+        return await Mediator.Send(input).ConfigureAwait(false);
     }
 
     public async Task<ResultDto<bool>> DeleteAsync(Guid branchId)
     {
-        return (await Mediator.Send(new DeleteBranchDto(branchId)).ConfigureAwait(false)).ToResultDto();
+        return (await Mediator.Send(new DeleteBranchCommand(branchId)).ConfigureAwait(false)).ToResultDto();
     }
 
     public async Task<ResultDto<BranchDto>> GetAsync(Guid branchId)
     {
-        return (await Mediator.Send(new GetBranchById(branchId)).ConfigureAwait(false)).ToResultDto();
+        return (await Mediator.Send(new GetBranchQuery(branchId)).ConfigureAwait(false)).ToResultDto();
     }
 
     public async Task<PagedResultDto<BranchLogDto>> GetBranchLogListAsync(GetBranchLogQuery input)

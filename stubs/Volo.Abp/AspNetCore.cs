@@ -19,6 +19,7 @@ using Microsoft.Extensions.Options;
 using Microsoft.IdentityModel.Tokens;
 using Volo.Abp.Application.Services;
 using Volo.Abp.Authorization;
+using Volo.Abp.DependencyInjection;
 using Volo.Abp.Domain.Entities;
 using Volo.Abp.ExceptionHandling;
 using Volo.Abp.Modularity;
@@ -61,18 +62,36 @@ namespace Volo.Abp.AspNetCore.Mvc
             ?? new AuthorizationPolicyBuilder(JwtBearerDefaults.AuthenticationScheme).RequireAuthenticatedUser().AddRequirements(new PermissionRequirement(policyName)).Build();
     }
 
+    /// <summary>The permissions granted to each role, loaded from <c>PermissionGrants:{role}</c>.</summary>
+    public class PermissionGrantStore : ISingletonDependency
+    {
+        private readonly Dictionary<string, HashSet<string>> _grants;
+
+        public PermissionGrantStore(IConfiguration configuration)
+        {
+            _grants = configuration.GetSection("PermissionGrants").GetChildren()
+                .ToDictionary(role => role.Key, role => role.Get<string[]>()?.ToHashSet() ?? new HashSet<string>());
+        }
+
+        public bool IsGranted(IEnumerable<string> roles, string permissionName)
+        {
+            lock (_grants) return roles.Any(role => _grants.TryGetValue(role, out var granted) && granted.Contains(permissionName));
+        }
+
+        public int RevokeByPrefix(string prefix)
+        {
+            lock (_grants) return _grants.Values.Sum(granted => granted.RemoveWhere(name => name.StartsWith(prefix, StringComparison.Ordinal)));
+        }
+    }
+
     public class PermissionRequirementHandler : AuthorizationHandler<PermissionRequirement>
     {
-        private readonly IConfiguration _configuration;
-        public PermissionRequirementHandler(IConfiguration configuration) { _configuration = configuration; }
+        private readonly PermissionGrantStore _store;
+        public PermissionRequirementHandler(PermissionGrantStore store) { _store = store; }
 
         protected override Task HandleRequirementAsync(AuthorizationHandlerContext context, PermissionRequirement requirement)
         {
-            var roles = context.User.FindAll("role").Select(c => c.Value);
-            if (roles.Any(role => _configuration.GetSection($"PermissionGrants:{role}").Get<string[]>()?.Contains(requirement.PermissionName) == true))
-            {
-                context.Succeed(requirement);
-            }
+            if (_store.IsGranted(context.User.FindAll("role").Select(c => c.Value), requirement.PermissionName)) context.Succeed(requirement);
             return Task.CompletedTask;
         }
     }
