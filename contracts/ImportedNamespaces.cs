@@ -18,3 +18,58 @@ namespace Melteria.Pacs.Reporting.WopiCore.Security
 {
     public static class NamespaceMarker { }
 }
+
+namespace Melteria.Pacs.Abstractions
+{
+    public static class NamespaceMarker { }
+}
+
+namespace Melteria.Pacs.Application.Contracts.Study
+{
+    public static class NamespaceMarker { }
+}
+
+namespace Melteria.Pacs.Data
+{
+    public static class NamespaceMarker { }
+}
+
+namespace Melteria.Pacs.Data.Entities
+{
+    public static class NamespaceMarker { }
+}
+
+namespace Melteria.Pacs.DistributedEventArgs
+{
+    public static class NamespaceMarker { }
+}
+
+namespace Melteria.Pacs.Domain.BaseEntities
+{
+    public static class NamespaceMarker { }
+}
+
+namespace Melteria.Pacs.Domain.Enums
+{
+    public static class NamespaceMarker { }
+}
+
+namespace Melteria.Pacs.Domain.Shared.Enums
+{
+    public static class NamespaceMarker { }
+}
+
+namespace Melteria.Pacs.Domain.Shared.Helper
+{
+    public static class NamespaceMarker { }
+}
+
+namespace Melteria.Pacs.MemberShip
+{
+    public static class NamespaceMarker { }
+}
+
+namespace Melteria.Pacs.Notifications
+{
+    public static class NamespaceMarker { }
+}

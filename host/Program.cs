@@ -2,10 +2,11 @@ using Melteria.Pacs;
 using Volo.Abp;
 
 var builder = WebApplication.CreateBuilder(args);
-await builder.Services.AddApplicationAsync<PacsHttpApiHostModule>();
+var abpApplication = await builder.Services.AddApplicationAsync<PacsHttpApiHostModule>();
 
 var app = builder.Build();
-await app.Services.GetRequiredService<IAbpApplicationWithExternalServiceProvider>().InitializeAsync(app.Services);
+await abpApplication.InitializeAsync(app.Services);
+app.Lifetime.ApplicationStopping.Register(() => abpApplication.ShutdownAsync().GetAwaiter().GetResult());
 app.UseAuthentication();
 app.UseAuthorization();
 app.MapControllers();

@@ -71,7 +71,7 @@ public class CreateStudy(
             return await HandleUpdateStudyAsync(command, entity, branch, cancellationToken).ConfigureAwait(false);
         }
         // PatientAge is copied onto the study directly, whatever the mapper sets for it.
-        var study = StudyMapper.ToStudy(command).Value;
+        var study = StudyMapper.ToStudy(command, GuidGenerator.Create()).Value;
         study.PatientAge = command.PatientAge;
         await ApplyAutoAssignmentAsync(study, branch.Id, command.ReferringPhysicianId, command.PerformingPhysicianUserId, cancellationToken).ConfigureAwait(false);
         // Saving is left to the unit of work, and the event waits for its completion, so handlers

@@ -124,6 +124,8 @@ namespace Melteria.Pacs
                     query.BranchId = [query.LoggedInBranchId];
 
 
+                dbQuery = dbQuery.WhereIf(query.PatinetId != null, x => x.PatientId == query.PatinetId);
+
                 if (!ignoreBranchFilter && query.BranchId is not null)
                     dbQuery = dbQuery.Where(x => query.BranchId.Contains(x.BranchId));
 

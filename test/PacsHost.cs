@@ -113,10 +113,10 @@ public static class Http
     public static Task<JsonElement> PostJsonAsync(this HttpClient client, string url, object? body = null) => client.SendJsonAsync(HttpMethod.Post, url, body);
 
     /// <summary>Asks again until the answer satisfies the condition (events arrive through RabbitMQ), for up to ten seconds.</summary>
-    public static async Task<JsonElement> EventuallyAsync(this HttpClient client, string url, Func<JsonElement, bool> condition)
+    public static async Task<JsonElement> EventuallyAsync(this HttpClient client, string url, Func<JsonElement, bool> condition, int seconds = 10)
     {
         JsonElement last = default;
-        for (var i = 0; i < 100; i++)
+        for (var i = 0; i < seconds * 10; i++)
         {
             last = await client.GetJsonAsync(url);
             if (condition(last)) return last;

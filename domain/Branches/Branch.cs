@@ -33,6 +33,21 @@ public class Branch : FullAuditedAggregateRoot<Guid>, IMultiTenant
     }
 
     public void AddLog(BranchLog log) => Logs.Add(log);
+
+    /// <summary>
+    /// The address of the branch's DICOM engine, reached through its PACS router (Orthanc's port 8042 unless the router
+    /// address names one); null when the branch has no router, so its studies cannot be retrieved.
+    /// </summary>
+    public string? GetDicomEngineBaseUrlOrNull()
+    {
+        if (string.IsNullOrWhiteSpace(PacsRouterRealIP))
+        {
+            return null;
+        }
+
+        var address = PacsRouterRealIP.Contains("://") ? PacsRouterRealIP : "http://" + PacsRouterRealIP;
+        return new Uri(address).IsDefaultPort && !PacsRouterRealIP.Contains(':') ? $"{address.TrimEnd('/')}:8042" : address.TrimEnd('/');
+    }
 }
 
 /// <summary>A snapshot of a branch taken when it was created, updated or deleted.</summary>

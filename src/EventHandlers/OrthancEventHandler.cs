@@ -134,7 +134,7 @@ public partial class OrthancEventHandler : IDistributedEventHandler<OrthancEvent
         var studyResp = await OrthancClient.GetStudyBySeriesAsync(seriesId).ConfigureAwait(false);
         // The study is looked up by the server's study ID of the parent study, not by the series
         // ID.
-        var studyResult = await Mediator.Send(new GetStudyQry { DicomStudyId = studyResp.ID! }).ConfigureAwait(false);
+        var studyResult = await Mediator.Send(new GetStudyByDicomIdQuery { StudyId = studyResp.ID! }).ConfigureAwait(false);
 
         if (studyResult.IsFailed || studyResult.Value == null)
         {
@@ -180,7 +180,7 @@ public partial class OrthancEventHandler : IDistributedEventHandler<OrthancEvent
     {
         GetStudyResponse studyResponse = await OrthancClient.GetStudyAsync(studyId).ConfigureAwait(false);
 
-        var q = Mediator.Send(new GetStudyQry { DicomStudyId = studyResponse.ID }).ConfigureAwait(false);
+        var q = Mediator.Send(new GetStudyByDicomIdQuery { StudyId = studyResponse.ID }).ConfigureAwait(false);
         Result<StudyDto> studyResult = await q;
 
         // A study already registered is left alone, so repeated NewStudy events do not create
@@ -205,14 +205,7 @@ public partial class OrthancEventHandler : IDistributedEventHandler<OrthancEvent
             string[] stutyUids = (await OrthancClient.GetChildInstancesAsync(studyId).ConfigureAwait(false))?.LastOrDefault()?.MainDicomTags?.StudyInstanceUid?.Split('+') ?? new string[0];
 
             var studyResult2 = await
-                Mediator.Send(new CreateStudyCommand
-                {
-                    StudyUids = stutyUids,
-                    DicomStudyId = studyResponse.ID!,
-                    HospitalName = studyResponse.MainDicomTags.InstitutionName,
-                    Modality = seriesResponse.MainDicomTags.Modality!,
-                    StudiYUnitCount = studyUnidCount - 1
-                }).ConfigureAwait(false);
+                Mediator.Send(await ToCreateStudyCommandAsync(studyResponse, seriesResponse, stutyUids).ConfigureAwait(false)).ConfigureAwait(false);
         }
     }
 
@@ -222,7 +215,7 @@ public partial class OrthancEventHandler : IDistributedEventHandler<OrthancEvent
 
         GetStudyResponse studyResponse = await this.OrthancClient.GetStudyByInstancdeIdAsync(instanceId).ConfigureAwait(false);
 
-        var q = Mediator.Send(new GetStudyQry { DicomStudyId = studyResponse.ID }).ConfigureAwait(false);
+        var q = Mediator.Send(new GetStudyByDicomIdQuery { StudyId = studyResponse.ID }).ConfigureAwait(false);
         Result<StudyDto> studyResult = await q;
 
         if (studyResult.IsSuccess) return;
@@ -242,14 +235,8 @@ public partial class OrthancEventHandler : IDistributedEventHandler<OrthancEvent
 
             if (studySearchResponse.PrimaryDicomTags!.Count() == 1 && studySearchResponse.PrimaryDicomTags!.First() == studyResponse.ID)
             {
-                var studyResult2 = await Mediator.Send(new CreateStudyCommand
-                {
-                    StudyUids = childInstances.LastOrDefault()!.MainDicomTags!.StudyInstanceUid!.Split('+'),
-                    DicomStudyId = studyResponse!.ID!,
-                    HospitalName = studyResponse!.MainDicomTags!.InstitutionName,
-                    Modality = seriesResponse.MainDicomTags.Modality!,
-                    StudiYUnitCount = studyUnidCount - 1
-                }).ConfigureAwait(false);
+                var studyResult2 = await Mediator.Send(await ToCreateStudyCommandAsync(studyResponse, seriesResponse,
+                    childInstances.LastOrDefault()!.MainDicomTags!.StudyInstanceUid!.Split('+')).ConfigureAwait(false)).ConfigureAwait(false);
             }
         }
     }

@@ -66,3 +66,12 @@ namespace Melteria.Masterdata.PagedResultToSelectTwo
             input.ToSelectTwoDto<T, Guid>();
     }
 }
+
+namespace Melteria.Shared.Application
+{
+    public static class StringExtensions
+    {
+        /// <summary>The string, or the fallback when it is null or blank.</summary>
+        public static string IfNullOrWhiteSpaceThen(this string? value, string fallback) => string.IsNullOrWhiteSpace(value) ? fallback : value;
+    }
+}

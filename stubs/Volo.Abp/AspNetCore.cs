@@ -249,3 +249,10 @@ namespace Volo.Abp.AspNetCore.Mvc
         }
     }
 }
+
+namespace Volo.Abp.Authorization.Permissions
+{
+    /// <summary>Permissions are checked through the authorization policies here; nothing calls this checker.</summary>
+    public interface IPermissionChecker { }
+    public class PermissionChecker : IPermissionChecker, ITransientDependency { }
+}

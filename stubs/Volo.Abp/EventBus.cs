@@ -184,7 +184,9 @@ namespace Volo.Abp.EventBus.RabbitMq
             _scopeFactory = scopeFactory;
             _unitOfWorkManager = unitOfWorkManager;
             _logger = logger;
-            _jsonOptions = jsonOptions.Value.JsonSerializerOptions;
+            // Enums are read by name or number, as other services send them.
+            _jsonOptions = new JsonSerializerOptions(jsonOptions.Value.JsonSerializerOptions);
+            _jsonOptions.Converters.Add(new System.Text.Json.Serialization.JsonStringEnumConverter());
         }
 
         private async Task<IConnection> ConnectAsync()

@@ -56,7 +56,7 @@ public class GetStudies : IQueryHandler<GetStudyStatisticsQuery, ListResultDto<S
     }
     public async ValueTask<ListResultDto<StudyDto>> Handle(GetStudyStatisticsQuery query, CancellationToken cancellationToken)
     {
-        var allowedModalities = await ModalityRestriction.GetOrNullAsync().ConfigureAwait(false);
+        var allowedModalities = await ModalityRestriction.GetAllowedModalitiesAsync().ConfigureAwait(false);
         var queryable = await Repository
             .WithDetailsAsync().ConfigureAwait(false);
 
