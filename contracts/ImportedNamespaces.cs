@@ -39,11 +39,6 @@ namespace Melteria.Pacs.Data.Entities
     public static class NamespaceMarker { }
 }
 
-namespace Melteria.Pacs.DistributedEventArgs
-{
-    public static class NamespaceMarker { }
-}
-
 namespace Melteria.Pacs.Domain.BaseEntities
 {
     public static class NamespaceMarker { }
@@ -70,6 +65,11 @@ namespace Melteria.Pacs.MemberShip
 }
 
 namespace Melteria.Pacs.Notifications
+{
+    public static class NamespaceMarker { }
+}
+
+namespace Melteria.Pacs.BackgroundJobs
 {
     public static class NamespaceMarker { }
 }

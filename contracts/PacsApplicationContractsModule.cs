@@ -1,3 +1,5 @@
+using Melteria.Pacs.Reporting.WopiAbstractions;
+using Microsoft.Extensions.DependencyInjection;
 using Volo.Abp.Application;
 using Volo.Abp.Modularity;
 
@@ -6,4 +8,8 @@ namespace Melteria.Pacs;
 [DependsOn(typeof(PacsDomainModule), typeof(AbpDddApplicationModule))]
 public class PacsApplicationContractsModule : AbpModule
 {
+    public override void ConfigureServices(ServiceConfigurationContext context)
+    {
+        Configure<WopiStorageProviderOptions>(context.Services.GetConfiguration().GetSection("Wopi:StorageProviderOptions"));
+    }
 }

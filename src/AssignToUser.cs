@@ -4,6 +4,7 @@ using Mediator;
 
 using Melteria.Pacs.Entities;
 using Melteria.Pacs.Localization;
+using Melteria.Pacs.Permissions;
 
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.Extensions.Localization;

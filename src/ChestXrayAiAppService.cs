@@ -14,7 +14,7 @@ namespace Melteria.Pacs {
         System.Threading.Tasks.Task NotifyStudyEventAsync(System.Guid studyId, StudySubscriptionEvent eventType);
         System.Threading.Tasks.Task NotifyArrivalAsync(System.Guid studyId);
         System.Threading.Tasks.Task NotifySuspendedAsync(System.Guid studyId, bool isSuspended);
-        System.Threading.Tasks.Task NotifyAssignedAsync(System.Guid studyId, System.Nullable<System.Guid>[] assignedUserIds);
+        System.Threading.Tasks.Task NotifyAssignedAsync(System.Guid studyId, params System.Nullable<System.Guid>[] assignedUserIds);
         System.Threading.Tasks.Task NotifyAiInvalidAsync(System.Guid studyId, string reason, System.Guid actionMakerUserId);
         System.Threading.Tasks.Task NotifyAiFindingsDiscrepancyAsync(System.Guid studyId, string message);
         System.Threading.Tasks.Task NotifyMultiRegionDetectedAsync(System.Guid studyId, string regions);

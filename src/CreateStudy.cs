@@ -31,7 +31,7 @@ public class CreateStudy(
     IRepository<AutoAssignPerformingPhysician, Guid> autoAssignRepository,
     ILocalEventBus localEventBus,
     IDataFilter dataFilter,
-    IFilesAppService sharedFilesAppService,
+    AbpExt.FileManagement.Files.IFilesAppService sharedFilesAppService,
     IReferringPhysicianAppService referringPhysicianAppService,
     ILogger<CreateStudy> logger,
     IRepository<Files, Guid> filesRepository,
@@ -45,7 +45,7 @@ public class CreateStudy(
     private readonly IGuidGenerator GuidGenerator = guidGenerator;
     private readonly ILocalEventBus LocalEventBus = localEventBus;
     private readonly IDataFilter DataFilter = dataFilter;
-    private readonly IFilesAppService SharedFilesAppService = sharedFilesAppService;
+    private readonly AbpExt.FileManagement.Files.IFilesAppService SharedFilesAppService = sharedFilesAppService;
     private readonly ILogger<CreateStudy> Logger = logger;
     private readonly IReferringPhysicianAppService ReferringPhysicianAppService = referringPhysicianAppService;
     private readonly ISettingProvider SettingProvider = settingProvider;

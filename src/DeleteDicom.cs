@@ -66,16 +66,16 @@ public class DeleteDicom : ICommandHandler<DeleteDicomCommand, Result>
                 // With no names the title is blank after Trim.
                 var currentUserNames = (CurrentUser.Name ?? string.Empty) + " " + (CurrentUser.SurName ?? string.Empty);
                 var dicomDeletedLog = StudyLog.Create(
-                    studyId: anytangStudy.Id,
-                    actingUserId: CurrentUser.Id,
-                    actingUserName: CurrentUser.UserName,
-                    actingUserTitle: currentUserNames.Trim(),
-                    actionCode: StudyActionType.DicomDeleted,
-                    logText: "DICOM study deleted from Orthanc server",
+                    id: anytangStudy.Id,
+                    userId: CurrentUser.Id,
+                    userName: CurrentUser.UserName,
+                    fullName: currentUserNames.Trim(),
+                    actionType: StudyActionType.DicomDeleted,
+                    action: "DICOM study deleted from Orthanc server",
                     actionTime: DateTime.UtcNow,
-                    branchName: currentBranch.Name,
+                    contactName: currentBranch.Name,
                     priority: anytangStudy.Priority,
-                    status: anytangStudy.StudyStatus);
+                    studyStatus: anytangStudy.StudyStatus);
                 anytangStudy.AddLog(dicomDeletedLog);
                 // Database errors here are also caught, but by then the images are already gone
                 // from the server.

@@ -32,6 +32,9 @@ namespace Melteria.Pacs
         [Get("/instances/{instanceId}/metadata/RemoteAET")]
         Task<ApiResponse<string>> GetInstanceRemoteAetAsync(string instanceId);
 
+        [Delete("/studies/{studyId}")]
+        Task DeleteStudyAsync(string studyId);
+
         /// <summary>The instance's tags by name, each a string (or a sequence).</summary>
         [Get("/instances/{instanceId}/simplified-tags")]
         Task<Dictionary<string, System.Text.Json.JsonElement>> GetInstanceTagsAsync(string instanceId);

@@ -15,4 +15,7 @@ public static class PacsPermissions
     public const string SubscribeToArrival = "Pacs.study.Subscription.SubscribeToArrival";
     public const string CanSendToNonPaidPatients = "Pacs.study.PatientPortal.CanSendToNonPaidPatients";
     public const string Turnaround = "Statistics.Turnaround";
+
+    /// <summary>A user holding this may take a study's report for editing.</summary>
+    public const string EditPermission = "Pacs.study.EditReport";
 }

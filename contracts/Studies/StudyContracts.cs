@@ -243,6 +243,23 @@ namespace Melteria.Pacs
         Task<PagedResultDto<PatientHistoryStudyDto>> GetPatientHistoryListAsync(GetPatientHistoryListQuery input);
         Task<PagedResultDto<StudyDto>> GetPriorStudiesAsync(PriorStudyRequestDto input);
         Task<ResultDto> MarkMultiRegionReviewedAsync(Guid studyId);
+        Task<ResultDto<StudyDto>> UpdateAsync(UpdateStudyDto input);
+        Task<ResultDto> ChangeStatusAsync(ChangeStudyStatusCommand input);
+        Task<ResultDto> RollbackReportStatusAsync(Guid studyId);
+        Task<ResultDto> AssignToUserAsync(AssignToUserCommand input);
+        Task<ResultDto> ChangeListOfStudiesPriorityAsync(ChangeListOfStudiesPriorityCommand input);
+        Task<ResultDto<bool>> ChangeBranchAsync(ChangeBranchCommand input);
+        Task<ResultDto> SuspendAsync(SuspendStudyCommand input);
+        Task<ResultDto> UnSuspendAsync(Guid studyId);
+        Task<ResultDto> SetStudyNoteAsync(SetStudyNoteCommand input);
+        Task<ResultDto<bool>> DeleteAsync(Guid id);
+        Task<ResultDto> DeleteDicomAsync(string dicomStudyId);
+        Task<ResultDto> AddDiagnosisAsync(AddStudyDiagnosisCommand input);
+        Task<PagedResultDto<StudyDiagnosisDto>> GetStudyDiagnosisAsync(Guid studyId);
+        Task<ResultDto<DiagnosisDto>> UpdateDiagnosisAsync(UpdateDiagnosisDto input);
+        Task<ResultDto<bool>> AttachFileAsync(AttachFileToStudyCommand input);
+        Task<ResultDto<bool>> AttachFilesToStudiesAsync(AttachFilesToStudiesCommand input);
+        Task<ResultDto> DeleteFileAsync(DeleteFileFromStudyCommand input);
     }
 }
 

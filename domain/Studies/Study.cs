@@ -8,7 +8,7 @@ using Volo.Abp.MultiTenancy;
 namespace Melteria.Pacs.Entities;
 
 /// <summary>A study received from the DICOM engine, with its worklist data, reporting status, files and log.</summary>
-public class Study : FullAuditedAggregateRoot<Guid>, IMultiTenant
+public partial class Study : FullAuditedAggregateRoot<Guid>, IMultiTenant
 {
     public Guid? TenantId { get; set; }
 

@@ -88,18 +88,18 @@ public class StudyLog : Entity<Guid>
     {
     }
 
-    public static StudyLog Create(Guid studyId, Guid? userId, string userName, string fullName, StudyActionType action, string actionDescription,
-        DateTime actionTime, string branchName, PriorityStatus priority, StudyStatus studyStatus) => new()
+    public static StudyLog Create(Guid id, Guid? userId, string userName, string fullName, StudyActionType actionType, string action,
+        DateTime actionTime, string contactName, PriorityStatus priority, StudyStatus studyStatus) => new()
     {
         Id = Guid.NewGuid(),
-        StudyId = studyId,
+        StudyId = id,
         CreatorId = userId,
         UserName = userName,
         FullName = fullName,
-        Action = action,
-        ActionDescription = actionDescription,
+        Action = actionType,
+        ActionDescription = action,
         CreationTime = actionTime,
-        BranchName = branchName,
+        BranchName = contactName,
         StudyPriority = priority,
         StudyStatus = studyStatus
     };
@@ -116,3 +116,34 @@ public record PaymentStatusChanged(Guid StudyId, Guid? TenantId);
 public record StudyAssignedToUser(Guid Id, Guid? TenantId, Guid? FirstAssignedUserId, Guid? SecondAssignedUserId, Guid? ThirdAssignedUserId);
 
 public record StudyFileAdded(Guid StudyId, Guid? TenantId, string FileName);
+
+public record StudyStatusChanged(Guid StudyId, Guid? TenantId, StudyStatus StudyStatus);
+
+public record StudyStatusRolledBack(Guid StudyId, Guid? TenantId, StudyStatus StudyStatus);
+
+public record StudySuspendedChanged(Guid StudyId, Guid? TenantId, bool Suspended);
+
+public record PriorityStatusChanged(Guid StudyId, Guid? TenantId);
+
+public record StudyFileRemoved(Guid StudyId, Guid? TenantId, string FileName);
+
+public record StudyBranchChanged(Guid StudyId, Guid BranchId, Guid? TenantId);
+
+public record StudyDeletedEvent(Guid StudyId, Guid? TenantId);
+
+public record StudyUpdatedEvent(Guid Id, Guid? TenantId);
+
+public record DiagnosisUpdated(Guid Id, Guid TenantId);
+
+/// <summary>What assigning a study to a user means: reading it, or holding it to edit its report.</summary>
+public enum StudyAssigneePermissions
+{
+    Read = 0,
+    Edit = 1
+}
+
+/// <summary>The permission needed to assign a study of a status to a user.</summary>
+public static class StudyStatusPermessionMapper
+{
+    public static string GetStudyStatusRelatedPermission(Guid userId, StudyStatus status) => $"Pacs.study.Assign.{status}";
+}

@@ -101,11 +101,11 @@ public class StudyStatusChangedHandler : ILocalEventHandler<StudyStatusChanged>,
 				priority: study.Priority,
 				studyStatus: study.StudyStatus
 			));
-			// This event object is built but never published in this method.
+			// The status change goes out to the other services when the unit of work completes.
 			var distributedEvent = new StudyStatusUpdatedDistributedEventEto()
 			{
 				TenantId = study.TenantId,
-				CurrentUser = new Pacs.DistributedEventArgs.CurrentUserEto()
+				CurrentUser = new DistributedEventArgs.CurrentUserEto()
 				{
 					Id = CurrentUser.Id,
 					UserName = CurrentUser.UserName
@@ -114,8 +114,9 @@ public class StudyStatusChangedHandler : ILocalEventHandler<StudyStatusChanged>,
 				DicomPatientId = study.DicomPatientId,
 				StudyUid = study.StudyUid ?? string.Empty,
 				AccessionNumber = study.AccessionNumber,
-				StatusChanged = eventData.StudyStatus
+				StudyStatus = eventData.StudyStatus
 			};
+			await DistributedEventBus.PublishAsync(distributedEvent, true, true).ConfigureAwait(false);
 
 			// Notification failures are logged and swallowed so the status log written above still
 			// commits with the unit of work.

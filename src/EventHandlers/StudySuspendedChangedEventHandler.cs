@@ -77,7 +77,7 @@ public class StudySuspendedChangedEventHandler : ILocalEventHandler<StudySuspend
 			var distributedEvent = new StudySuspensionChangedDistributedEventEto()
 			{
 				TenantId = study.TenantId,
-				CurrentUser = new Pacs.DistributedEventArgs.CurrentUserEto()
+				CurrentUser = new DistributedEventArgs.CurrentUserEto()
 				{
 					Id = CurrentUser.Id,
 					UserName = CurrentUser.UserName

@@ -57,4 +57,89 @@ public class StudyAppService : PacsAppService, IStudyAppService
     {
         return (await Mediator.Send(new MarkMultiRegionReviewed(studyId)).ConfigureAwait(false)).ToResultDto();
     }
+
+    public async Task<ResultDto<StudyDto>> UpdateAsync(UpdateStudyDto input)
+    {
+        return (await Mediator.Send(input).ConfigureAwait(false)).ToResultDto();
+    }
+
+    public async Task<ResultDto> ChangeStatusAsync(ChangeStudyStatusCommand input)
+    {
+        return (await Mediator.Send(input).ConfigureAwait(false)).ToResultDto();
+    }
+
+    public async Task<ResultDto> RollbackReportStatusAsync(Guid studyId)
+    {
+        return (await Mediator.Send(new RollbackReportStatusCommand { StudyId = studyId }).ConfigureAwait(false)).ToResultDto();
+    }
+
+    public async Task<ResultDto> AssignToUserAsync(AssignToUserCommand input)
+    {
+        return (await Mediator.Send(input).ConfigureAwait(false)).ToResultDto();
+    }
+
+    public async Task<ResultDto> ChangeListOfStudiesPriorityAsync(ChangeListOfStudiesPriorityCommand input)
+    {
+        return (await Mediator.Send(input).ConfigureAwait(false)).ToResultDto();
+    }
+
+    public async Task<ResultDto<bool>> ChangeBranchAsync(ChangeBranchCommand input)
+    {
+        return (await Mediator.Send(input).ConfigureAwait(false)).ToResultDto();
+    }
+
+    public async Task<ResultDto> SuspendAsync(SuspendStudyCommand input)
+    {
+        return (await Mediator.Send(input).ConfigureAwait(false)).ToResultDto();
+    }
+
+    public async Task<ResultDto> UnSuspendAsync(Guid studyId)
+    {
+        return (await Mediator.Send(new UnSuspendStudyCommand { StudyId = studyId }).ConfigureAwait(false)).ToResultDto();
+    }
+
+    public async Task<ResultDto> SetStudyNoteAsync(SetStudyNoteCommand input)
+    {
+        return (await Mediator.Send(input).ConfigureAwait(false)).ToResultDto();
+    }
+
+    public async Task<ResultDto<bool>> DeleteAsync(Guid id)
+    {
+        return (await Mediator.Send(new DeleteStudyCommand { StudyId = id }).ConfigureAwait(false)).ToResultDto();
+    }
+
+    public async Task<ResultDto> DeleteDicomAsync(string dicomStudyId)
+    {
+        return (await Mediator.Send(new DeleteDicomCommand { StudyId = dicomStudyId }).ConfigureAwait(false)).ToResultDto();
+    }
+
+    public async Task<ResultDto> AddDiagnosisAsync(AddStudyDiagnosisCommand input)
+    {
+        return (await Mediator.Send(input).ConfigureAwait(false)).ToResultDto();
+    }
+
+    public async Task<PagedResultDto<StudyDiagnosisDto>> GetStudyDiagnosisAsync(Guid studyId)
+    {
+        return await Mediator.Send(new GetStudyDiagnosisQuery { StudyId = studyId }).ConfigureAwait(false);
+    }
+
+    public async Task<ResultDto<DiagnosisDto>> UpdateDiagnosisAsync(UpdateDiagnosisDto input)
+    {
+        return await Mediator.Send(input).ConfigureAwait(false);
+    }
+
+    public async Task<ResultDto<bool>> AttachFileAsync(AttachFileToStudyCommand input)
+    {
+        return (await Mediator.Send(input).ConfigureAwait(false)).ToResultDto();
+    }
+
+    public async Task<ResultDto<bool>> AttachFilesToStudiesAsync(AttachFilesToStudiesCommand input)
+    {
+        return (await Mediator.Send(input).ConfigureAwait(false)).ToResultDto();
+    }
+
+    public async Task<ResultDto> DeleteFileAsync(DeleteFileFromStudyCommand input)
+    {
+        return (await Mediator.Send(input).ConfigureAwait(false)).ToResultDto();
+    }
 }

@@ -64,3 +64,23 @@ namespace Melteria.UserManagement.Users
 {
     public static class NamespaceMarker { }
 }
+
+namespace Melteria.DistributedEventArgs
+{
+    public static class NamespaceMarker { }
+}
+
+namespace Melteria.Shared.Domain.Shared.Constants
+{
+    public static class NamespaceMarker { }
+}
+
+namespace Melteria.Shared.SettingDefinitionProviders
+{
+    public static class NamespaceMarker { }
+}
+
+namespace Melteria.Shared.SettingDefinitionProviders.Pacs
+{
+    public static class NamespaceMarker { }
+}

@@ -155,6 +155,35 @@ namespace Volo.Abp.AspNetCore.Mvc
             || type.IsGenericType && typeof(System.Collections.IEnumerable).IsAssignableFrom(type) && type.GetGenericArguments().Length == 1 && IsSimple(type.GetGenericArguments()[0]);
     }
 
+    /// <summary>An IRemoteStreamContent argument is the request's first form file.</summary>
+    public class RemoteStreamContentModelBinder : IModelBinder, IModelBinderProvider
+    {
+        public IModelBinder? GetBinder(ModelBinderProviderContext context) =>
+            typeof(Volo.Abp.Content.IRemoteStreamContent).IsAssignableFrom(context.Metadata.ModelType) ? this : null;
+
+        public Task BindModelAsync(ModelBindingContext bindingContext)
+        {
+            var file = bindingContext.HttpContext.Request.HasFormContentType ? bindingContext.HttpContext.Request.Form.Files.FirstOrDefault() : null;
+            bindingContext.Result = file == null
+                ? ModelBindingResult.Failed()
+                : ModelBindingResult.Success(new Volo.Abp.Content.RemoteStreamContent(file.OpenReadStream(), file.FileName, file.ContentType));
+            return Task.CompletedTask;
+        }
+    }
+
+    /// <summary>An action answering an IRemoteStreamContent answers with its stream as a file.</summary>
+    public class RemoteStreamContentResultFilter : IAsyncResultFilter
+    {
+        public Task OnResultExecutionAsync(ResultExecutingContext context, ResultExecutionDelegate next)
+        {
+            if (context.Result is ObjectResult { Value: Volo.Abp.Content.IRemoteStreamContent content })
+            {
+                context.Result = new FileStreamResult(content.GetStream(), content.ContentType ?? "application/octet-stream") { FileDownloadName = content.FileName };
+            }
+            return next();
+        }
+    }
+
     /// <summary>Each request to an application service runs in a unit of work that completes when the action succeeds.</summary>
     public class UnitOfWorkActionFilter : IAsyncActionFilter
     {
@@ -219,6 +248,8 @@ namespace Volo.Abp.AspNetCore.Mvc
                     options.Conventions.Add(new ApplicationServiceConvention());
                     options.Filters.Add<UnitOfWorkActionFilter>();
                     options.Filters.Add<AbpExceptionFilter>();
+                    options.Filters.Add<RemoteStreamContentResultFilter>();
+                    options.ModelBinderProviders.Insert(0, new RemoteStreamContentModelBinder());
                 })
                 .ConfigureApplicationPartManager(manager =>
                 {
@@ -246,6 +277,58 @@ namespace Volo.Abp.AspNetCore.Mvc
                 options.FallbackPolicy = new AuthorizationPolicyBuilder(JwtBearerDefaults.AuthenticationScheme).RequireAuthenticatedUser().Build());
             context.Services.AddSingleton<IAuthorizationPolicyProvider, PermissionPolicyProvider>();
             context.Services.AddSingleton<IAuthorizationHandler, PermissionRequirementHandler>();
+            context.Services.AddTransient<IAuthorizationService, AbpAuthorizationService>();
+        }
+    }
+}
+
+namespace Volo.Abp.Authorization
+{
+    public interface IAbpAuthorizationService : IAuthorizationService
+    {
+        System.Security.Claims.ClaimsPrincipal CurrentPrincipal { get; }
+    }
+
+    /// <summary>Authorizes the current principal (the request's user, or the one set for the current flow).</summary>
+    public class AbpAuthorizationService(
+        IAuthorizationPolicyProvider policyProvider,
+        IAuthorizationHandlerProvider handlers,
+        ILogger<DefaultAuthorizationService> logger,
+        IAuthorizationHandlerContextFactory contextFactory,
+        IAuthorizationEvaluator evaluator,
+        IOptions<AuthorizationOptions> options,
+        Volo.Abp.Security.Claims.ICurrentPrincipalAccessor principalAccessor)
+        : DefaultAuthorizationService(policyProvider, handlers, logger, contextFactory, evaluator, options), IAbpAuthorizationService
+    {
+        public System.Security.Claims.ClaimsPrincipal CurrentPrincipal => principalAccessor.Principal ?? new System.Security.Claims.ClaimsPrincipal();
+    }
+}
+
+namespace Microsoft.AspNetCore.Authorization
+{
+    public static class AbpAuthorizationServiceExtensions
+    {
+        private static System.Security.Claims.ClaimsPrincipal Principal(IAuthorizationService service) =>
+            ((Volo.Abp.Authorization.IAbpAuthorizationService)service).CurrentPrincipal;
+
+        public static Task<AuthorizationResult> AuthorizeAsync(this IAuthorizationService service, string policyName) =>
+            service.AuthorizeAsync(Principal(service), null, policyName);
+
+        public static async Task<bool> IsGrantedAsync(this IAuthorizationService service, string policyName) =>
+            (await service.AuthorizeAsync(policyName)).Succeeded;
+
+        public static async Task<bool> IsGrantedAnyAsync(this IAuthorizationService service, params string[] policyNames)
+        {
+            foreach (var policyName in policyNames)
+            {
+                if (await service.IsGrantedAsync(policyName)) return true;
+            }
+            return false;
+        }
+
+        public static async Task CheckAsync(this IAuthorizationService service, string policyName)
+        {
+            if (!await service.IsGrantedAsync(policyName)) throw new Volo.Abp.Authorization.AbpAuthorizationException($"Authorization failed: {policyName} is not granted.");
         }
     }
 }

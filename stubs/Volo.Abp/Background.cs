@@ -46,11 +46,16 @@ namespace Volo.Abp.BackgroundJobs
 
         public Task<string> EnqueueAsync<TArgs>(TArgs args, BackgroundJobPriority priority = BackgroundJobPriority.Normal, TimeSpan? delay = null)
         {
-            var jobType = jobTypes.JobTypeByArgs.GetValueOrDefault(typeof(TArgs)) ?? throw new AbpException($"No background job takes {typeof(TArgs).Name}.");
             var id = Guid.NewGuid().ToString("N");
             _ = Task.Run(async () =>
             {
                 await Task.Delay(delay ?? TimeSpan.Zero);
+                if (!jobTypes.JobTypeByArgs.TryGetValue(typeof(TArgs), out var jobType))
+                {
+                    logger.LogError("Background job {Id}: no job takes {Args}", id, typeof(TArgs).Name);
+                    return;
+                }
+
                 for (var attempt = 1; attempt <= Tries; attempt++)
                 {
                     try

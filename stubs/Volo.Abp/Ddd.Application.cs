@@ -95,3 +95,64 @@ namespace Microsoft.Extensions.DependencyInjection
             services.AddSingleton<IObjectMapper, AutoMapperObjectMapper>();
     }
 }
+
+namespace Volo.Abp.Application.Services
+{
+    using Volo.Abp.Application.Dtos;
+    using Volo.Abp.Domain.Entities;
+    using Volo.Abp.Domain.Repositories;
+
+    public interface ICrudAppService<TEntityDto, in TKey, in TGetListInput, in TCreateInput> : IApplicationService
+    {
+        Task<TEntityDto> GetAsync(TKey id);
+        Task<PagedResultDto<TEntityDto>> GetListAsync(TGetListInput input);
+        Task<TEntityDto> CreateAsync(TCreateInput input);
+        Task<TEntityDto> UpdateAsync(TKey id, TCreateInput input);
+        Task DeleteAsync(TKey id);
+    }
+
+    /// <summary>Create, read (one and a sorted, paged list), update and delete over a repository; the mapping is the subclass's.</summary>
+    public abstract class CrudAppService<TEntity, TEntityDto, TKey, TGetListInput, TCreateInput> : ApplicationService,
+        ICrudAppService<TEntityDto, TKey, TGetListInput, TCreateInput>
+        where TEntity : class, IEntity<TKey>
+    {
+        protected IRepository<TEntity, TKey> Repository { get; }
+
+        protected CrudAppService(IRepository<TEntity, TKey> repository)
+        {
+            Repository = repository;
+        }
+
+        public virtual async Task<TEntityDto> GetAsync(TKey id) => MapToGetOutputDto(await Repository.GetAsync(id));
+
+        public virtual async Task<PagedResultDto<TEntityDto>> GetListAsync(TGetListInput input)
+        {
+            var query = await CreateFilteredQueryAsync(input);
+            var totalCount = query.LongCount();
+            if (input is PagedAndSortedResultRequestDto paged)
+            {
+                query = query.OrderByIf(true, string.IsNullOrWhiteSpace(paged.Sorting) ? "Id" : paged.Sorting).Skip(paged.SkipCount).Take(paged.MaxResultCount);
+            }
+            return new PagedResultDto<TEntityDto>(totalCount, query.ToList().Select(MapToGetOutputDto).ToList());
+        }
+
+        public virtual async Task<TEntityDto> CreateAsync(TCreateInput input) => MapToGetOutputDto(await Repository.InsertAsync(MapToEntity(input)));
+
+        public virtual async Task<TEntityDto> UpdateAsync(TKey id, TCreateInput input)
+        {
+            var entity = await Repository.GetAsync(id);
+            MapToEntity(input, entity);
+            return MapToGetOutputDto(await Repository.UpdateAsync(entity));
+        }
+
+        public virtual async Task DeleteAsync(TKey id)
+        {
+            await Repository.DeleteAsync(await Repository.GetAsync(id));
+        }
+
+        protected virtual async Task<IQueryable<TEntity>> CreateFilteredQueryAsync(TGetListInput input) => await Repository.GetQueryableAsync();
+        protected abstract TEntity MapToEntity(TCreateInput createInput);
+        protected abstract void MapToEntity(TCreateInput updateInput, TEntity entity);
+        protected abstract TEntityDto MapToGetOutputDto(TEntity entity);
+    }
+}

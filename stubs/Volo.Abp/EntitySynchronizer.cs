@@ -101,3 +101,17 @@ namespace Volo.Abp.Identity
     /// <summary>The namespace is imported by several handlers; nothing in it is used yet.</summary>
     public static class NamespaceMarker { }
 }
+
+namespace Volo.Abp.Identity
+{
+    /// <summary>The identity permissions, and the role names the program checks.</summary>
+    public static class IdentityPermissions
+    {
+        public const string GroupName = "AbpIdentity";
+
+        public static class RolePermissions
+        {
+            public const string ADMIN_ROLE = "admin";
+        }
+    }
+}
