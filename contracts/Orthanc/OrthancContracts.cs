@@ -32,6 +32,12 @@ namespace Melteria.Pacs
         [Get("/instances/{instanceId}/metadata/RemoteAET")]
         Task<ApiResponse<string>> GetInstanceRemoteAetAsync(string instanceId);
 
+        [Post("/studies/{studyId}/split")]
+        Task<OrthancModifiedResponse> SplitStudyAsync(string studyId, [Body] OrthancSplitRequest request);
+
+        [Post("/studies/{studyId}/merge")]
+        Task<OrthancModifiedResponse> MergeStudiesAsync(string studyId, [Body] OrthancMergeRequest request);
+
         [Delete("/studies/{studyId}")]
         Task DeleteStudyAsync(string studyId);
 

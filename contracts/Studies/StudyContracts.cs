@@ -260,6 +260,10 @@ namespace Melteria.Pacs
         Task<ResultDto<bool>> AttachFileAsync(AttachFileToStudyCommand input);
         Task<ResultDto<bool>> AttachFilesToStudiesAsync(AttachFilesToStudiesCommand input);
         Task<ResultDto> DeleteFileAsync(DeleteFileFromStudyCommand input);
+        Task<ResultDto<MergeStudiesValidationDto>> ValidateMergeStudiesAsync(ValidateMergeStudiesQuery input);
+        Task<ResultDto> MergeStudiesAsync(MergeStudiesCommand input);
+        Task<ResultDto<SplitStudyPlanDto>> GetSplitPlanAsync(Guid studyId);
+        Task<ResultDto> SplitStudyAsync(SplitStudyCommand input);
     }
 }
 

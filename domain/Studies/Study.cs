@@ -244,6 +244,8 @@ public partial class Study : FullAuditedAggregateRoot<Guid>, IMultiTenant
 
     public void MarkMultiRegionReviewed() => MultiRegionStatus = MultiRegionStatusEnum.Reviewed;
 
+    public void MarkMultiRegionSplit() => MultiRegionStatus = MultiRegionStatusEnum.Split;
+
     public void MarkAiFindingsPending(DateTime now)
     {
         AiFindingsStatus = AiFindingsStatusEnum.Pending;

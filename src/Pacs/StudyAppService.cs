@@ -142,4 +142,24 @@ public class StudyAppService : PacsAppService, IStudyAppService
     {
         return (await Mediator.Send(input).ConfigureAwait(false)).ToResultDto();
     }
+
+    public async Task<ResultDto<MergeStudiesValidationDto>> ValidateMergeStudiesAsync(ValidateMergeStudiesQuery input)
+    {
+        return (await Mediator.Send(input).ConfigureAwait(false)).ToResultDto();
+    }
+
+    public async Task<ResultDto> MergeStudiesAsync(MergeStudiesCommand input)
+    {
+        return (await Mediator.Send(input).ConfigureAwait(false)).ToResultDto();
+    }
+
+    public async Task<ResultDto<SplitStudyPlanDto>> GetSplitPlanAsync(Guid studyId)
+    {
+        return (await Mediator.Send(new GetSplitPlanQuery(studyId)).ConfigureAwait(false)).ToResultDto();
+    }
+
+    public async Task<ResultDto> SplitStudyAsync(SplitStudyCommand input)
+    {
+        return (await Mediator.Send(input).ConfigureAwait(false)).ToResultDto();
+    }
 }
