@@ -1,5 +1,6 @@
 #!/usr/bin/env bash
-# Installs (Debian packages) and starts on loopback what the program needs: RabbitMQ and Orthanc.
+# Installs (Debian packages) and starts on loopback what the program needs: RabbitMQ, Orthanc (the central one on 8042,
+# a branch's on 8043) and the stand-in server of stubs/StandIn (5081).
 # Usage: scripts/services.sh start | stop
 set -euo pipefail
 here=$(cd "$(dirname "$0")/.." && pwd)
@@ -22,16 +23,27 @@ start() {
     for _ in $(seq 60); do rabbitmq-diagnostics -q ping >/dev/null 2>&1 && break; sleep 1; done
   fi
   rabbitmq-diagnostics -q ping >/dev/null
-  if ! curl -sf http://127.0.0.1:8042/system >/dev/null; then
-    mkdir -p /tmp/melteria-orthanc
-    (Orthanc "$here/orthanc/orthanc.json" >/tmp/melteria-orthanc.log 2>&1 &)
-    for _ in $(seq 30); do curl -sf http://127.0.0.1:8042/system >/dev/null && break; sleep 1; done
+  orthanc orthanc.json 8042
+  orthanc orthanc-branch.json 8043
+  if ! curl -sf http://127.0.0.1:5081/health >/dev/null; then
+    dotnet build "$here/stubs/StandIn/StandIn.csproj" -o /tmp/melteria-standin -v q -nologo >/dev/null
+    (cd "$here/stubs/StandIn" && dotnet /tmp/melteria-standin/StandIn.dll >/tmp/melteria-standin.log 2>&1 &)
+    for _ in $(seq 60); do curl -sf http://127.0.0.1:5081/health >/dev/null && break; sleep 1; done
   fi
-  curl -sf http://127.0.0.1:8042/system >/dev/null
+  curl -sf http://127.0.0.1:5081/health >/dev/null
+}
+
+orthanc() {
+  if ! curl -sf "http://127.0.0.1:$2/system" >/dev/null; then
+    (Orthanc "$here/orthanc/$1" >"/tmp/melteria-$1.log" 2>&1 &)
+    for _ in $(seq 30); do curl -sf "http://127.0.0.1:$2/system" >/dev/null && break; sleep 1; done
+  fi
+  curl -sf "http://127.0.0.1:$2/system" >/dev/null
 }
 
 stop() {
   pkill -f "Orthanc $here/orthanc" || true
+  pkill -f "/tmp/melteria-standin/StandIn.dll" || true
   rabbitmqctl stop >/dev/null 2>&1 || true
 }
 

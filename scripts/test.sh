@@ -4,7 +4,8 @@ set -euo pipefail
 cd "$(dirname "$0")/.."
 export Abp__Telemetry__IsEnabled=false DOTNET_CLI_TELEMETRY_OPTOUT=1 DOTNET_NOLOGO=1
 started=no
-if ! rabbitmq-diagnostics -q ping >/dev/null 2>&1 || ! curl -sf http://127.0.0.1:8042/system >/dev/null 2>&1; then
+if ! rabbitmq-diagnostics -q ping >/dev/null 2>&1 || ! curl -sf http://127.0.0.1:8042/system >/dev/null 2>&1 \
+   || ! curl -sf http://127.0.0.1:8043/system >/dev/null 2>&1 || ! curl -sf http://127.0.0.1:5081/health >/dev/null 2>&1; then
   scripts/services.sh start
   started=yes
 fi

@@ -3,9 +3,9 @@ namespace Melteria.Pacs {
         System.Threading.Tasks.Task<string[]> GetAllowedModalitiesAsync(System.Threading.CancellationToken cancellationToken = default);
     }
     public interface IStudyArchiveJobClient {
-        System.Threading.Tasks.Task<string> StartArchiveJobAsync(string dicomStudyId, StudyDownloadType type, System.Threading.CancellationToken cancellationToken);
-        System.Threading.Tasks.Task<StudyArchiveJobState> GetJobStateAsync(string jobId, System.Threading.CancellationToken cancellationToken);
-        System.Threading.Tasks.Task<long> CopyJobArchiveToAsync(string jobId, string destinationPath, System.TimeSpan idleTimeout, System.Threading.CancellationToken cancellationToken);
+        System.Threading.Tasks.Task<string> StartArchiveJobAsync(string dicomStudyId, StudyDownloadType type, System.Threading.CancellationToken cancellationToken = default);
+        System.Threading.Tasks.Task<StudyArchiveJobState> GetJobStateAsync(string jobId, System.Threading.CancellationToken cancellationToken = default);
+        System.Threading.Tasks.Task<long> CopyJobArchiveToAsync(string jobId, string destinationPath, System.TimeSpan idleTimeout, System.Threading.CancellationToken cancellationToken = default);
     }
     public interface IStudyDownloadSpoolSweeper {
         System.Threading.Tasks.Task SweepAsync();

@@ -201,6 +201,9 @@ public class PacsApplicationModule : AbpModule
 
         context.Services.Configure<ChestXrayAiOptions>(configuration.GetSection("ChestXrayAi"));
 
+        context.Services.Configure<Security.ServiceAccessTokenOptions>(configuration.GetSection("ServiceAccessToken"));
+        context.Services.AddTransient<Security.IUserAccessTokenProvider, Security.ServiceAccessTokenProvider>();
+
         context.Services.AddHttpClient<PeerSiteReportDocxClient>();
 
         context.Services.AddHttpClient<AiReportValidatorClient>();

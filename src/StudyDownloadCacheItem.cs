@@ -51,8 +51,8 @@ public class StudyDownloadCacheItem
     public bool IsInFlight()
     {
         return Status is StudyDownloadStatus.Queued
-            or StudyDownloadStatus.RequestingToEngine
-            or StudyDownloadStatus.Downloading;
+            or StudyDownloadStatus.Building
+            or StudyDownloadStatus.Spooling;
     }
 
     /// <summary>

@@ -38,6 +38,10 @@ namespace Melteria.Pacs
         [Post("/studies/{studyId}/merge")]
         Task<OrthancModifiedResponse> MergeStudiesAsync(string studyId, [Body] OrthancMergeRequest request);
 
+        /// <summary>Stores a DICOM file.</summary>
+        [Post("/instances")]
+        Task UploadInstanceAsync([Body] Stream file);
+
         [Delete("/studies/{studyId}")]
         Task DeleteStudyAsync(string studyId);
 

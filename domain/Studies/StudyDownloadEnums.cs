@@ -4,8 +4,9 @@ namespace Melteria.Pacs;
 public enum StudyDownloadType : byte
 {
     Archive = 0,
+    /// <summary>The study as DICOM media, with its DICOMDIR.</summary>
     DicomDir = 1,
-    MediaOverlay = 2
+    MediaOverlay = DicomDir
 }
 
 /// <summary>The study events a user can follow.</summary>

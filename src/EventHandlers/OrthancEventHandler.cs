@@ -179,6 +179,12 @@ public partial class OrthancEventHandler : IDistributedEventHandler<OrthancEvent
     private async Task HandleNewStudyAsync(string studyId)
     {
         GetStudyResponse studyResponse = await OrthancClient.GetStudyAsync(studyId).ConfigureAwait(false);
+        // An anonymized copy is no study of its own: it is swept from the engine later.
+        if (!string.IsNullOrWhiteSpace(studyResponse.AnonymizedFrom))
+        {
+            await ScheduleAnonymizedCopySweepAsync(studyId).ConfigureAwait(false);
+            return;
+        }
 
         var q = Mediator.Send(new GetStudyByDicomIdQuery { StudyId = studyResponse.ID }).ConfigureAwait(false);
         Result<StudyDto> studyResult = await q;

@@ -126,7 +126,7 @@ public class PrepareStudyDownloadJob
 
             try
             {
-                // Each run handles exactly one state and re-queues itself; Ready and Failed never
+                // Each run handles exactly one state and re-queues itself; Completed and Failed never
                 // reach here.
                 switch (item.Status)
                 {
@@ -251,7 +251,7 @@ public class PrepareStudyDownloadJob
             // spool sweeper never sees an unfinished archive.
             File.Move(partialPath, spoolPath, overwrite: true);
 
-            item.Status = StudyDownloadStatus.Ready;
+            item.Status = StudyDownloadStatus.Completed;
             item.SpoolPath = spoolPath;
             item.SizeBytes = size;
             await SaveAsync(item).ConfigureAwait(false);

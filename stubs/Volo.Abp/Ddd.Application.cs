@@ -34,6 +34,7 @@ namespace Volo.Abp.Application.Services
         protected IGuidGenerator GuidGenerator => LazyServiceProvider.LazyGetRequiredService<IGuidGenerator>();
         protected ILogger Logger => LazyServiceProvider.LazyGetService<ILoggerFactory>()?.CreateLogger(GetType().FullName!) ?? NullLogger.Instance;
         protected IObjectMapper ObjectMapper => LazyServiceProvider.LazyGetRequiredService<IObjectMapper>();
+        protected Microsoft.AspNetCore.Authorization.IAuthorizationService AuthorizationService => LazyServiceProvider.LazyGetRequiredService<Microsoft.AspNetCore.Authorization.IAuthorizationService>();
         protected Volo.Abp.Linq.IAsyncQueryableExecuter AsyncExecuter => LazyServiceProvider.LazyGetRequiredService<Volo.Abp.Linq.IAsyncQueryableExecuter>();
 
         protected IStringLocalizer L => LazyServiceProvider.LazyGetRequiredService<IStringLocalizerFactory>()

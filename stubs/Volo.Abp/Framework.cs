@@ -37,6 +37,8 @@ namespace Volo.Abp
             context.Services.AddHttpClient();
             context.Services.AddSingleton<IStringLocalizerFactory, JsonStringLocalizerFactory>();
             context.Services.AddTransient(typeof(IStringLocalizer<>), typeof(StringLocalizer<>));
+            context.Services.Configure<Volo.Abp.IdentityModel.AbpIdentityClientOptions>(o =>
+                context.Services.GetConfiguration().GetSection("IdentityClients").Bind(o.IdentityClients));
         }
     }
 
