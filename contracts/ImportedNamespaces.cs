@@ -14,11 +14,6 @@ namespace Melteria.Pacs.Access
     public static class NamespaceMarker { }
 }
 
-namespace Melteria.Pacs.Reporting.WopiCore.Security
-{
-    public static class NamespaceMarker { }
-}
-
 namespace Melteria.Pacs.Abstractions
 {
     public static class NamespaceMarker { }
@@ -70,6 +65,11 @@ namespace Melteria.Pacs.Notifications
 }
 
 namespace Melteria.Pacs.BackgroundJobs
+{
+    public static class NamespaceMarker { }
+}
+
+namespace Melteria.Pacs.Reporting.WopiCore.Models.SecurityToken
 {
     public static class NamespaceMarker { }
 }

@@ -10,6 +10,7 @@ install() {
   command -v rabbitmq-server >/dev/null || missing+=(rabbitmq-server)
   command -v Orthanc >/dev/null || missing+=(orthanc)
   command -v storescu >/dev/null || missing+=(dcmtk)
+  command -v soffice >/dev/null || missing+=(libreoffice-writer-nogui)
   if [ ${#missing[@]} -gt 0 ]; then
     apt-get update -qq
     DEBIAN_FRONTEND=noninteractive apt-get install -y -qq --no-install-recommends "${missing[@]}" >/dev/null

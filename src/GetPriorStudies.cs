@@ -1,4 +1,5 @@
 using Mediator;
+using Melteria.Pacs.Reporting;
 using Volo.Abp.Application.Dtos;
 using Volo.Abp.Domain.Repositories;
 using Volo.Abp.Linq;
@@ -6,10 +7,11 @@ using Volo.Abp.Settings;
 
 namespace Melteria.Pacs;
 
-/// <summary>A page of the patient's studies, newest first.</summary>
+/// <summary>A page of the patient's studies, newest first, each with its reports.</summary>
 public class GetPriorStudies(
     IReadOnlyRepository<Study, Guid> repository,
     IRepository<Branch, Guid> branchRepository,
+    IRepository<StudyReport, Guid> reportRepository,
     IAsyncQueryableExecuter asyncExecuter,
     ISettingProvider settingProvider) : IQueryHandler<PriorStudyRequestDto, PagedResultDto<StudyDto>>
 {
@@ -25,7 +27,10 @@ public class GetPriorStudies(
         var items = new List<StudyDto>();
         foreach (var study in page)
         {
-            items.Add(await study.ToStudyDto(branches.First(b => b.Id == study.BranchId), settingProvider).ConfigureAwait(false));
+            var dto = await study.ToStudyDto(branches.First(b => b.Id == study.BranchId), settingProvider).ConfigureAwait(false);
+            dto.StudyReports = (await reportRepository.GetListAsync(r => r.StudyIdentifier == study.DicomStudyId && r.PatientIdentifier == study.DicomPatientId,
+                cancellationToken: cancellationToken).ConfigureAwait(false)).Select(r => r.MapToDto()).ToList();
+            items.Add(dto);
         }
 
         return new PagedResultDto<StudyDto>(totalCount, items);

@@ -42,6 +42,7 @@ public static class StudyMapper
             Id = input.Id,
             DicomStudyId = input.DicomStudyId,
             DicomPatientId = input.DicomPatientId,
+            StudyUid = input.StudyUid,
             StudyFiles = input.StudyFiles.Select(x => x.ToStudyFilesDto()).ToList().AsReadOnly(),
             TenantId = input.TenantId,
             PatientId = input.PatientId,

@@ -1,4 +1,5 @@
 using Volo.Abp.Application.Services;
+using Volo.Abp.Content;
 
 namespace Melteria.Pacs
 {
@@ -37,8 +38,87 @@ namespace Melteria.Pacs.Reporting
     /// <summary>The report templates of the user and the tenant, and the user's signature.</summary>
     public interface ITemplatesAppService : IApplicationService
     {
-        Task<bool> IsSignatureFileExistsAsync(string fileName);
+        Task<string?> GetUserSignatureAsync();
         Task<Stream> GetUserSignatureStreamAsync();
+        Task<string> GetTemplateContentAsync(string templateName);
+        Task<List<TemplateResult>> GetListAsync(string path);
+        Task UseInstituationTemplatesAsync();
+        Task DeleteTemplateFileOrDirAsync(string itemPath);
+        Task DeleteTemplateFileOrDirManyAsync(List<string> itemPaths);
+        Task<string> GetUserTemplatesBasePathAsync();
+        Task<string> GetTenantTemplatesBasePathAsync();
+        Task RenameTemplateFileOrDirAsync(string oldNamePath, string newNamePath);
+        Task UploadUserTemplateAsync(string folderPath, List<RemoteStreamContent> files);
+        Task<bool> IsSignatureFileExistsAsync(string fileName);
+        Task<List<TemplateResult>> GetTenantTemplatesListAsync(string path);
+        Task UploadTenantTemplatesAsync(string folderPath, List<RemoteStreamContent> files);
+    }
+
+    /// <summary>A folder or a file of the templates.</summary>
+    public record TemplateResult(string Type, string Name, string Path);
+
+    public record ReportVersionDto(string ReportFileName, ReportStatusEnum ReportStatus, Guid? CreatorId, string CreatorName, DateTime DateTime);
+
+    public record StudyReportDto(Guid Id, string StudyIdentifier, string PatientIdentifier, bool ReportCreated, Guid? ReportCreator,
+        DateTime? ReportCreationDateTime, Guid? ReportVerifier, DateTime? ReportVerifiedDateTime, Guid? ReportReVerifier,
+        DateTime? ReportReVerifiedDateTime, ReportStatusEnum ReportStatus, List<ReportVersionDto> ReportVersions);
+
+    /// <summary>The report of a study, by its DICOM study and patient ids: record, verification and its document as DOCX and PDF.</summary>
+    public interface IStudyReportAppService : IApplicationService
+    {
+        Task CreateAsync(string studyIdentifier, string patientIdentifier);
+        Task<StudyReportDto> GetStudyReportAsync(Guid id);
+        Task<StudyReportDto> GetStudyReportByStudyIdentifierAndPatientIdentifierAsync(string studyIdentifier, string patientIdentifier);
+        Task CreateReportAsync(string studyIdentifier, string patientIdentifier);
+        Task<Wopi.FileViewModel> VerifyReportAsync(Guid reportId);
+        Task<Wopi.FileViewModel> ReVerifyReportAsync(Guid reportId);
+        Task<RemoteStreamContent> GetReportPdfAsync(string studyIdentifier, string patientIdentifier);
+        Task<RemoteStreamContent> GetReportDocxListAsync(string[] studyIdentifiers, string[] patientIdentifiers);
+        Task<RemoteStreamContent?> GetReportDocxAsync(string studyIdentifier, string patientIdentifier);
+    }
+
+    public class WopiWebGetFileDto
+    {
+        /// <summary>The document's id: its encoded name in WOPI storage.</summary>
+        public string Id { get; set; }
+
+        /// <summary>A WopiActionEnum name, such as Edit or View.</summary>
+        public string WopiAction { get; set; }
+    }
+
+    public record WopiWebGetFileResultDto(string Url, Uri WopiHostIconUrl);
+
+    /// <summary>The editor's address for a report document.</summary>
+    public interface IWopiWebAppService : IApplicationService
+    {
+        Task<WopiWebGetFileResultDto> GetReportAsync(WopiWebGetFileDto wopiWebGetFileDto);
+        Task<WopiWebGetFileResultDto> OpenWithTemplate(string templateName, WopiWebGetFileDto wopiWebGetFileDto);
+    }
+}
+
+namespace Melteria.Pacs.Reporting.Wopi
+{
+    public class FileViewModel
+    {
+        public bool SupportsEdit { get; set; }
+        public bool SupportsView { get; set; }
+        public Uri IconUri { get; set; }
+    }
+}
+
+namespace Melteria.Pacs.Reporting.WopiCore.Security
+{
+    public enum Permission
+    {
+        Create,
+        Read,
+        Write,
+        Delete
+    }
+
+    public class WopiAuthorizationRequirement(Permission permission)
+    {
+        public Permission Permission { get; } = permission;
     }
 }
 

@@ -17,6 +17,7 @@ namespace Melteria.Pacs
         public string DicomPatientId { get; set; }
         public string? StudyUid { get; set; }
         public IReadOnlyList<StudyFileDto> StudyFiles { get; set; } = [];
+        public List<Reporting.StudyReportDto> StudyReports { get; set; } = [];
         public string PatientId { get; set; }
         public string PatientName { get; set; }
         public string PatientSex { get; set; }

@@ -180,6 +180,13 @@ namespace Melteria.Pacs
     {
         Task<FileUploadDto> Upload(IRemoteStreamContent streamContent);
         Task<Tuple<FilesDto, byte[]>> DownloadFile(Guid id);
+
+        /// <summary>The file and its content, as the report's PDF composer takes them.</summary>
+        async Task<(FilesDto File, byte[] Content)> DownloadFileAsync(Guid id)
+        {
+            var (file, content) = await DownloadFile(id).ConfigureAwait(false);
+            return (file, content);
+        }
     }
 }
 

@@ -24,9 +24,9 @@ public partial class StudyReportAppService : PacsAppService, IStudyReportAppServ
 {
     private readonly IRepository<StudyReport, Guid> Repository;
     private readonly IRepository<LocalUser, Guid> UsersRepository;
-    private readonly IRepository<Melteria.Pacs.Study, Guid> StudyRepository;
+    private readonly IRepository<Study, Guid> StudyRepository;
     private readonly IRepository<Branch,Guid> BranchRepository;
-    public StudyReportAppService(IRepository<StudyReport, Guid> repository,IRepository<LocalUser,Guid> usersRepository,IRepository<Melteria.Pacs.Study,Guid> studyRepository, IRepository<Branch, Guid> branchRepository)
+    public StudyReportAppService(IRepository<StudyReport, Guid> repository,IRepository<LocalUser,Guid> usersRepository,IRepository<Study,Guid> studyRepository, IRepository<Branch, Guid> branchRepository)
     {
         Repository = repository;
         UsersRepository = usersRepository;

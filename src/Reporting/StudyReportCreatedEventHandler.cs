@@ -106,9 +106,10 @@ public class StudyReportCreatedEventHandler : ILocalEventHandler<ReportCreatedEv
             if (priorStudies.Items.Count > 1 && priorStudies.Items[1].StudyReports.Where(x => x.ReportStatus == ReportStatusEnum.Published).Any())
             {
                 var priorReport = priorStudies.Items[1].StudyReports.Where(x => x.ReportStatus == ReportStatusEnum.Published).First();
-                // The seeder edits the template stream before it is uploaded, so the seeded
-                // content is part of the new file.
-                await PriorReportSeeder.SeedAfterReportWOPIAndDB(stream, new[] { priorReport });
+                // A seeded copy of the prior report replaces the template before it is uploaded,
+                // so the seeded content is part of the new file.
+                var seeded = new NonTimeoutMemoryStream();
+                if (await PriorReportSeeder.TrySeedAsync(study.DicomStudyId, study.DicomPatientId, seeded)) { seeded.Position = 0; stream = seeded; }
             }
 
             wopiFile = await StorageProvider.CreateNewAsync(wopiFileName, stream);

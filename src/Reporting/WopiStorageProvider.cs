@@ -4,10 +4,15 @@ using Volo.Abp.DependencyInjection;
 
 namespace Melteria.Pacs.Reporting;
 
-/// <summary>The WOPI documents, as files under <see cref="WopiStorageProviderOptions.RootPath"/>.</summary>
-public class WopiStorageProvider(IOptions<WopiStorageProviderOptions> options) : IWopiStorageProvider, ISingletonDependency
+/// <summary>The WOPI documents, as files under <see cref="WopiStorageProviderOptions.RootPath"/> (made when missing).</summary>
+public class WopiStorageProvider : IWopiStorageProvider, ISingletonDependency
 {
-    private string Root => Path.GetFullPath(options.Value.RootPath);
+    private readonly string Root;
+
+    public WopiStorageProvider(IOptions<WopiStorageProviderOptions> options)
+    {
+        Root = Directory.CreateDirectory(options.Value.RootPath).FullName;
+    }
 
     public IWopiFile GetWopiFile(string id) => new WopiFile(Path.Combine(Root, id.DecodeIdentifier()));
 

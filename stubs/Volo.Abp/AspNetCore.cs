@@ -139,7 +139,7 @@ namespace Volo.Abp.AspNetCore.Mvc
                     foreach (var parameter in action.Parameters.Where(p => p.BindingInfo?.BindingSource == null))
                     {
                         var parameterType = Nullable.GetUnderlyingType(parameter.ParameterType) ?? parameter.ParameterType;
-                        var source = typeof(IFormFile).IsAssignableFrom(parameterType) || typeof(Volo.Abp.Content.IRemoteStreamContent).IsAssignableFrom(parameterType)
+                        var source = typeof(IFormFile).IsAssignableFrom(parameterType) || RemoteStreamContentModelBinder.IsContent(parameterType)
                             ? BindingSource.Form
                             : IsSimple(parameterType) || verb is "GET" or "DELETE" ? BindingSource.Query : BindingSource.Body;
                         parameter.BindingInfo = new BindingInfo { BindingSource = source };
@@ -155,18 +155,24 @@ namespace Volo.Abp.AspNetCore.Mvc
             || type.IsGenericType && typeof(System.Collections.IEnumerable).IsAssignableFrom(type) && type.GetGenericArguments().Length == 1 && IsSimple(type.GetGenericArguments()[0]);
     }
 
-    /// <summary>An IRemoteStreamContent argument is the request's first form file.</summary>
+    /// <summary>An IRemoteStreamContent argument is the request's first form file; a list of them, all its form files.</summary>
     public class RemoteStreamContentModelBinder : IModelBinder, IModelBinderProvider
     {
-        public IModelBinder? GetBinder(ModelBinderProviderContext context) =>
-            typeof(Volo.Abp.Content.IRemoteStreamContent).IsAssignableFrom(context.Metadata.ModelType) ? this : null;
+        public static bool IsContent(Type type) =>
+            typeof(Volo.Abp.Content.IRemoteStreamContent).IsAssignableFrom(type) || IsContentList(type);
+
+        private static bool IsContentList(Type type) =>
+            type.IsGenericType && type.GetGenericTypeDefinition() == typeof(List<>) && typeof(Volo.Abp.Content.IRemoteStreamContent).IsAssignableFrom(type.GetGenericArguments()[0]);
+
+        public IModelBinder? GetBinder(ModelBinderProviderContext context) => IsContent(context.Metadata.ModelType) ? this : null;
 
         public Task BindModelAsync(ModelBindingContext bindingContext)
         {
-            var file = bindingContext.HttpContext.Request.HasFormContentType ? bindingContext.HttpContext.Request.Form.Files.FirstOrDefault() : null;
-            bindingContext.Result = file == null
-                ? ModelBindingResult.Failed()
-                : ModelBindingResult.Success(new Volo.Abp.Content.RemoteStreamContent(file.OpenReadStream(), file.FileName, file.ContentType));
+            var files = bindingContext.HttpContext.Request.HasFormContentType ? bindingContext.HttpContext.Request.Form.Files.ToList() : [];
+            var contents = files.Select(file => new Volo.Abp.Content.RemoteStreamContent(file.OpenReadStream(), file.FileName, file.ContentType)).ToList();
+            bindingContext.Result = IsContentList(bindingContext.ModelType)
+                ? ModelBindingResult.Success(contents)
+                : contents.Count == 0 ? ModelBindingResult.Failed() : ModelBindingResult.Success(contents[0]);
             return Task.CompletedTask;
         }
     }
