@@ -7,6 +7,9 @@ using System.Text;
 using System.Text.Json;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.AspNetCore.TestHost;
+using Microsoft.Extensions.DependencyInjection;
+using Volo.Abp.BackgroundJobs;
 using Microsoft.IdentityModel.Tokens;
 using RabbitMQ.Client;
 
@@ -26,9 +29,23 @@ public class PacsHost : WebApplicationFactory<Program>
         foreach (var setting in settings ?? new()) _settings[setting.Key] = setting.Value;
     }
 
+    /// <summary>The background jobs queued (they still run), with their delays.</summary>
+    public System.Collections.Concurrent.ConcurrentQueue<(object Args, TimeSpan? Delay)> Jobs { get; } = new();
+
     protected override void ConfigureWebHost(IWebHostBuilder builder)
     {
         foreach (var setting in _settings) builder.UseSetting(setting.Key, setting.Value);
+        builder.ConfigureTestServices(services => services.AddSingleton<IBackgroundJobManager>(provider =>
+            new RecordingJobManager(provider.GetRequiredService<InProcessBackgroundJobManager>(), Jobs)));
+    }
+
+    private class RecordingJobManager(IBackgroundJobManager inner, System.Collections.Concurrent.ConcurrentQueue<(object, TimeSpan?)> jobs) : IBackgroundJobManager
+    {
+        public Task<string> EnqueueAsync<TArgs>(TArgs args, BackgroundJobPriority priority = BackgroundJobPriority.Normal, TimeSpan? delay = null)
+        {
+            jobs.Enqueue((args!, delay));
+            return inner.EnqueueAsync(args, priority, delay);
+        }
     }
 
     public static string Token(Guid userId, string role = "admin", Guid? tenantId = null, string name = "admin")

@@ -25,6 +25,9 @@ namespace Melteria.Pacs
         [Get("/instances/{instanceId}")]
         Task<GetInstanceResponse> GetInstanceAsync(string instanceId);
 
+        [Get("/instances/{instanceId}/file")]
+        Task<Stream> GetInstanceDicomStreamAsync(string instanceId);
+
         [Get("/instances/{instanceId}/study")]
         Task<GetStudyResponse> GetStudyByInstancdeIdAsync(string instanceId);
 

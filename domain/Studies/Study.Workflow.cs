@@ -1,3 +1,4 @@
+using Melteria.Pacs.Ai;
 using Melteria.Pacs.AiValidation;
 using Melteria.Pacs.Application;
 
@@ -61,6 +62,57 @@ public partial class Study
 
     public void MarkAiValidationPending() => AiValidationStatus = AiValidationStatusEnum.Pending;
 
+    /// <summary>The AI found the report invalid: it stays undelivered.</summary>
+    public void MarkAiValidationInvalid(string reason, DateTime now)
+    {
+        AiValidationStatus = AiValidationStatusEnum.Invalid;
+        AiValidationReason = reason;
+    }
+
+    /// <summary>The AI found the report valid (or could not grade it) while the study was not held.</summary>
+    public void MarkAiValidationValid(DateTime now, string? reason)
+    {
+        AiValidationStatus = AiValidationStatusEnum.Valid;
+        AiValidationReason = reason;
+    }
+
+    /// <summary>Releases a study held for AI validation: it may be delivered.</summary>
+    public void ReleaseAfterAiValidation(DateTime now, string? reason)
+    {
+        MarkAiValidationValid(now, reason);
+        ReadyForDelivery = true;
+    }
+
+    /// <summary>The time the AI worker claimed the study.</summary>
+    public DateTime? AiFindingsClaimedAt { get; protected set; }
+
+    /// <summary>Claims a pending study for the AI worker; a claim older than the stale time may be taken over.</summary>
+    public bool TryClaimAiFindings(DateTime now, TimeSpan staleAfter)
+    {
+        if (AiFindingsStatus != AiFindingsStatusEnum.Pending
+            && !(AiFindingsStatus == AiFindingsStatusEnum.Claimed && AiFindingsClaimedAt < now - staleAfter))
+        {
+            return false;
+        }
+
+        AiFindingsStatus = AiFindingsStatusEnum.Claimed;
+        AiFindingsClaimedAt = now;
+        return true;
+    }
+
+    public void SetAiFindings(string summary, string rawJson, DateTime now)
+    {
+        AiFindingsStatus = AiFindingsStatusEnum.Completed;
+        AiFindings = summary;
+        AiFindingsData = rawJson;
+    }
+
+    public void FailAiFindings(string rawJson, DateTime now)
+    {
+        AiFindingsStatus = AiFindingsStatusEnum.Failed;
+        AiFindingsData = rawJson;
+    }
+
     public void UpdatePriority(PriorityStatus priority)
     {
         if (Priority == priority)
@@ -80,6 +132,9 @@ public partial class Study
 
     /// <summary>Sets the first reading slot.</summary>
     public void AssignTo(Guid userId) => AssignToUser(userId, SecondAssignedUserId, ThirdAssignedUserId);
+
+    /// <summary>Sets the first and second reading slots (an empty id clears the second).</summary>
+    public void AssignToFirst(Guid first, Guid second) => AssignToUser(first, second == Guid.Empty ? null : second, ThirdAssignedUserId);
 
     /// <summary>Clears the chosen reading slots.</summary>
     public void RemoveAssignedUser(bool first, bool second, bool third, Guid userId) =>

@@ -128,7 +128,8 @@ public partial class Study : FullAuditedAggregateRoot<Guid>, IMultiTenant
             ExamDurationInMinutes = examDurationInMinutes,
             ImagesCount = imagesCount,
             Laterality = laterality,
-            OrderCode = orderCode
+            OrderCode = orderCode,
+            StudyReadOnlyMetaData = new StudyReadOnlyMetaData { StudyId = dicomStudyId }
         };
     }
 

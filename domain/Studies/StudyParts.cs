@@ -7,6 +7,7 @@ namespace Melteria.Pacs;
 /// <summary>Who reported and verified the study, and when.</summary>
 public class StudyReadOnlyMetaData
 {
+    /// <summary>The study's id in its DICOM engine (Orthanc).</summary>
     public string? StudyId { get; set; }
     public string? OrthancClusterKey { get; set; }
     public string? OrthancEdgeKey { get; set; }

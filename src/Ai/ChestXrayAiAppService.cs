@@ -19,7 +19,7 @@ namespace Melteria.Pacs.Ai
     /// worker posts back the raw classifier answer; <see cref="Study.SetAiFindings"/> turns it into
     /// the Summary a radiologist sees.
     /// </summary>
-    public class ChestXrayAiAppService : PacsAppService, IChestXrayAiAppService
+    public partial class ChestXrayAiAppService : PacsAppService, IChestXrayAiAppService
     {
         private readonly IRepository<Study, Guid> _studies;
         private readonly IDataFilter _dataFilter;

@@ -15,7 +15,7 @@ namespace Melteria.Pacs.Statistics;
 /// this service.
 /// </summary>
 [Authorize("Statistics.Turnaround")]
-public class TurnaroundAppService : PacsAppService, ITurnaroundAppService
+public partial class TurnaroundAppService : PacsAppService, ITurnaroundAppService
 {
     private const int MaxRangeDays = 366;
 
@@ -53,7 +53,7 @@ public class TurnaroundAppService : PacsAppService, ITurnaroundAppService
         }
 
         var (rangeStart, rangeEnd) = GetReportingWindow(from, to);
-        var allowedModalities = await _modalityRestriction.GetOrNullAsync().ConfigureAwait(false);
+        var allowedModalities = await _modalityRestriction.GetAllowedModalitiesAsync().ConfigureAwait(false);
 
         var studiesQueryable = await _studyRepository.GetQueryableAsync().ConfigureAwait(false);
 

@@ -134,8 +134,9 @@ namespace Melteria.Pacs.Workers
                 // Only a prior study of the same kind within the last seven days requires the
                 // report to mention a comparison.
                 Study? previousStudy = await _priorStudyLocator
-                    .FindPreviousAsync(study, same: true, within: ComparisonWindow)
+                    .FindPreviousAsync(study, sameMachine: true)
                     .ConfigureAwait(false);
+                if (previousStudy != null && previousStudy.StudyDate < study.StudyDate - ComparisonWindow) previousStudy = null;
 
                 // The missing-comparison reason names the prior study's code (empty when null) and
                 // its date, for example 2024-03-05.
@@ -298,9 +299,8 @@ namespace Melteria.Pacs.Workers
                 {
                     SendDicomToPatientPortalCommand command = new(
                         Id: study.Id,
-                        MobileNumber: study.PatientMobile,
-                        Email: study.PatientEmail,
-                        Gmail: false);
+                        PatientMobile: study.PatientMobile,
+                        PatientEmail: study.PatientEmail);
 
                     await _backgroundJobManager.EnqueueAsync(new SendToPortalJobArgs
                     {

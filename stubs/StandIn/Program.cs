@@ -1,5 +1,5 @@
 // Stand-in server for outside services that cannot be had here, on loopback: the DicomAuth token service, the WOPI
-// client's discovery and the peer site's report endpoint.
+// client's discovery, the peer site's report endpoint and the AI report validator.
 using StandIn;
 
 var builder = WebApplication.CreateBuilder(args);
@@ -7,4 +7,5 @@ var app = builder.Build();
 app.MapGet("/health", () => "ok");
 DicomAuth.Map(app);
 Reporting.Map(app);
+AiValidator.Map(app);
 app.Run();
