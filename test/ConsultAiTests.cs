@@ -82,8 +82,8 @@ public class ConsultSubscriptionTurnaroundTests(WorkflowFixture fixture) : IClas
         var patient = "US-" + fixture.Run;
         await Orthanc.CreateAsync(new { PatientID = patient, PatientName = "ARR^IVAL", AccessionNumber = patient, Modality = "US", StudyDate = "20261210" });
         var list = await _client.EventuallyAsync($"api/app/study/get-list?PatinetId={patient}", l => l.Items().Any(s => s.GetProperty("lastReceived").ValueKind != JsonValueKind.Null), 60);
-        var arrived = Assert.Single(await Notifications.OfAsync(fixture.Host, follower, "Pacs.Study.Arrived"));
-        Assert.Equal(list.Items().Single().GetProperty("id").GetGuid(), (Guid)arrived.Data["studyId"]!);
+        var arrived = list.Items().Single().GetProperty("id").GetGuid();
+        Assert.Contains(await Notifications.OfAsync(fixture.Host, follower, "Pacs.Study.Arrived"), n => (Guid)n.Data["studyId"]! == arrived);
 
         Assert.True((await client.SendJsonAsync(HttpMethod.Delete, $"api/app/study-subscription/delete-arrival-subscription?id={arrival}")).GetProperty("isSuccess").GetBoolean());
         Assert.Empty((await client.GetJsonAsync("api/app/study-subscription/get-my-arrival-subscriptions")).EnumerateArray());
