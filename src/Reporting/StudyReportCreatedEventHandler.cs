@@ -109,7 +109,11 @@ public class StudyReportCreatedEventHandler : ILocalEventHandler<ReportCreatedEv
                 // A seeded copy of the prior report replaces the template before it is uploaded,
                 // so the seeded content is part of the new file.
                 var seeded = new NonTimeoutMemoryStream();
-                if (await PriorReportSeeder.TrySeedAsync(study.DicomStudyId, study.DicomPatientId, seeded)) { seeded.Position = 0; stream = seeded; }
+                if (await PriorReportSeeder.TrySeedAsync(study.DicomStudyId, study.DicomPatientId, seeded))
+                {
+                    seeded.Position = 0;
+                    stream = seeded;
+                }
             }
 
             wopiFile = await StorageProvider.CreateNewAsync(wopiFileName, stream);

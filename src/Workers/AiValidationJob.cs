@@ -136,7 +136,10 @@ namespace Melteria.Pacs.Workers
                 Study? previousStudy = await _priorStudyLocator
                     .FindPreviousAsync(study, sameMachine: true)
                     .ConfigureAwait(false);
-                if (previousStudy != null && previousStudy.StudyDate < study.StudyDate - ComparisonWindow) previousStudy = null;
+                if (previousStudy != null && previousStudy.StudyDate < study.StudyDate - ComparisonWindow)
+                {
+                    previousStudy = null;
+                }
 
                 // The missing-comparison reason names the prior study's code (empty when null) and
                 // its date, for example 2024-03-05.
