@@ -73,3 +73,38 @@ namespace Melteria.Pacs.Reporting.WopiCore.Models.SecurityToken
 {
     public static class NamespaceMarker { }
 }
+
+namespace Melteria.Pacs.Commands
+{
+    public static class NamespaceMarker { }
+}
+
+namespace Melteria.Pacs.Features.Pacs.RemubrateStudies.v1
+{
+    public static class NamespaceMarker { }
+}
+
+namespace Melteria.Pacs.Features.Study.ChangeTransferStatus.v1.Events.Batched
+{
+    public static class NamespaceMarker { }
+}
+
+namespace Melteria.Pacs.Helpers
+{
+    public static class NamespaceMarker { }
+}
+
+namespace Melteria.Pacs.Services
+{
+    public static class NamespaceMarker { }
+}
+
+namespace Melteria.Pacs.Services.EventLogService
+{
+    public static class NamespaceMarker { }
+}
+
+namespace Melteria.Pacs.Services.Interfaces
+{
+    public static class NamespaceMarker { }
+}

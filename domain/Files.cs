@@ -21,3 +21,23 @@ public class Files : CreationAuditedAggregateRoot<Guid>, IMultiTenant
     {
     }
 }
+
+/// <summary>Inserts the file, or updates the stored one with its id.</summary>
+public static class FilesRepositoryExtensions
+{
+    public static async Task<Files> InsertOrUpdateAsync(this Volo.Abp.Domain.Repositories.IRepository<Files, Guid> repository, Files file)
+    {
+        var stored = await repository.FindAsync(file.Id).ConfigureAwait(false);
+        if (stored == null)
+        {
+            return await repository.InsertAsync(file).ConfigureAwait(false);
+        }
+
+        stored.FilePath = file.FilePath;
+        stored.OriginalName = file.OriginalName;
+        stored.ContentType = file.ContentType;
+        stored.Code = file.Code;
+        stored.Description = file.Description;
+        return await repository.UpdateAsync(stored).ConfigureAwait(false);
+    }
+}

@@ -70,17 +70,32 @@ namespace AbpExt.FileManagement.Files
         public string? Description { get; set; }
     }
 
+    public class FilesFilter : PagedAndSortedResultRequestDto
+    {
+        public Guid[] Ids { get; set; } = [];
+    }
+
     public interface IFilesAppService
     {
         Task<ListResultDto<FileDto>> GetListByIdsAsync(Guid[] ids);
+        Task<PagedResultDto<FileDto>> GetListAsync(FilesFilter filter);
     }
 
     public class SharedFilesAppService(IRepository<SharedFile, Guid> repository) : IFilesAppService, ITransientDependency
     {
         public async Task<ListResultDto<FileDto>> GetListByIdsAsync(Guid[] ids) =>
-            new((await repository.GetListAsync(f => ids.Contains(f.Id))).Select(f => new FileDto
-            {
-                Id = f.Id, FilePath = f.FilePath, OriginalName = f.OriginalName, ContentType = f.ContentType, Code = f.Code, Description = f.Description
-            }).ToList());
+            new((await repository.GetListAsync(f => ids.Contains(f.Id))).Select(ToDto).ToList());
+
+        /// <summary>A page of the files with the ids.</summary>
+        public async Task<PagedResultDto<FileDto>> GetListAsync(FilesFilter filter)
+        {
+            var files = await repository.GetListAsync(f => filter.Ids.Contains(f.Id));
+            return new PagedResultDto<FileDto>(files.Count, files.Skip(filter.SkipCount).Take(filter.MaxResultCount).Select(ToDto).ToList());
+        }
+
+        private static FileDto ToDto(SharedFile f) => new()
+        {
+            Id = f.Id, FilePath = f.FilePath, OriginalName = f.OriginalName, ContentType = f.ContentType, Code = f.Code, Description = f.Description
+        };
     }
 }

@@ -84,3 +84,8 @@ namespace Melteria.Shared.SettingDefinitionProviders.Pacs
 {
     public static class NamespaceMarker { }
 }
+
+namespace Melteria.Shared.Domain.Shared.Abp.SaasExt
+{
+    public static class NamespaceMarker { }
+}

@@ -29,7 +29,7 @@ public class OrderMedicalAttachmentsUpdatedEventHandler : IDistributedEventHandl
 	/// </summary>
 	private ICurrentPrincipalAccessor CurrentPrincipalAccessor => LazyServiceProvider.LazyGetRequiredService<ICurrentPrincipalAccessor>();
 	private IRepository<Study, Guid> StudyRepository => LazyServiceProvider.LazyGetRequiredService<IRepository<Study, Guid>>();
-	private IFilesAppService SharedFilesAppService => LazyServiceProvider.LazyGetRequiredService<IFilesAppService>();
+	private AbpExt.FileManagement.Files.IFilesAppService SharedFilesAppService => LazyServiceProvider.LazyGetRequiredService<AbpExt.FileManagement.Files.IFilesAppService>();
 
 	private readonly ILogger<OrderMedicalAttachmentsUpdatedEventHandler> Logger;
 	private readonly IUnitOfWorkManager UnitOfWorkManager;
@@ -56,7 +56,7 @@ public class OrderMedicalAttachmentsUpdatedEventHandler : IDistributedEventHandl
 	public async Task HandleEventAsync(OrderMedicalAttachmentsUpdatedDistributedEventEto eventData)
 	{
 		// FindAsync can return null for an unknown tenant, and the next line reads tenant.Id.
-		var tenant = await TenantStore.FindAsync(eventData.TenantId.ToString()).ConfigureAwait(false);
+		var tenant = await TenantStore.FindAsync(eventData.TenantId).ConfigureAwait(false);
 		using (CurrentTenant.Change(tenant.Id, tenant.Name))
 		{
 			// A new unit of work keeps this sync separate from any ambient transaction; it commits
