@@ -24,12 +24,14 @@ public class GetPriorStudies(
 
         var branchIds = page.Select(x => x.BranchId).ToList();
         var branches = await branchRepository.GetListAsync(b => branchIds.Contains(b.Id), cancellationToken: cancellationToken).ConfigureAwait(false);
+        var dicomStudyIds = page.Select(x => x.DicomStudyId).ToList();
+        var reports = await reportRepository.GetListAsync(r => r.PatientIdentifier == query.PatientId && dicomStudyIds.Contains(r.StudyIdentifier),
+            cancellationToken: cancellationToken).ConfigureAwait(false);
         var items = new List<StudyDto>();
         foreach (var study in page)
         {
             var dto = await study.ToStudyDto(branches.First(b => b.Id == study.BranchId), settingProvider).ConfigureAwait(false);
-            dto.StudyReports = (await reportRepository.GetListAsync(r => r.StudyIdentifier == study.DicomStudyId && r.PatientIdentifier == study.DicomPatientId,
-                cancellationToken: cancellationToken).ConfigureAwait(false)).Select(r => r.MapToDto()).ToList();
+            dto.StudyReports = reports.Where(r => r.StudyIdentifier == study.DicomStudyId).Select(r => r.MapToDto()).ToList();
             items.Add(dto);
         }
 

@@ -212,7 +212,8 @@ public class RisPortalTests(RisFixture fixture) : IClassFixture<RisFixture>
     [Fact]
     public async Task Read_only_mode_refuses_binary_changes_lets_other_commands_pass_and_successful_uploads_are_queued_for_replication()
     {
-        var pipeline = ActivatorUtilities.CreateInstance<ReadOnlyModePipelineBehavior<UploadFileProbe, Result>>(fixture.Host.Services.CreateScope().ServiceProvider);
+        using var scope = fixture.Host.Services.CreateScope();
+        var pipeline = ActivatorUtilities.CreateInstance<ReadOnlyModePipelineBehavior<UploadFileProbe, Result>>(scope.ServiceProvider);
         await pipeline.Handle(new UploadFileProbe(Id(0)), (_, _) => ValueTask.FromResult(Result.Ok()), default);
         await pipeline.Handle(new UploadFileProbe(Id(0)), (_, _) => ValueTask.FromResult(Result.Fail("failed")), default);
         var queued = await fixture.InScopeAsync(null, p => p.GetRequiredService<IRepository<PacsBackupChangeQueueEntry, Guid>>().GetListAsync(e => e.StudyId == Id(0)));

@@ -43,6 +43,10 @@ public partial class Study
         return new StudyChangeOperationDto(Id, AccessionNumber);
     }
 
+    /// <summary>Moves the study to the transfer status, raising <see cref="StudyTransferStatusUpdatedDomainEvent"/>.</summary>
+    public StudyChangeOperationDto ApplyWorkflowStateTransition(StudyTransferStatus status) =>
+        ApplyWorkflowStateTransition(status, new StudyTransferStatusUpdatedDomainEvent(Id, status));
+
     /// <summary>Puts each user in the reading slot it names; the other slots keep their users.</summary>
     public StudyChangeOperationDto PerformUserReassignment(IEnumerable<UserEditDto> users, string correlationId)
     {
@@ -62,8 +66,7 @@ public partial class Study
         AssignStudyToPerformerChangeOperation o => PerformUserReassignment([new UserEditDto(0, UserRole.None, o.PerformingPhysician.UserFullName, o.PerformingPhysician.UserId)], correlationId),
         AssignStudyToTranscribeChangeOperation o => PerformUserReassignment([new UserEditDto(0, UserRole.None, o.TranscribeUser.UserFullName, o.TranscribeUser.UserId)], correlationId),
         AssignStudyToCodeAssignerChangeOperation o => PerformUserReassignment([new UserEditDto(0, UserRole.None, o.CodeAssignerUser.UserFullName, o.CodeAssignerUser.UserId)], correlationId),
-        TransferStudyStatusChangeOperation o => ApplyWorkflowStateTransition(StudyTransferStatus.FromId(o.TransferStatusId),
-            new StudyTransferStatusUpdatedDomainEvent(Id, StudyTransferStatus.FromId(o.TransferStatusId))),
+        TransferStudyStatusChangeOperation o => ApplyWorkflowStateTransition(StudyTransferStatus.FromId(o.TransferStatusId)),
         _ => new StudyChangeOperationDto(Id, AccessionNumber)
     };
 

@@ -36,8 +36,7 @@ public class CreateOrUpdateStudyByAccessionNumber(
             study.UpdateFromWorklist(item.StudyModality, item.StudyDescription, item.StudyDate);
             if (item.UpdateStatusTo != null && !item.UpdateStatusTo.Equals(study.CurrentWorkflow?.State))
             {
-                var status = StudyTransferStatus.FromId(item.UpdateStatusTo.Id);
-                study.ApplyWorkflowStateTransition(status, new StudyTransferStatusUpdatedDomainEvent(study.Id, status));
+                study.ApplyWorkflowStateTransition(StudyTransferStatus.FromId(item.UpdateStatusTo.Id));
             }
 
             await studyRepository.UpdateAsync(study, cancellationToken: cancellationToken).ConfigureAwait(false);

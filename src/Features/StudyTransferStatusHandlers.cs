@@ -19,7 +19,7 @@ public class ChangeStudyTransferStatus(IRepository<Entities.Study, Guid> studyRe
                 return Result.Fail($"Study {studyId} not found.");
             }
 
-            study.ApplyWorkflowStateTransition(status, new StudyTransferStatusUpdatedDomainEvent(study.Id, status));
+            study.ApplyWorkflowStateTransition(status);
             await studyRepository.UpdateAsync(study, cancellationToken: cancellationToken).ConfigureAwait(false);
         }
 
