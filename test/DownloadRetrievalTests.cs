@@ -1,4 +1,5 @@
 using System.IO.Compression;
+using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
 using Dignite.Abp.Notifications;
@@ -58,6 +59,8 @@ public class DownloadRetrievalTests(WorkflowFixture fixture) : IClassFixture<Wor
         var dicom = study.GetProperty("dicomStudyId").GetString();
 
         var download = await _client.GetJsonAsync($"api/app/download-token/get-archive-url?DicomEngineId={dicom}&Filename=study.zip");
+        // The method's own [Authorize(permission)]: a role without grants is refused.
+        Assert.Equal(HttpStatusCode.Forbidden, (await fixture.Host.Client(role: "nobody").GetAsync($"api/app/download-token/get-archive-url?DicomEngineId={dicom}&Filename=study.zip")).StatusCode);
         Assert.EndsWith(download.GetProperty("token").GetString(), download.GetProperty("downloadUrl").GetString());
         var issued = await StandIn.GetFromJsonAsync<JsonElement>($"tokens/{download.GetProperty("token").GetString()}");
         Assert.Equal(dicom, issued.GetProperty("request").GetProperty("orthanc-id").GetString());

@@ -160,15 +160,15 @@ public class IngestionTests(IngestionFixture fixture) : IClassFixture<IngestionF
 public class OrthancEventTests
 {
     [Fact]
-    public async Task An_OrthancEvent_from_the_DICOM_engine_creates_the_study_in_its_tenant_once()
+    public async Task An_OrthancEvent_from_the_DICOM_engine_creates_the_study_in_its_configured_tenant_once()
     {
         var tenant = Guid.NewGuid();
         await using var host = new PacsHost(new() { ["Tenants:0:Id"] = tenant.ToString(), ["Tenants:0:Name"] = "engine" });
         var client = host.Client(tenantId: tenant);
         // Only the engine's events bring studies into this program here: its own poller is stopped.
         await host.Services.GetRequiredService<Volo.Abp.BackgroundWorkers.BackgroundWorkerManager>().StopAllAsync();
-        await EventQueue.PublishAsync("abp.multi_tenancy.tenant.created", new { Id = tenant, Name = "engine" });
-        await client.EventuallyAsync("api/app/branch/get-list", b => b.GetProperty("totalCount").GetInt64() == 1);
+        // The configured tenant was seeded at start: no tenant.created event comes first.
+        Assert.Equal(1, (await client.GetJsonAsync("api/app/branch/get-list")).GetProperty("totalCount").GetInt64());
 
         var patient = "PE-" + Guid.NewGuid().ToString("N")[..8];
         var (_, _, study) = await Orthanc.CreateAsync(new { PatientID = patient, PatientName = "POE^EDGAR", AccessionNumber = "E-" + patient, Modality = "DX", StudyDate = "20261211" });

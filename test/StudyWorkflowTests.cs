@@ -163,6 +163,9 @@ public class StudyWorkflowTests(WorkflowFixture fixture) : IClassFixture<Workflo
         }
         Assert.All(uploads, u => Assert.StartsWith("Attachements/", u.GetProperty("fileName").GetString()));
         var stored = (await _client.GetJsonAsync("api/app/files/get-list?OriginalName=a.pdf")).Items().Single();
+        // Uploads leave Description null: a filter on it skips them as the database would.
+        var described = (await _client.PostJsonAsync("api/app/files/create", new { description = "Referral letter", contentType = "application/pdf", filePath = "c.pdf", originalName = "c.pdf" })).GetProperty("id").GetGuid();
+        Assert.Equal([described], (await _client.GetJsonAsync("api/app/files/get-list?Description=REFERRAL")).Items().Select(f => f.GetProperty("id").GetGuid()));
         var downloaded = await _client.PostJsonAsync($"api/app/files/download-file?id={stored.GetProperty("id").GetGuid()}");
         Assert.Equal(new byte[] { 1, 2, 3, 250 }, downloaded.GetProperty("item2").GetBytesFromBase64());
 

@@ -130,12 +130,16 @@ namespace Volo.Abp.AspNetCore.Mvc
                     }
                     var name = method.Name.RemovePostFix("Async");
                     var verb = name.StartsWith("Get") ? "GET" : name.StartsWith("Delete") ? "DELETE" : name.StartsWith("Update") ? "PUT" : "POST";
+                    // The method's own attributes ([Authorize] among them) stay in the new selector's endpoint metadata.
+                    var metadata = action.Selectors.SelectMany(s => s.EndpointMetadata).Distinct().ToList();
                     action.Selectors.Clear();
-                    action.Selectors.Add(new SelectorModel
+                    var selector = new SelectorModel
                     {
                         AttributeRouteModel = new AttributeRouteModel(new RouteAttribute($"api/app/{serviceName}/{name.ToKebabCase()}")),
                         ActionConstraints = { new Microsoft.AspNetCore.Mvc.ActionConstraints.HttpMethodActionConstraint([verb]) }
-                    });
+                    };
+                    metadata.ForEach(selector.EndpointMetadata.Add);
+                    action.Selectors.Add(selector);
                     foreach (var parameter in action.Parameters.Where(p => p.BindingInfo?.BindingSource == null))
                     {
                         var parameterType = Nullable.GetUnderlyingType(parameter.ParameterType) ?? parameter.ParameterType;

@@ -18,6 +18,7 @@ namespace Volo.Abp.MultiTenancy
     {
         Task<TenantConfiguration?> FindAsync(string normalizedName);
         Task<TenantConfiguration?> FindAsync(Guid id);
+        Task<IReadOnlyList<TenantConfiguration>> GetListAsync(bool includeDetails = false);
     }
 
     public interface ITenantNormalizer
@@ -48,6 +49,7 @@ namespace Volo.Abp.MultiTenancy
 
         public Task<TenantConfiguration?> FindAsync(string normalizedName) => Task.FromResult(Tenants().FirstOrDefault(t => t.NormalizedName == normalizedName));
         public Task<TenantConfiguration?> FindAsync(Guid id) => Task.FromResult(Tenants().FirstOrDefault(t => t.Id == id));
+        public Task<IReadOnlyList<TenantConfiguration>> GetListAsync(bool includeDetails = false) => Task.FromResult<IReadOnlyList<TenantConfiguration>>(Tenants().ToList());
     }
 }
 
