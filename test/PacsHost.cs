@@ -82,14 +82,20 @@ public sealed class EventQueue : IAsyncDisposable
         return queue;
     }
 
-    /// <summary>The next message's routing key and body, waiting up to ten seconds.</summary>
-    public async Task<(string Name, JsonElement Body)> NextAsync()
+    /// <summary>The next message's routing key and body, waiting up to ten seconds; with a match, the next one whose body
+    /// matches (the tests run side by side, and publish the same events for their own studies).</summary>
+    public async Task<(string Name, JsonElement Body)> NextAsync(Func<JsonElement, bool>? match = null)
     {
-        for (var i = 0; i < 100; i++)
+        for (var deadline = DateTime.UtcNow.AddSeconds(10); DateTime.UtcNow < deadline;)
         {
             var message = await _channel.BasicGetAsync(_queue, autoAck: true);
-            if (message != null) return (message.RoutingKey, JsonDocument.Parse(message.Body).RootElement);
-            await Task.Delay(100);
+            if (message == null)
+            {
+                await Task.Delay(100);
+                continue;
+            }
+            var body = JsonDocument.Parse(message.Body).RootElement;
+            if (match == null || match(body)) return (message.RoutingKey, body);
         }
         throw new TimeoutException("No event arrived.");
     }

@@ -87,8 +87,7 @@ public class RisPortalTests(RisFixture fixture) : IClassFixture<RisFixture>
         await _client.PostJsonAsync("api/app/study/change-status", new { studyId = Id(0), status = 5 });
         Assert.Contains(fixture.Host.Jobs, j => j.Args is SendToPortalJobArgs a && a.SendToPatientPortalCommand.StudyId == Id(0) && j.Delay == TimeSpan.Zero);
 
-        var (_, sent) = await portal.NextAsync();
-        Assert.Equal(Id(0), sent.GetProperty("studyId").GetGuid());
+        var (_, sent) = await portal.NextAsync(b => b.GetProperty("studyId").GetGuid() == Id(0));
         Assert.True(sent.GetProperty("withDicom").GetBoolean());
         Assert.True(sent.GetProperty("withReport").GetBoolean());
         var patients = fixture.Host.Services.GetRequiredService<IPatientAppService>();
@@ -186,8 +185,7 @@ public class RisPortalTests(RisFixture fixture) : IClassFixture<RisFixture>
         await using (var portal = await EventQueue.BindAsync("Melteria.Pacs.EventArgs.SendPatientReportsEto"))
         {
             await EventQueue.PublishAsync(Ris + "SendWorklistToPatientPortalDistributedEventEto", new { TenantId = fixture.Tenant, StudyId = study.Id });
-            var (_, sent) = await portal.NextAsync();
-            Assert.Equal(study.Id, sent.GetProperty("studyId").GetGuid());
+            var (_, sent) = await portal.NextAsync(b => b.GetProperty("studyId").GetGuid() == study.Id);
             Assert.False(sent.GetProperty("withReport").GetBoolean());
         }
         Assert.Contains("Worklist sent to portal", await LogAsync(study.Id, tenantClient));
@@ -201,7 +199,7 @@ public class RisPortalTests(RisFixture fixture) : IClassFixture<RisFixture>
     {
         await using var events = await EventQueue.BindAsync(Ris + "StudyStatusUpdatedDistributedEventEto");
         await _client.PostJsonAsync("api/app/replay-post-actions/apply", new { studyId = Id(1), capturedByUserId = PacsHost.AdminId, capturedByUserName = "admin", newStatus = 5, reportFilePath = "R1.docx", changeKind = 0 });
-        var (_, body) = await events.NextAsync();
+        var (_, body) = await events.NextAsync(b => b.GetProperty("dicomStudyId").GetString() == fixture.Studies[1].GetProperty("dicomStudyId").GetString());
         Assert.Equal(("Verified", "R1.docx"), (body.GetProperty("studyStatus").GetString(), body.GetProperty("reportFilePath").GetString()));
         Assert.Contains(fixture.Host.Jobs, j => j.Args is SendToPortalJobArgs a && a.SendToPatientPortalCommand.StudyId == Id(1));
 

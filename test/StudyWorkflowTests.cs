@@ -59,7 +59,7 @@ public class StudyWorkflowTests(WorkflowFixture fixture) : IClassFixture<Workflo
         var study = await StudyAsync(id);
         Assert.Equal(5, study.GetProperty("studyStatus").GetInt32());
         Assert.Equal(PacsHost.AdminId, study.GetProperty("reportVerifierId").GetGuid());
-        var (name, body) = await events.NextAsync();
+        var (name, body) = await events.NextAsync(b => b.GetProperty("dicomStudyId").GetString() == dicom);
         Assert.Equal("Reported", body.GetProperty("studyStatus").GetString());
         Assert.Equal(dicom, body.GetProperty("dicomStudyId").GetString());
 
@@ -81,14 +81,14 @@ public class StudyWorkflowTests(WorkflowFixture fixture) : IClassFixture<Workflo
     [Fact]
     public async Task Assignment_priority_branch_suspension_and_note_are_logged_notified_and_published()
     {
-        var (id, _) = fixture.Studies[1];
+        var (id, dicom) = fixture.Studies[1];
         var (other, _) = fixture.Studies[2];
         await using var events = await EventQueue.BindAsync("Melteria.Pacs.DistributedEventArgs.StudyAssignmentChangedDistributedEventEto",
             "Melteria.Pacs.DistributedEventArgs.StudySuspensionChangedDistributedEventEto");
 
         await _client.PostJsonAsync("api/app/study/assign-to-user", new { studyIds = new[] { id }, userId = WorkflowFixture.Reader, assigneePermission = 0 });
         Assert.Equal(WorkflowFixture.Reader, (await StudyAsync(id)).GetProperty("assignedUserId").GetGuid());
-        var (name, body) = await events.NextAsync();
+        var (name, body) = await events.NextAsync(b => b.GetProperty("dicomStudyId").GetString() == dicom);
         Assert.True(body.GetProperty("isAssigned").GetBoolean());
         Assert.Equal(WorkflowFixture.Reader, body.GetProperty("firstAssignedUserId").GetGuid());
         using (var scope = fixture.Host.Services.CreateScope())
@@ -107,7 +107,7 @@ public class StudyWorkflowTests(WorkflowFixture fixture) : IClassFixture<Workflo
 
         await _client.PostJsonAsync("api/app/study/suspend", new { studyId = id, missingOldScans = true, comment = "old scans" });
         Assert.True((await StudyAsync(id)).GetProperty("suspended").GetBoolean());
-        (name, body) = await events.NextAsync();
+        (name, body) = await events.NextAsync(b => b.GetProperty("dicomStudyId").GetString() == dicom);
         Assert.Equal("Melteria.Pacs.DistributedEventArgs.StudySuspensionChangedDistributedEventEto", name);
         Assert.True(body.GetProperty("isSuspended").GetBoolean());
         await _client.PostJsonAsync($"api/app/study/un-suspend?studyId={id}");
