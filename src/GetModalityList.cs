@@ -27,7 +27,7 @@ public class GetModalityList : IQueryHandler<GetModalityListQuery, List<string>>
         // PHI-scope enforcement: on a shared VNA repository, non-admin users
         // only see modality options for their branches.
         var allowedModalities = await ModalityRestriction.GetAllowedModalitiesAsync().ConfigureAwait(false);
-        if (allowedModalities is not null)
+        if (allowedModalities is { Length: > 0 })
         {
             q = q.Where(x => allowedModalities.Contains(x.Modality));
         }

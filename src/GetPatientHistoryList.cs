@@ -34,7 +34,7 @@ public class GetPatientHistoryList : IQueryHandler<GetPatientHistoryListQuery, P
         // only see studies for their branches. PatientHistory resurfaces prior
         // studies by name, so a cross-branch hit is still a PHI exposure.
         var allowedModalities = await ModalityRestriction.GetAllowedModalitiesAsync().ConfigureAwait(false);
-        if (allowedModalities is not null)
+        if (allowedModalities is { Length: > 0 })
         {
             q = q.Where(x => allowedModalities.Contains(x.Modality));
         }

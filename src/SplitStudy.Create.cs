@@ -17,7 +17,7 @@ namespace Melteria.Pacs
                 DicomPatientId = source.DicomPatientId,
                 StudyDate = source.StudyDate,
                 StudyId = source.StudyId,
-                StudyUid = source.StudyUid,
+                StudyUid = (await _orthancClient.GetStudyAsync(newDicomStudyId).ConfigureAwait(false)).MainDicomTags.StudyInstanceUID,
                 PatientId = source.PatientId,
                 PatientName = source.PatientName,
                 PatientSex = source.PatientSex,

@@ -133,18 +133,21 @@ public class IngestionTests(IngestionFixture fixture) : IClassFixture<IngestionF
     {
         var patientA = await StableAsync(fixture.PatientA, 2);
         await StableAsync(fixture.PatientB, 1);
-        // Without modality groups the user sees no modality; restricted to CR and CT, those.
-        Assert.Empty(await _client.GetFromJsonAsync<List<string>>("api/app/study/get-modality-list") ?? []);
-        await EventQueue.PublishAsync("Melteria.Pacs.LocalUserEto.Created", new { Entity = new { Id = PacsHost.AdminId, EntityVersion = 1, UserName = "admin", Name = "Ad", IsActive = true } });
+        // Without modality groups the user is not limited; restricted to CR and CT, sees those only. The restricted user is
+        // a new one, as the event reaches the other test classes' hosts too.
+        Assert.Contains("MR", await _client.GetFromJsonAsync<List<string>>("api/app/study/get-modality-list") ?? []);
+        Assert.Single((await _client.GetJsonAsync($"api/app/study/get-patient-history-list?PatientId={fixture.PatientB}")).Items());
+        var user = Guid.NewGuid();
+        await EventQueue.PublishAsync("Melteria.Pacs.LocalUserEto.Created", new { Entity = new { Id = user, EntityVersion = 1, UserName = "ct-" + fixture.Run, Name = "Ct", IsActive = true } });
         await EventQueue.PublishAsync("Melteria.UserManagement.PerformingPhysician.PerformingPhysicianModalityRestrictionEto",
-            new { UserId = PacsHost.AdminId, PerformingPhysicianId = Guid.NewGuid(), ModalityGroupNames = new[] { "CR", "CT" } });
-        var modalities = await _client.EventuallyAsync("api/app/study/get-modality-list", m => m.GetArrayLength() > 0);
+            new { UserId = user, PerformingPhysicianId = Guid.NewGuid(), ModalityGroupNames = new[] { "CR", "CT" } });
+        var restricted = fixture.Host.Client(user);
+        var modalities = await restricted.EventuallyAsync("api/app/study/get-modality-list", m => m.EnumerateArray().All(x => x.GetString() != "MR"));
         Assert.Contains("CT", modalities.EnumerateArray().Select(m => m.GetString()));
-        Assert.DoesNotContain("MR", modalities.EnumerateArray().Select(m => m.GetString()));
 
-        var history = await _client.GetJsonAsync($"api/app/study/get-patient-history-list?PatientId={fixture.PatientA}");
+        var history = await restricted.GetJsonAsync($"api/app/study/get-patient-history-list?PatientId={fixture.PatientA}");
         Assert.Equal(2, history.GetProperty("totalCount").GetInt64());
-        Assert.Empty((await _client.GetJsonAsync($"api/app/study/get-patient-history-list?PatientId={fixture.PatientB}")).Items());
+        Assert.Empty((await restricted.GetJsonAsync($"api/app/study/get-patient-history-list?PatientId={fixture.PatientB}")).Items());
 
         var dicomPatient = patientA.Items().First().GetProperty("dicomPatientId").GetString();
         var prior = await _client.GetJsonAsync($"api/app/study/get-prior-studies?PatientId={dicomPatient}&PageSize=1&Page=2");

@@ -79,6 +79,8 @@ public class MergeSplitTests : IClassFixture<WorkflowFixture>
         Assert.EndsWith("(ABDOMEN)", split.GetProperty("studyDescription").GetString());
         Assert.Equal(3, split.GetProperty("imagesCount").GetInt64());
         Assert.True(await Orthanc.ExistsAsync(split.GetProperty("dicomStudyId").GetString()!));
+        var splitTags = (await OrthancHttp.GetFromJsonAsync<JsonElement>($"studies/{split.GetProperty("dicomStudyId").GetString()}")).GetProperty("MainDicomTags");
+        Assert.Equal(splitTags.GetProperty("StudyInstanceUID").GetString(), split.GetProperty("studyUid").GetString());
         var source = (await _client.GetJsonAsync($"api/app/study/get?id={id}")).GetProperty("value");
         Assert.Equal(1, source.GetProperty("imagesCount").GetInt64());
         Assert.Equal(3, source.GetProperty("multiRegionStatus").GetInt32());

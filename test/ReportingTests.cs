@@ -98,7 +98,20 @@ public class ReportingTests(ReportingFixture fixture) : IClassFixture<ReportingF
         Assert.EndsWith("x-office-document.svg", editor.GetProperty("wopiHostIconUrl").GetString());
 
         // The user's template replaces the report's text, as the editor opens it.
-        Assert.True((await UploadAsync("api/app/templates/upload-user-template", ("chest.docx", Docx("CT chest: no acute abnormality.")))).IsSuccessStatusCode);
+        // Saved by a word processor, the template has styles and formatted runs: the report made from it outgrows the
+        // master template's, and the template is larger still.
+        using var chest = new MemoryStream();
+        chest.Write(Docx("CT chest:"));
+        using (var document = WordprocessingDocument.Open(chest, true))
+        {
+            document.MainDocumentPart!.AddNewPart<StyleDefinitionsPart>().Styles = new Styles(new Style(new StyleName { Val = "Normal" },
+                new StyleRunProperties(new RunFonts { Ascii = "Arial", HighAnsi = "Arial" }, new FontSize { Val = "22" })) { Type = StyleValues.Paragraph, StyleId = "Normal", Default = true });
+            var paragraph = document.MainDocumentPart.Document!.Body!.GetFirstChild<Paragraph>()!;
+            paragraph.PrependChild(new ParagraphProperties(new SpacingBetweenLines { After = "120", Line = "276" }, new Justification { Val = JustificationValues.Both }));
+            paragraph.GetFirstChild<Run>()!.PrependChild(new RunProperties(new RunFonts { Ascii = "Arial", HighAnsi = "Arial" }, new Bold(), new FontSize { Val = "24" }));
+            paragraph.AppendChild(new Run(new RunProperties(new RunFonts { Ascii = "Arial", HighAnsi = "Arial" }, new Bold(), new FontSize { Val = "24" }), new Text(" no acute abnormality.") { Space = DocumentFormat.OpenXml.SpaceProcessingModeValues.Preserve }));
+        }
+        Assert.True((await UploadAsync("api/app/templates/upload-user-template", ("chest.docx", chest.ToArray()))).IsSuccessStatusCode);
         var template = (await _client.GetJsonAsync("api/app/templates/get-list")).EnumerateArray().Single(t => t.GetProperty("name").GetString() == "chest.docx");
         var opened = await _client.PostJsonAsync($"api/app/wopi-web/open-with-template?templateName={Uri.EscapeDataString(template.GetProperty("path").GetString()!)}",
             new { id = fileId, wopiAction = "Edit" });

@@ -141,18 +141,13 @@ public class StudyWorkflowTests(WorkflowFixture fixture) : IClassFixture<Workflo
     {
         var (id, _) = fixture.Studies[2];
         var (other, _) = fixture.Studies[1];
-        Guid[] diagnoses = [Guid.NewGuid(), Guid.NewGuid()];
-        using (var scope = fixture.Host.Services.CreateScope())
-        {
-            var repository = scope.ServiceProvider.GetRequiredService<IRepository<Diagnosis, Guid>>();
-            await repository.InsertAsync(new Diagnosis(diagnoses[0], "Fracture", "distal radius"));
-            await repository.InsertAsync(new Diagnosis(diagnoses[1], "Effusion", null));
-        }
+        // Two of the master list that the host seeds from appsettings.json's Diagnoses.
+        Guid[] diagnoses = [Guid.Parse("6b1f0c2a-3d4e-4f5a-8b6c-7d8e9f0a1b2c"), Guid.Parse("6b1f0c2a-3d4e-4f5a-8b6c-7d8e9f0a1b2d")];
         await _client.PostJsonAsync("api/app/study/add-diagnosis", new { studyId = id, diagnosisIds = diagnoses.Append(Guid.NewGuid()) });
         var studyDiagnoses = await _client.GetJsonAsync($"api/app/study/get-study-diagnosis?studyId={id}");
-        Assert.Equal(["Fracture", "Effusion"], studyDiagnoses.Items().Select(d => d.GetProperty("title").GetString()));
-        var master = await _client.SendJsonAsync(HttpMethod.Put, "api/app/study/update-diagnosis", new { id = diagnoses[1], title = "Joint effusion" });
-        Assert.Equal("Joint effusion", master.GetProperty("value").GetProperty("title").GetString());
+        Assert.Equal(["Fracture", "Pneumonia"], studyDiagnoses.Items().Select(d => d.GetProperty("title").GetString()));
+        var master = await _client.SendJsonAsync(HttpMethod.Put, "api/app/study/update-diagnosis", new { id = diagnoses[1], title = "Lobar pneumonia" });
+        Assert.Equal("Lobar pneumonia", master.GetProperty("value").GetProperty("title").GetString());
 
         var uploads = new List<JsonElement>();
         foreach (var (file, bytes) in new[] { ("a.pdf", new byte[] { 1, 2, 3, 250 }), ("b.txt", "note"u8.ToArray()) })

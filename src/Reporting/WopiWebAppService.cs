@@ -72,6 +72,7 @@ public class WopiWebAppService : ApplicationService, IWopiWebAppService
         using Stream reportStream = new FileStream(wopiFile.Path, FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite, 4096, true);
 
         await ReplaceReportContent(templateStream, reportStream).ConfigureAwait(false);
+        await reportStream.DisposeAsync().ConfigureAwait(false);
 
         var wopiActionEnum = Enum.Parse<WopiActionEnum>(wopiWebGetFileDto.WopiAction);
         var reportResultDto = await this.GetReportAsync(wopiWebGetFileDto);
