@@ -67,9 +67,7 @@ namespace Melteria.Pacs
                         return Result.Fail(Localizer["NotAuthorizedToEditReport"]);
                     foreach (var study in studies)
                     {
-                        // For non-admins this removes the caller's edit assignment instead of
-                        // adding one.
-                        study.RemoveAssingedUserForEdit((Guid)CurrentUser.Id);
+                        study.AssignToUserForEdit((Guid)CurrentUser.Id);
                     }
                 }
             }

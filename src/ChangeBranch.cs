@@ -32,7 +32,7 @@ namespace Melteria.Pacs
             // The branch lookup runs even when the study is missing; both must exist before any
             // change.
             var study = await Repository.FirstOrDefaultAsync(x => x.Id == command.studyId, cancellationToken).ConfigureAwait(false);
-            var branch = await BranchRepository.GetAsync(command.branchId).ConfigureAwait(false);
+            var branch = await BranchRepository.FindAsync(command.branchId).ConfigureAwait(false);
 
             if (study == null)
             {

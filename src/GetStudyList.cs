@@ -166,12 +166,14 @@ namespace Melteria.Pacs
 
 
 
+                var allowedModalities = await ModalityRestriction.GetAllowedModalitiesAsync().ConfigureAwait(false);
+                dbQuery = dbQuery.WhereIf(allowedModalities is { Length: > 0 }, x => allowedModalities.Contains(x.Modality));
+
                 totalCount = await AsyncQueryableExecuter.LongCountAsync(dbQuery, cancellationToken).ConfigureAwait(false);
 
                 // Apply sorting
                 dbQuery = dbQuery.OrderByIf(!string.IsNullOrWhiteSpace(sorting), sorting);
 
-                var allowedModalities = await ModalityRestriction.GetAllowedModalitiesAsync().ConfigureAwait(false);
                 var studies = await AsyncQueryableExecuter
                     .ToListAsync(dbQuery.PageBy(query.SkipCount, query.MaxResultCount), cancellationToken)
                     .ConfigureAwait(false);
@@ -241,23 +243,23 @@ namespace Melteria.Pacs
         {
             if (sorting.Contains("reportVerifierName"))
             {
-                return sorting.Replace(
+                sorting = sorting.Replace(
                     "reportVerifierName",
                     "StudyReadOnlyMetaData.ReportVerifier",
                     StringComparison.OrdinalIgnoreCase
                 );
             }
-            else if (sorting.Contains("reportReVerifierName"))
+            if (sorting.Contains("reportReVerifierName"))
             {
-                return sorting.Replace(
+                sorting = sorting.Replace(
                     "reportReVerifierName",
                     "StudyReadOnlyMetaData.ReportReVerifier",
                     System.StringComparison.OrdinalIgnoreCase
                 );
             }
-            else if (sorting.Contains("reportReporterName"))
+            if (sorting.Contains("reportReporterName"))
             {
-                return sorting.Replace(
+                sorting = sorting.Replace(
                     "reportReporterName",
                     "StudyReadOnlyMetaData.ReportReporter",
                     System.StringComparison.OrdinalIgnoreCase

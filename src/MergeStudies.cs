@@ -72,9 +72,14 @@ public class MergeStudies(
                 return operationResult;
             }
 
-            // The result of the Orthanc merge is not checked on this path, so the database changes
-            // still commit when it fails.
-            await PerformOrthancMerge(destinationStudy, sourceStudies).ConfigureAwait(false);
+            // A failed Orthanc merge returns before the unit of work completes, so the database
+            // changes do not commit.
+            var orthancResult = await PerformOrthancMerge(destinationStudy, sourceStudies).ConfigureAwait(false);
+            if (orthancResult.IsFailed)
+            {
+                Logger.LogError("Orthanc merge operation failed: {Errors}", string.Join("; ", orthancResult.Errors.Select(e => e.Message)));
+                return orthancResult;
+            }
 
             await uow.CompleteAsync().ConfigureAwait(false);
             return operationResult;
@@ -109,13 +114,13 @@ public class MergeStudies(
         }
 
         var sourceStudies = await Repository.GetListAsync(
-            s => command.SourceStudyIds.Contains(s.Id),
+            s => command.SourceStudyIds.Contains(s.Id) && s.Id != command.DestinationStudyId,
             cancellationToken: cancellationToken).ConfigureAwait(false);
         var sourceStudiesList = sourceStudies;
 
-        // Duplicate source ids make the requested count larger than the rows found, so they fail
-        // as "not found".
-        if (sourceStudiesList.Count != command.SourceStudyIds.Count())
+        // Duplicate source ids, or the destination among the sources, make the requested count
+        // larger than the rows found, so they fail as "not found"; so does an empty list.
+        if (sourceStudiesList.Count == 0 || sourceStudiesList.Count != command.SourceStudyIds.Count())
         {
             return Result.Fail(Localizer["MergeStudies:SomeSourceStudiesNotFound"]);
         }

@@ -253,10 +253,10 @@ namespace Melteria.Pacs
                     CreationUserId = CurrentUser.Id
                 };
                 await DistributedEventBus.PublishAsync(dto).ConfigureAwait(false);
-                // The flags record what this publish carried, so a later send without OverrideSent
-                // will not resend it.
-                study.DicomSentToPortal = withDicom;
-                study.ReportSentToPortal = withReport;
+                // The flags add what this publish carried, so a later send without OverrideSent
+                // will not resend it, and what it left out is still sent later.
+                study.DicomSentToPortal |= dto.WithDicom;
+                study.ReportSentToPortal |= dto.WithReport;
                 study.AddLog(StudyLog.Create(study.Id, CurrentUser.Id, CurrentUser.UserName ?? "Automated Task",
                     (CurrentUser.Name + " " + CurrentUser.SurName).Trim(),
                     StudyActionType.SentToPortal,

@@ -148,6 +148,9 @@ public class IngestionTests(IngestionFixture fixture) : IClassFixture<IngestionF
         var history = await restricted.GetJsonAsync($"api/app/study/get-patient-history-list?PatientId={fixture.PatientA}");
         Assert.Equal(2, history.GetProperty("totalCount").GetInt64());
         Assert.Empty((await restricted.GetJsonAsync($"api/app/study/get-patient-history-list?PatientId={fixture.PatientB}")).Items());
+        var worklist = await restricted.GetJsonAsync($"api/app/study/get-list?PatinetId={fixture.PatientB}");
+        Assert.Equal(0, worklist.GetProperty("totalCount").GetInt64());
+        Assert.Empty(worklist.Items());
 
         var dicomPatient = patientA.Items().First().GetProperty("dicomPatientId").GetString();
         var prior = await _client.GetJsonAsync($"api/app/study/get-prior-studies?PatientId={dicomPatient}&PageSize=1&Page=2");
@@ -157,6 +160,9 @@ public class IngestionTests(IngestionFixture fixture) : IClassFixture<IngestionF
         var statistics = await _client.GetJsonAsync("api/app/study-statistics/get-study-statistics?Modality=CT&StartDate=2026-12-05&EndDate=2026-12-06");
         Assert.Contains(statistics.Items(), s => s.GetProperty("dicomStudyId").GetString() == fixture.CtStudy);
         Assert.DoesNotContain(statistics.Items(), s => s.GetProperty("modality").GetString() != "CT");
+        // Filtered by assigned users, the unassigned CT is not among theirs.
+        statistics = await _client.GetJsonAsync($"api/app/study-statistics/get-study-statistics?Modality=CT&StartDate=2026-12-05&EndDate=2026-12-06&AssignedId={Guid.NewGuid()}");
+        Assert.DoesNotContain(statistics.Items(), s => s.GetProperty("dicomStudyId").GetString() == fixture.CtStudy);
     }
 }
 

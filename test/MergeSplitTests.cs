@@ -51,6 +51,10 @@ public class MergeSplitTests : IClassFixture<WorkflowFixture>
         Assert.Equal(2, series.GetProperty("Series").GetArrayLength());
         var log = await _client.GetJsonAsync($"api/app/study/get-study-log?StudyId={destinationId}&MaxResultCount=100");
         Assert.Contains(log.Items(), l => l.GetProperty("actionDescription").GetString()!.EndsWith("merged into this study."));
+        // The destination among the sources is refused, and kept.
+        Assert.Equal("Some of the studies to merge were not found.",
+            (await _client.PostJsonAsync("api/app/study/merge-studies", new { destinationStudyId = destinationId, sourceStudyIds = new[] { destinationId } })).GetProperty("error").GetString());
+        Assert.True((await _client.GetJsonAsync($"api/app/study/get?id={destinationId}")).GetProperty("isSuccess").GetBoolean());
         Assert.Equal("The destination study was not found.",
             (await _client.PostJsonAsync("api/app/study/merge-studies", new { destinationStudyId = Guid.NewGuid(), sourceStudyIds = new[] { sourceId } })).GetProperty("error").GetString());
     }

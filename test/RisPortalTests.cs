@@ -102,6 +102,22 @@ public class RisPortalTests(RisFixture fixture) : IClassFixture<RisFixture>
         await fixture.Host.Services.GetRequiredService<IMediator>().Send(new SendDicomToPatientPortalCommand(Id(0), "", ""));
         Assert.Single((await patients.GetListAsync(new GetPatientListDto { PlatformUniqueId = study.GetProperty("dicomPatientId").GetString() })).Items);
         Assert.Single(await LogAsync(Id(0)), l => l == "Study sent to portal");
+
+        // What a send leaves out goes with the next one, and what it carried is not sent again.
+        var (_, _, dicom) = await Orthanc.CreateAsync(new { PatientID = "RP-" + fixture.Run, AccessionNumber = "RP-" + fixture.Run, Modality = "CT", StudyDate = "20261213" });
+        var id = (await _client.EventuallyAsync($"api/app/study/get-list?PatinetId=RP-{fixture.Run}", l => l.Items().Any(s => s.GetProperty("lastReceived").ValueKind != JsonValueKind.Null), 60)).Items().Single().GetProperty("id").GetGuid();
+        await _client.SendJsonAsync(HttpMethod.Put, "api/app/study/update", new { dicomStudyId = dicom, sendToPortal = true, sendDicomToPortal = true, readyForDelivery = false });
+        await _client.PostJsonAsync("api/app/study/change-status", new { studyId = id, status = 4 });
+        await _client.PostJsonAsync("api/app/study/change-status", new { studyId = id, status = 5 });
+        await _client.SendJsonAsync(HttpMethod.Put, "api/app/study/update", new { dicomStudyId = dicom, readyForDelivery = true });
+        await fixture.Host.Services.GetRequiredService<IMediator>().Send(new SendDicomToPatientPortalCommand(id, "", "") { WithReport = false });
+        (_, sent) = await portal.NextAsync(b => b.GetProperty("studyId").GetGuid() == id);
+        Assert.Equal((true, false), (sent.GetProperty("withDicom").GetBoolean(), sent.GetProperty("withReport").GetBoolean()));
+        await fixture.Host.Services.GetRequiredService<IMediator>().Send(new SendDicomToPatientPortalCommand(id, "", ""));
+        (_, sent) = await portal.NextAsync(b => b.GetProperty("studyId").GetGuid() == id);
+        Assert.Equal((false, true), (sent.GetProperty("withDicom").GetBoolean(), sent.GetProperty("withReport").GetBoolean()));
+        stored = await StudyAsync(id);
+        Assert.True(stored.DicomSentToPortal && stored.ReportSentToPortal);
     }
 
     [Fact]

@@ -11,7 +11,7 @@ namespace Melteria.Pacs.Tests;
 /// <summary>Three studies from Orthanc, and two users of user management, for the workflow tests.</summary>
 public class WorkflowFixture : IAsyncLifetime
 {
-    public PacsHost Host { get; } = new();
+    public PacsHost Host { get; } = new(new() { ["PermissionGrants:doctor:0"] = "Pacs.study.EditReport" });
     public static readonly Guid Reader = Guid.NewGuid();
     public string Run { get; } = Guid.NewGuid().ToString("N")[..8];
     public List<(Guid Id, string Dicom)> Studies { get; } = [];
@@ -133,6 +133,12 @@ public class StudyWorkflowTests(WorkflowFixture fixture) : IClassFixture<Workflo
         Assert.Equal("You may not assign studies whose status is New.", refused.GetProperty("error").GetString());
         refused = await doctor.PostJsonAsync("api/app/study/assign-to-user", new { studyIds = new[] { id }, userId = PacsHost.AdminId, assigneePermission = 1 });
         Assert.Equal("You are not allowed to edit this report.", refused.GetProperty("error").GetString());
+        // With the edit permission, a doctor takes the report for editing.
+        Assert.True((await doctor.PostJsonAsync("api/app/study/assign-to-user", new { studyIds = new[] { id }, userId = WorkflowFixture.Reader, assigneePermission = 1 })).GetProperty("isSuccess").GetBoolean());
+        using (var scope = fixture.Host.Services.CreateScope())
+        {
+            Assert.Equal(WorkflowFixture.Reader, (await scope.ServiceProvider.GetRequiredService<IRepository<Entities.Study, Guid>>().GetAsync(id)).EditingUserId);
+        }
         Assert.True((await _client.PostJsonAsync("api/app/study/assign-to-user", new { studyIds = new[] { id }, userId = WorkflowFixture.Reader, assigneePermission = 1 })).GetProperty("isSuccess").GetBoolean());
     }
 

@@ -76,7 +76,7 @@ public class GetStudies : IQueryHandler<GetStudyStatisticsQuery, ListResultDto<S
                 (allowedModalities == null || allowedModalities.Length == 0 || allowedModalities.Contains(x.Modality)) &&
                 (query.StartDate.HasValue == false || x.StudyDateTimeAtOrigin >= query.StartDate) &&
                 (query.EndDate.HasValue == false || x.StudyDateTimeAtOrigin <= query.EndDate) &&
-                (x.AssignedUserId == null || (query.AssignedId == null || query.AssignedId.Count == 0 || query.AssignedId.Contains((Guid)x.AssignedUserId))) &&
+                (query.AssignedId == null || query.AssignedId.Count == 0 || (x.AssignedUserId != null && query.AssignedId.Contains((Guid)x.AssignedUserId))) &&
                 (query.BranchIds == null || query.BranchIds.Count == 0 || query.BranchIds.Contains(x.BranchId)) &&
                 (query.StartReportCreateDate.HasValue == false || x.StudyReadOnlyMetaData.ReportCreationDateTime >= query.StartReportCreateDate) &&
                 (query.EndReportCreateDate.HasValue == false || x.StudyReadOnlyMetaData.ReportCreationDateTime <= query.EndReportCreateDate) &&
