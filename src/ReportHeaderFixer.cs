@@ -150,7 +150,7 @@ namespace Melteria.Pacs
 				}
 				
 				//Iterate over section properties elements of document and remove any referenced header parts and add to new header part
-				foreach (SectionProperties sectionProperties in mainDocumentPart.Document.Body.Elements<SectionProperties>())
+				foreach (SectionProperties sectionProperties in mainDocumentPart.Document.Body.Descendants<SectionProperties>())
 				{
 					// First remove any preexisting 
 					sectionProperties.RemoveAllChildren<HeaderReference>();

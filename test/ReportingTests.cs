@@ -182,6 +182,7 @@ public class ReportingTests(ReportingFixture fixture) : IClassFixture<ReportingF
         await PutOnPeerAsync(study, "P2", Docx("Reported at the source site."));
         Assert.Equal("Reported at the source site.", DocxText(await _client.GetByteArrayAsync($"api/app/study-report/get-report-docx?studyIdentifier={study}&patientIdentifier=P2")));
         Assert.Equal(HttpStatusCode.NoContent, (await _client.GetAsync($"api/app/study-report/get-report-docx?studyIdentifier={study}&patientIdentifier=other")).StatusCode);
+        Assert.Equal(HttpStatusCode.NoContent, (await _client.GetAsync($"api/app/study-report/get-report-pdf?studyIdentifier={study}&patientIdentifier=other")).StatusCode);
 
         await using var alone = new PacsHost();
         Assert.Equal(HttpStatusCode.NoContent, (await alone.Client().GetAsync($"api/app/study-report/get-report-docx?studyIdentifier={study}&patientIdentifier=P2")).StatusCode);
@@ -238,15 +239,60 @@ public class ReportingTests(ReportingFixture fixture) : IClassFixture<ReportingF
     }
 
     [Fact]
-    public async Task The_header_fixer_fills_the_placeholders_of_the_header_template_with_the_study_values()
+    public async Task The_header_fixer_fills_the_placeholders_of_the_header_template_and_gives_every_section_the_copied_header()
     {
         using var scope = fixture.Host.Services.CreateScope();
         var fixer = scope.ServiceProvider.GetRequiredService<IReportHeaderFixer>();
         var header = await fixer.GetHeaderTemaplateStreamAsync();
         await fixer.SearchAndReplaceAsync(header, new StudyDto { PatientName = "ROE^RITA <R>", DicomPatientId = "P-7", AccessionNumber = "ACC-7", Modality = "CT" });
 
-        using var document = WordprocessingDocument.Open(header, false);
-        var text = string.Join("\n", document.MainDocumentPart!.HeaderParts.Single().Header!.Elements<Paragraph>().Select(p => p.InnerText));
-        Assert.Equal("Patient: ROE^RITA <R>   ID: P-7\nAccession: ACC-7   Modality: CT", text);
+        using (var document = WordprocessingDocument.Open(header, false))
+        {
+            var text = string.Join("\n", document.MainDocumentPart!.HeaderParts.Single().Header!.Elements<Paragraph>().Select(p => p.InnerText));
+            Assert.Equal("Patient: ROE^RITA <R>   ID: P-7\nAccession: ACC-7   Modality: CT", text);
+        }
+
+        // A report of two sections, the first one's properties in its last paragraph, both with the report's old header.
+        using var report = new MemoryStream();
+        report.Write(Docx("First section.", "Second section."));
+        using (var document = WordprocessingDocument.Open(report, true))
+        {
+            var main = document.MainDocumentPart!;
+            var old = main.GetIdOfPart(main.AddNewPart<HeaderPart>());
+            main.HeaderParts.Single().Header = new Header(new Paragraph(new Run(new Text("Old header"))));
+            main.Document!.Body!.GetFirstChild<Paragraph>()!.PrependChild(new ParagraphProperties(new SectionProperties(new HeaderReference { Type = HeaderFooterValues.Default, Id = old })));
+            main.Document.Body.AppendChild(new SectionProperties(new HeaderReference { Type = HeaderFooterValues.Default, Id = old }));
+        }
+        await fixer.AddHeaderFromToAsync(header, report);
+        using var fixedReport = WordprocessingDocument.Open(report, false);
+        var copied = fixedReport.MainDocumentPart!.GetIdOfPart(fixedReport.MainDocumentPart.HeaderParts.Single());
+        Assert.Equal([copied, copied], fixedReport.MainDocumentPart.Document!.Body!.Descendants<HeaderReference>().Select(r => r.Id!.Value));
+    }
+
+    [Fact]
+    public async Task A_report_signed_with_a_text_or_a_signature_file_comes_back_rewound_and_signed_once()
+    {
+        using var scope = fixture.Host.Services.CreateScope();
+        var signer = scope.ServiceProvider.GetRequiredService<Reporting.IReportSignatureFixer>();
+        foreach (var sign in new Func<Stream, Task<Stream>>[]
+                 {
+                     doc => Task.FromResult(signer.InsertUserSignatureFromText(doc, "Dr. Rita Roe")),
+                     doc => signer.InsertUserSignatureFromFileAsync(doc, new MemoryStream(Docx("Dr. Rita Roe")))
+                 })
+        {
+            var report = new MemoryStream();
+            report.Write(Docx("Impression: normal."));
+            // Signed twice: the second time finds the user's signature and adds nothing.
+            for (var i = 0; i < 2; i++)
+            {
+                var signed = await sign(report);
+                Assert.Equal(0, signed.Position);
+                var read = new MemoryStream();
+                await signed.CopyToAsync(read);
+                var text = DocxText(read.ToArray());
+                Assert.StartsWith("Impression: normal.\n\nDr. Rita Roe", text);
+                Assert.Single(text.Split("Dr. Rita Roe").Skip(1));
+            }
+        }
     }
 }

@@ -48,10 +48,11 @@ public class PeerSiteReportDocxClient
         using var request = new HttpRequestMessage(HttpMethod.Get, url);
         request.Headers.Add("X-Internal-Api-Key", _options.ApiKey);
 
-        // ResponseHeadersRead lets the body stream directly to the caller. The response is not
-        // disposed here because the returned stream depends on it.
+        // ResponseHeadersRead lets the body stream directly to the caller. A successful response is
+        // not disposed here because the returned stream depends on it; any other is disposed at once.
         var response = await _httpClient.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, ct)
             .ConfigureAwait(false);
+        if (!response.IsSuccessStatusCode) response.Dispose();
 
         if (response.StatusCode == System.Net.HttpStatusCode.NotFound)
         {

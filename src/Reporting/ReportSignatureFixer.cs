@@ -57,6 +57,7 @@ public class ReportSignatureFixer(IAbpLazyServiceProvider LazyServiceProvider)
                 // so signing twice adds nothing.
                 if (IsAlreadySigned(body, bookmarkName))
                 {
+                    document.Dispose();
                     docToBeSigned.Position = 0;
                     return docToBeSigned;
                 }
@@ -101,6 +102,7 @@ public class ReportSignatureFixer(IAbpLazyServiceProvider LazyServiceProvider)
                 MarkAsSigned(document, body, bookmarkName);
 
                 document.MainDocumentPart.Document.Save();
+                document.Dispose();
                 docToBeSigned.Position = 0;
                 return docToBeSigned;
             }
@@ -120,6 +122,7 @@ public class ReportSignatureFixer(IAbpLazyServiceProvider LazyServiceProvider)
 
                 if (IsAlreadySigned(body, bookmarkName))
                 {
+                    document.Dispose();
                     docToBeSigned.Position = 0;
                     return docToBeSigned;
                 }
@@ -145,6 +148,7 @@ public class ReportSignatureFixer(IAbpLazyServiceProvider LazyServiceProvider)
                 MarkAsSigned(document, body, bookmarkName);
 
                 document.MainDocumentPart.Document.Save();
+                document.Dispose();
 
                 docToBeSigned.Position = 0;
                 return docToBeSigned;

@@ -133,7 +133,10 @@ public partial class StudyReportAppService : PacsAppService, IStudyReportAppServ
         {
             // Only the opening and validating can throw here; the results Validate returns are not
             // checked, so a file that opens but has schema errors still passes.
-            new OpenXmlValidator().Validate(WordprocessingDocument.Open(file, false));
+            using (var document = WordprocessingDocument.Open(file, false))
+            {
+                new OpenXmlValidator().Validate(document);
+            }
         }
         catch (Exception ex)
         {
@@ -255,7 +258,11 @@ public partial class StudyReportAppService : PacsAppService, IStudyReportAppServ
 
     public async Task<RemoteStreamContent> GetReportPdfAsync(string studyIdentifier, string patientIdentifier)
     {
-        var docx = await GetReportDocxAsync(studyIdentifier, patientIdentifier).ConfigureAwait(false);
+        using var docx = await GetReportDocxAsync(studyIdentifier, patientIdentifier).ConfigureAwait(false);
+        if (docx == null)
+        {
+            return null;
+        }
         var pdf = await LazyServiceProvider.LazyGetRequiredService<StudyReportPdfComposer>()
             .ComposeAsync(docx.GetStream(), docx.FileName).ConfigureAwait(false);
 

@@ -120,8 +120,9 @@ public class StudyReportCreatedEventHandler : ILocalEventHandler<ReportCreatedEv
         }
         else
         {
-            // For an existing file the stream is opened and nothing further is done with it.
+            // For an existing file the stream is opened and closed again; nothing further is done with it.
             stream = await wopiFile.GetFileStreamAsync();
+            await stream.DisposeAsync();
         }
 
     }

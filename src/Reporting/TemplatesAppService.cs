@@ -111,7 +111,8 @@ namespace Melteria.Pacs.Reporting
         /// templates.
         /// </summary>
         /// <remarks>This method first checks if the application is in read-only mode using
-        /// CheckReadOnlyModeAsync. If the target directory already exists, it is deleted before the contents of the
+        /// CheckReadOnlyModeAsync. If the target directory already exists and so does the current tenant's template
+        /// path, the target directory is deleted before the contents of the
         /// current tenant's template path are copied recursively to the target directory. After the operation
         /// completes, the method returns a task that can be awaited to ensure the operation has finished.</remarks>
         /// <exception cref="UserFriendlyException">Thrown when the application is in read-only mode.</exception>
@@ -119,7 +120,7 @@ namespace Melteria.Pacs.Reporting
         {
             await CheckReadOnlyModeAsync().ConfigureAwait(false);
             var path = Path.Combine(GetUserTemplateBasePath(), $"Instituation Templates");
-            if (Directory.Exists(path))
+            if (Directory.Exists(path) && Directory.Exists(GetCurrentTenantTemplatePath()))
             {
                 Directory.Delete(path, true);
             }
@@ -236,7 +237,7 @@ namespace Melteria.Pacs.Reporting
 
             foreach (var file in files)
             {
-                using (FileStream fs = new FileStream(Path.GetFullPath(folderPath) + file.FileName.Split(Path.AltDirectorySeparatorChar).Last(), FileMode.Create))
+                using (FileStream fs = new FileStream(Path.GetFullPath(folderPath) + Path.GetFileName(file.FileName), FileMode.Create))
                 using (file)
                 {
                     await file.GetStream().CopyToAsync(fs).ConfigureAwait(false);
@@ -317,7 +318,7 @@ namespace Melteria.Pacs.Reporting
 
             foreach (var file in files)
             {
-                using (FileStream fs = new FileStream(folderPath + file.FileName.Split(Path.AltDirectorySeparatorChar).Last(), FileMode.Create))
+                using (FileStream fs = new FileStream(folderPath + Path.GetFileName(file.FileName), FileMode.Create))
                 using (file)
                 {
                     await file.GetStream().CopyToAsync(fs).ConfigureAwait(false);
