@@ -33,7 +33,7 @@ namespace Melteria.Pacs
         {
             // The tenant is switched first so that the lookup runs within the branch's tenant
             // rather than the ambient one.
-            CurrentTenant.Change(eventData.TenantId);
+            using var tenantScope = CurrentTenant.Change(eventData.TenantId);
 
             var sendLocalLastMRequest = new IntegrationByBranchIdAndTypeQuery(eventData.Id, IntegrationTypeEnum.SendLastMExamToPacs);
 

@@ -59,8 +59,8 @@ public class DownloadTokenService : ApplicationService, IDownloadTokenService
         if (string.IsNullOrEmpty(dicomAuthUrl))
             throw new AbpException("DicomAuth BaseUrl is not configured in tenant settings");
 
-        var basicAuthUsername = await _settingProvider.GetOrNullAsync("Pacs.DicomAuthUsername").ConfigureAwait(false) ?? "orthanc";
-        var basicAuthPassword = await _settingProvider.GetOrNullAsync("Pacs.DicomAuthPassword").ConfigureAwait(false) ?? "<PASSWORD_PLACEHOLDER>";
+        var basicAuthUsername = await _settingProvider.GetOrNullAsync("Pacs.DicomAuthUsername").ConfigureAwait(false) ?? throw new AbpException("DicomAuth Username is not configured in tenant settings");
+        var basicAuthPassword = await _settingProvider.GetOrNullAsync("Pacs.DicomAuthPassword").ConfigureAwait(false) ?? throw new AbpException("DicomAuth Password is not configured in tenant settings");
 
         // Use HttpClientFactory to create HttpClient with Basic Authentication
         var httpClient = _httpClientFactory.CreateClient();

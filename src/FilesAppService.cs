@@ -144,7 +144,8 @@ namespace Melteria.Pacs
             var blobContainer = BlobContainerFactory.Create(storageProvider);
 
             var file = await GetAsync(id).ConfigureAwait(false);
-            var bytes = await (await blobContainer.GetAsync(file.FilePath ?? "").ConfigureAwait(false)).GetAllBytesAsync().ConfigureAwait(false);
+            using var stream = await blobContainer.GetAsync(file.FilePath ?? "").ConfigureAwait(false);
+            var bytes = await stream.GetAllBytesAsync().ConfigureAwait(false);
             return new Tuple<FilesDto, byte[]>(file, bytes);
         }
 

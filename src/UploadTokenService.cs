@@ -42,9 +42,10 @@ public class UploadTokenService : PacsAppService, IUploadTokenService
             throw new AbpException("DicomAuth BaseUrl is not configured in tenant settings");
         }
 
-        // When the tenant has not set basic-auth credentials, built-in fallbacks are used.
-        var basicAuthUsername = await _settingProvider.GetOrNullAsync("Pacs.DicomAuthUsername") ?? "orthanc";
-        var basicAuthPassword = await _settingProvider.GetOrNullAsync("Pacs.DicomAuthPassword") ?? "<dicom-auth-password>";
+        // When the tenant has not set basic-auth credentials, the call is refused before any
+        // request is made.
+        var basicAuthUsername = await _settingProvider.GetOrNullAsync("Pacs.DicomAuthUsername") ?? throw new AbpException("DicomAuth Username is not configured in tenant settings");
+        var basicAuthPassword = await _settingProvider.GetOrNullAsync("Pacs.DicomAuthPassword") ?? throw new AbpException("DicomAuth Password is not configured in tenant settings");
 
         // The headers are set on this client's defaults, which works only because each call
         // creates its own client.

@@ -58,10 +58,10 @@ public class ViewTokenService : ApplicationService, IViewTokenService
     {
       throw new AbpException("DicomAuth BaseUrl is not configured in tenant settings");
     }
-    // Username and password fall back to fixed values when the tenant setting is absent, but a
-    // missing base URL is an error.
-    var basicAuthUsername = await _settingProvider.GetOrNullAsync("Pacs.DicomAuthUsername") ?? "orthanc";
-    var basicAuthPassword = await _settingProvider.GetOrNullAsync("Pacs.DicomAuthPassword") ?? "orthanc-password";
+    // Username and password, like the base URL, come only from the tenant settings; a missing one
+    // is an error.
+    var basicAuthUsername = await _settingProvider.GetOrNullAsync("Pacs.DicomAuthUsername") ?? throw new AbpException("DicomAuth Username is not configured in tenant settings");
+    var basicAuthPassword = await _settingProvider.GetOrNullAsync("Pacs.DicomAuthPassword") ?? throw new AbpException("DicomAuth Password is not configured in tenant settings");
 
     // Headers are set on this client's defaults, so they apply to every call it makes; a fresh
     // client per call keeps one user's identity out of another's requests.

@@ -74,6 +74,23 @@ public class DownloadRetrievalTests(WorkflowFixture fixture) : IClassFixture<Wor
         var upload = await _client.GetJsonAsync("api/app/upload-token/get-upload-url?StudyInstanceUid=1.2.3");
         issued = await StandIn.GetFromJsonAsync<JsonElement>($"tokens/{upload.GetProperty("token").GetString()}");
         Assert.Equal("1.2.3", issued.GetProperty("request").GetProperty("study-instance-uid").GetString());
+
+        // Without the DicomAuth password in the settings, no link is asked for.
+        var configuration = fixture.Host.Services.GetRequiredService<Microsoft.Extensions.Configuration.IConfiguration>();
+        var password = configuration["Settings:Pacs.DicomAuthPassword"];
+        configuration["Settings:Pacs.DicomAuthPassword"] = null;
+        try
+        {
+            foreach (var url in new[] { $"api/app/download-token/get-archive-url?DicomEngineId={dicom}&Filename=study.zip", "api/app/view-token/get-view-token?Studies[0].DicomUid=1.2.3", "api/app/upload-token/get-upload-url?StudyInstanceUid=1.2.3" })
+            {
+                var refused = JsonDocument.Parse(await (await _client.GetAsync(url)).Content.ReadAsStringAsync()).RootElement;
+                Assert.Equal("DicomAuth Password is not configured in tenant settings", refused.GetProperty("error").GetProperty("message").GetString());
+            }
+        }
+        finally
+        {
+            configuration["Settings:Pacs.DicomAuthPassword"] = password;
+        }
     }
 
     [Fact]

@@ -191,6 +191,41 @@ public class OrthancEventTests
         var studies = await client.GetJsonAsync($"api/app/study/get-list?PatinetId={patient}");
         Assert.Equal(tenant, studies.Items().Single().GetProperty("tenantId").GetGuid());
         Assert.Empty((await host.Client().GetJsonAsync($"api/app/study/get-list?PatinetId={patient}")).Items());
+
+        // A change for a study that Orthanc does not have fails to its caller, so the poller takes it again.
+        using var scope = host.Services.CreateScope();
+        var failed = await Assert.ThrowsAnyAsync<Refit.ApiException>(() => scope.ServiceProvider.GetRequiredService<EventHandlers.OrthancEventHandler>()
+            .HandleEventAsync(new OrthancEvent { data = new EventData { change_type = Enums.ChangeType.NewStudy, resource_id = "no-such-study" }, source = "engine" }));
+        Assert.Equal(HttpStatusCode.NotFound, failed.StatusCode);
+    }
+}
+
+[CollectionDefinition("seq.txt", DisableParallelization = true)]
+public class SequenceFileCollection;
+
+/// <summary>Alone, after the other classes: every host's poller reads and writes the one seq.txt of the working folder.</summary>
+[Collection("seq.txt")]
+public class FirstStartTests
+{
+    [Fact]
+    public async Task Without_seq_txt_or_with_an_empty_one_the_program_starts_and_polls_from_the_first_change()
+    {
+        var saved = await File.ReadAllTextAsync("seq.txt");
+        try
+        {
+            // Missing at the first start, empty when a save was cut short.
+            foreach (var missing in new[] { true, false })
+            {
+                if (missing) File.Delete("seq.txt");
+                else await File.WriteAllTextAsync("seq.txt", "");
+                await using var host = new PacsHost();
+                Assert.Equal(HttpStatusCode.OK, (await host.Client().GetAsync("api/app/study/get-modality-list")).StatusCode);
+            }
+        }
+        finally
+        {
+            await File.WriteAllTextAsync("seq.txt", saved);
+        }
     }
 }
 

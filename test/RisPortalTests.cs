@@ -197,6 +197,15 @@ public class RisPortalTests(RisFixture fixture) : IClassFixture<RisFixture>
         });
         await Eventually(async () => (await StudyAsync(study.Id, fixture.Tenant)).OrderMedicalAttachments.Count == 1);
         Assert.Equal("request.pdf", (await fixture.InScopeAsync(fixture.Tenant, p => p.GetRequiredService<IRepository<Files, Guid>>().GetAsync(file))).OriginalName);
+        // RIS removes that file, which the shared file service still holds, and adds another: only the new one is attached.
+        var consent = Guid.NewGuid();
+        await fixture.InScopeAsync(fixture.Tenant, p => p.GetRequiredService<IRepository<AbpExt.FileManagement.Files.SharedFile, Guid>>()
+            .InsertAsync(new AbpExt.FileManagement.Files.SharedFile(consent) { FilePath = "orders/consent.pdf", OriginalName = "consent.pdf", ContentType = "application/pdf" }));
+        await EventQueue.PublishAsync(Ris + "OrderMedicalAttachmentsUpdatedDistributedEventEto", new
+        {
+            TenantId = fixture.Tenant, StudyId = study.Id, AddedFiles = new[] { new { FileId = consent } }, RemovedFiles = new[] { new { FileId = file } }
+        });
+        await Eventually(async () => (await StudyAsync(study.Id, fixture.Tenant)).OrderMedicalAttachments.Select(a => a.OriginalName).SequenceEqual(["consent.pdf"]));
 
         await using (var portal = await EventQueue.BindAsync("Melteria.Pacs.EventArgs.SendPatientReportsEto"))
         {

@@ -78,7 +78,8 @@ public partial class OrthancEventHandler : IDistributedEventHandler<OrthancEvent
             var callerUser = await IdentityUserIntegrationService.FindByUserNameAsync("admin")
                 .ConfigureAwait(false);
             // Every change is processed as the "admin" user of that tenant, so audit fields and
-            // authorization see that user; if no such user exists the exception is caught below.
+            // authorization see that user; if no such user exists the exception is logged below
+            // and passed on to the caller.
             using (CurrentPrincipalAccessor.Change(new Guid(callerUser.Id.ToString()), callerUser.UserName))
             {
                 // Resolved here, after the tenant and principal are switched, and stored in a
@@ -123,9 +124,10 @@ public partial class OrthancEventHandler : IDistributedEventHandler<OrthancEvent
             }
         }
         }
-        catch (Exception)
+        catch (Exception ex)
         {
-            Logger.LogCritical("cant process event " + JsonConvert.SerializeObject(eventData));
+            Logger.LogCritical(ex, "cant process event " + JsonConvert.SerializeObject(eventData));
+            throw;
         }
     }
 

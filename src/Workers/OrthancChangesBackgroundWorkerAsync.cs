@@ -46,11 +46,17 @@ namespace Melteria.Pacs.Workers
 
         private async Task<int> ReadLastSequenceNumberAsync(CancellationToken cancellationToken = default)
         {
+            if (!System.IO.File.Exists("./seq.txt"))
+            {
+                return 0;
+            }
+
             string fileText = await System.IO.File.ReadAllTextAsync("./seq.txt", cancellationToken).ConfigureAwait(false);
 
-            // Throws when seq.txt is missing or holds no integer, which makes StartAsync fail
-            // before the first poll.
-            return int.Parse(fileText);
+            // A missing seq.txt (first deployment) or an empty one (a save cut short) starts the
+            // poll from sequence zero; one that holds another non-integer throws, which makes
+            // StartAsync fail before the first poll.
+            return string.IsNullOrWhiteSpace(fileText) ? 0 : int.Parse(fileText);
         }
 
         public override async Task StartAsync(CancellationToken cancellationToken = default)

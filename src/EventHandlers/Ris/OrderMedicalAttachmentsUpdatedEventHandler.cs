@@ -115,9 +115,9 @@ public class OrderMedicalAttachmentsUpdatedEventHandler : IDistributedEventHandl
 				}
 
 				// Step 3: Convert and assign StudyFile objects
-				var sharedFiles = sharedFilesPage.Items.ToList();
+				var sharedFiles = sharedFilesPage.Items.Where(@file => !eventData.RemovedFiles.Any(x => x.FileId == @file.Id)).ToList();
 
-				// The new set is built only from files still returned, so removed ids are left out
+				// The new set is built only from returned files not listed as removed, so they are left out
 				// whatever ApplyDeletions says. Files StudyFile.TryCreate rejects are skipped, and
 				// the comparer drops duplicates. Example: 3 returned, 1 invalid, gives 2
 				// attachments.

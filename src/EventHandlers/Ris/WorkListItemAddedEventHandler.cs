@@ -101,9 +101,14 @@ public class WorkListItemAddedEventHandler(
                     };
                     var studiesCreatedResult = await Mediator.Send(createStudyCommand).ConfigureAwait(false);
 
-                    // ValueOrDefault is used without checking IsFailed. Keying the dictionary by
-                    // StudyId means a study returned twice appears only once.
-                    foreach (var study in studiesCreatedResult.ValueOrDefault)
+                    // A failed result is logged and gives no studies, so the orders below are still
+                    // processed. Keying the dictionary by StudyId means a study returned twice
+                    // appears only once.
+                    if (studiesCreatedResult.IsFailed)
+                    {
+                        Logger.LogWarning("[{CorrelationId}] Could not create or update studies. Errors: {Errors}", _correlationId, string.Join(" | ", studiesCreatedResult.Errors.Select(e => e.Message)));
+                    }
+                    foreach (var study in studiesCreatedResult.ValueOrDefault ?? [])
                     {
                         studiesUpdated[study.StudyId] = new StudyChangeOperationDto(study.StudyId, study.AccessionNumber);
                     }

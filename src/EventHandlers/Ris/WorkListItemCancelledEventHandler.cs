@@ -51,9 +51,9 @@ public class WorkListItemCancelledEventHandler(
         {
             using (var uow = UnitOfWorkManager.Begin(requiresNew: true, isTransactional: true))
             {
-                // GetAsync by predicate throws when no study matches, so the null check below does
-                // not catch a missing study.
-                var study = await Repository.GetAsync(x => x.AccessionNumber == eventData.AccessionNumber).ConfigureAwait(false);
+                // FirstOrDefaultAsync gives null when no study matches, so the null check below
+                // skips a cancel for an accession number without a study.
+                var study = await Repository.FirstOrDefaultAsync(x => x.AccessionNumber == eventData.AccessionNumber).ConfigureAwait(false);
                 if (study is not null)
                 {
                     // The skip keeps repeated cancel events from sending a second status change.
