@@ -83,12 +83,12 @@ namespace Melteria.Pacs
                 int hours = await SettingProvider.GetAsync("PatientPortal.DeliverReportsAfterHours", 0).ConfigureAwait(false);
                 var sendCommand = new SendDicomToPatientPortalCommand(study.Id, study.PatientMobile, study.PatientEmail);
 
-                var passwordArgs = new SendToPortalJobArgs
+                var sendToPortalArgs = new SendToPortalJobArgs
                 {
                     TenantId = CurrentUser.TenantId,
                     SendToPatientPortalCommand = sendCommand
                 };
-                await BackgroundJobManager.EnqueueAsync(passwordArgs, BackgroundJobPriority.Normal, TimeSpan.FromHours(hours)).ConfigureAwait(false);
+                await BackgroundJobManager.EnqueueAsync(sendToPortalArgs, BackgroundJobPriority.Normal, TimeSpan.FromHours(hours)).ConfigureAwait(false);
             }
 
             if (aiValidationOn)

@@ -36,11 +36,11 @@ namespace Melteria.Pacs
 
             if (command.SeekTruth)
             {
-                var childInstance = await OrthancClient.GetChildInstancesAsync(study.DicomStudyId).ConfigureAwait(false);
+                var instances = await OrthancClient.GetChildInstancesAsync(study.DicomStudyId).ConfigureAwait(false);
 
                 // Each instance counts as its frame count, or 1 when NumberOfFrames is blank; e.g.
                 // instances with "3", blank and "2" give 6. A non-numeric value throws.
-                long count = childInstance.Sum(x => string.IsNullOrWhiteSpace(x.MainDicomTags.NumberOfFrames) ? 1 : long.Parse(x.MainDicomTags.NumberOfFrames));
+                long count = instances.Sum(x => string.IsNullOrWhiteSpace(x.MainDicomTags.NumberOfFrames) ? 1 : long.Parse(x.MainDicomTags.NumberOfFrames));
 
                 // When SeekTruth is set, the archive count replaces the incremented value.
                 study.SetImageCount(count);

@@ -24,9 +24,9 @@ public class CreateAutoAssignPerformingPhysician : ICommandHandler<CreateAutoAss
     public async ValueTask<ResultDto<AutoAssignPerformingPhysicianDto>> Handle(CreateAutoAssignPerformingPhysicianDto command, CancellationToken cancellationToken) {
         // The id is generated here, before the manager runs, so the returned DTO carries the same
         // id as the stored rule.
-        AutoAssignPerformingPhysicianArgs modeltype = AutoAssignPerformingPhysicianMapper.ToArgs(command, GuidGenerator.Create());
+        AutoAssignPerformingPhysicianArgs args = AutoAssignPerformingPhysicianMapper.ToArgs(command, GuidGenerator.Create());
         
-        Result<AutoAssignPerformingPhysician> result = await Manager.CreateAsync(modeltype, cancellationToken).ConfigureAwait(false);
+        Result<AutoAssignPerformingPhysician> result = await Manager.CreateAsync(args, cancellationToken).ConfigureAwait(false);
         // Manager failures are passed back as a failed ResultDto rather than thrown, keeping their
         // error list intact.
         if (result.IsFailed) {

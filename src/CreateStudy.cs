@@ -158,20 +158,20 @@ public class CreateStudy(
 
         // The weekday comes from the study date, not today, so a study received late follows the
         // rule for the day it was performed.
-        var currentDayOfWeek = study.StudyDate.DayOfWeek;
+        var studyDayOfWeek = study.StudyDate.DayOfWeek;
 
-        var findInAssignRule = await AutoAssignRepository.FirstOrDefaultAsync(x => x.BranchId == branchId
+        var assignRule = await AutoAssignRepository.FirstOrDefaultAsync(x => x.BranchId == branchId
         && x.ModalityGroupName == study.Modality 
-        && x.DayOfWeek==currentDayOfWeek,cancellationToken).ConfigureAwait(false);
+        && x.DayOfWeek==studyDayOfWeek,cancellationToken).ConfigureAwait(false);
 
-        if (findInAssignRule is not null)
+        if (assignRule is not null)
         {
             // Inside a matching rule the order performer replaces only the first reader; the
             // second and third readers still come from the rule.
             study.AssignToUser(
-                orderPerformerUserId ?? findInAssignRule.FirstAssignedId,
-                findInAssignRule.SecondAssignedId,
-                findInAssignRule.ThirdAssignedId);
+                orderPerformerUserId ?? assignRule.FirstAssignedId,
+                assignRule.SecondAssignedId,
+                assignRule.ThirdAssignedId);
             return;
         }
 
@@ -186,11 +186,11 @@ public class CreateStudy(
             return;
         }
 
-        var findReferringAssigned = await ReferringPhysicianAppService.GetAsync(referringPhysicianId.Value).ConfigureAwait(false);
+        var referringPhysician = await ReferringPhysicianAppService.GetAsync(referringPhysicianId.Value).ConfigureAwait(false);
 
-        if (findReferringAssigned.AssignedUserId is not null)
+        if (referringPhysician.AssignedUserId is not null)
         {
-            study.AssignToUser(findReferringAssigned.AssignedUserId, null, null);
+            study.AssignToUser(referringPhysician.AssignedUserId, null, null);
         }
     }
 

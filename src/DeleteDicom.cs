@@ -54,19 +54,19 @@ public class DeleteDicom : ICommandHandler<DeleteDicomCommand, Result>
             // failure is logged.
             await orthancClient.DeleteStudyAsync(command.StudyId).ConfigureAwait(false);
             
-            var anytangStudy=await StudyRepository.FirstOrDefaultAsync(x=>x.DicomStudyId==command.StudyId, cancellationToken).ConfigureAwait(false);
+            var study=await StudyRepository.FirstOrDefaultAsync(x=>x.DicomStudyId==command.StudyId, cancellationToken).ConfigureAwait(false);
             // A DICOM id with no study row still counts as success once the server delete has
             // worked.
-            if (anytangStudy != null)
+            if (study != null)
             {
                 // The study row stays; only its image count goes to zero and a log entry is added.
-                anytangStudy.SetImageCount(0);
+                study.SetImageCount(0);
 
-                var currentBranch = await BranchRepository.GetAsync(anytangStudy.BranchId, cancellationToken: cancellationToken).ConfigureAwait(false);
+                var currentBranch = await BranchRepository.GetAsync(study.BranchId, cancellationToken: cancellationToken).ConfigureAwait(false);
                 // With no names the title is blank after Trim.
                 var currentUserNames = (CurrentUser.Name ?? string.Empty) + " " + (CurrentUser.SurName ?? string.Empty);
                 var dicomDeletedLog = StudyLog.Create(
-                    id: anytangStudy.Id,
+                    id: study.Id,
                     userId: CurrentUser.Id,
                     userName: CurrentUser.UserName,
                     fullName: currentUserNames.Trim(),
@@ -74,12 +74,12 @@ public class DeleteDicom : ICommandHandler<DeleteDicomCommand, Result>
                     action: "DICOM study deleted from Orthanc server",
                     actionTime: DateTime.UtcNow,
                     contactName: currentBranch.Name,
-                    priority: anytangStudy.Priority,
-                    studyStatus: anytangStudy.StudyStatus);
-                anytangStudy.AddLog(dicomDeletedLog);
+                    priority: study.Priority,
+                    studyStatus: study.StudyStatus);
+                study.AddLog(dicomDeletedLog);
                 // Database errors here are also caught, but by then the images are already gone
                 // from the server.
-                await StudyRepository.UpdateAsync(anytangStudy,cancellationToken:cancellationToken).ConfigureAwait(false);
+                await StudyRepository.UpdateAsync(study,cancellationToken:cancellationToken).ConfigureAwait(false);
             }
             Logger.LogInformation("DICOM study deleted successfully. StudyId: {StudyId}", command.StudyId);
             return Result.Ok();

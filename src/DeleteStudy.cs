@@ -21,8 +21,8 @@ public class DeleteStudy(IRepository<Study, Guid> repository, ILocalEventBus loc
 
     public async ValueTask<Result<bool>> Handle(DeleteStudyCommand command, CancellationToken cancellationToken)
     {
-        var anyItem=await Repository.AnyAsync(x => x.Id == command.StudyId, cancellationToken).ConfigureAwait(false);
-        if (!anyItem)
+        var exists=await Repository.AnyAsync(x => x.Id == command.StudyId, cancellationToken).ConfigureAwait(false);
+        if (!exists)
         {
             return Result.Fail<bool>("Study is not exists");
         }

@@ -67,21 +67,21 @@ namespace Melteria.Pacs
                 // never written without sheets.
                 if (numChunks == 0)
                 {
-                    ISheet sheet = workbook.CreateSheet($"Sheet {1}");
+                    ISheet sheet = workbook.CreateSheet("Sheet 1");
                     CreateHeaderRow(properties, localizer, sheet);
 
                 }
 
                 for (int chunkIndex = 0; chunkIndex < numChunks; chunkIndex++)
                 {
-                    ISheet sheet1 = workbook.CreateSheet($"Sheet {chunkIndex + 1}");
-                    CreateHeaderRow(properties, localizer, sheet1);
+                    ISheet sheet = workbook.CreateSheet($"Sheet {chunkIndex + 1}");
+                    CreateHeaderRow(properties, localizer, sheet);
 
                     int startIndex = chunkIndex * chunkSize;
                     int endIndex = Math.Min(startIndex + chunkSize, data.Count);
                     // The chunk size is passed so each sheet's row numbers restart just below its
                     // header.
-                    CreateDataRows(data, properties, startIndex, endIndex, sheet1, chunkSize);
+                    CreateDataRows(data, properties, startIndex, endIndex, sheet, chunkSize);
                 }
 
                 workbook.Write(fs, false);
@@ -94,9 +94,9 @@ namespace Melteria.Pacs
         /// </summary>
         private static void CreateHeaderRow(PropertyInfo[] properties,
                                             IStringLocalizer localizer,
-                                            ISheet sheet1)
+                                            ISheet sheet)
         {
-            IRow headerRow = sheet1.CreateRow(0);
+            IRow headerRow = sheet.CreateRow(0);
             for (int colIndex = 0; colIndex < properties.Length; colIndex++)
             {
                 ICell cell = headerRow.CreateCell(colIndex);
@@ -110,14 +110,14 @@ namespace Melteria.Pacs
                                                      PropertyInfo[] properties,
                                                      int start,
                                                      int end,
-                                                     ISheet sheet1,
+                                                     ISheet sheet,
                                                      int chunkSize)
         {
             for (int rowIndex = start; rowIndex < end; rowIndex++)
             {
                 // Row 0 holds the header, so for example item 50,001 (index 50,000) lands on row 1
                 // of the second sheet.
-                IRow row = sheet1.CreateRow(rowIndex % chunkSize + 1);
+                IRow row = sheet.CreateRow(rowIndex % chunkSize + 1);
                 CreateDataCells(data, properties, rowIndex, row);
             }
         }

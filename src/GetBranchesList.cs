@@ -59,15 +59,15 @@ public class GetBranchesList(
         // SkipCount 20 with MaxResultCount 10 returns rows 21 to 30 of the sorted result.
         dbQuery = dbQuery.PageBy(query.SkipCount, query.MaxResultCount);
 
-        var b = await AsyncExecuter
+        var branches = await AsyncExecuter
             .ToListAsync(dbQuery, cancellationToken)
             .ConfigureAwait(false);
 
-        if (b is not null)
+        if (branches is not null)
         {
             returnVal = new PagedResultDto<BranchDto>(
                 totalCount: TotalCount,
-                b.Select(x => x.ToBranchDto()).ToImmutableList());
+                branches.Select(x => x.ToBranchDto()).ToImmutableList());
         }
 
         return returnVal;

@@ -38,11 +38,11 @@ namespace Melteria.Pacs
             // Id is null for an anonymous caller, so the comparison excludes no one and every
             // active user is returned.
             var currentUserId = CurrentUser.Id;
-            var ownDbQuery = await Repository.GetQueryableAsync().ConfigureAwait(false);
+            var dbQuery = await Repository.GetQueryableAsync().ConfigureAwait(false);
            
             // The projection runs in the database, so only id and display text are loaded. The
             // result is an empty list, never a failure, when nothing matches.
-            var selectTwoData= await AsyncExecuter.ToListAsync(ownDbQuery
+            var selectTwoData= await AsyncExecuter.ToListAsync(dbQuery
                 .Where(x => x.IsActive == true && x.Id!=currentUserId)
                 .OrderBy(p=>p.Name)
                 .Select(x => new SelectTwoDto<Guid> { id = x.Id, text = $"{x.Name} {x.Surname}" }),

@@ -34,10 +34,10 @@ namespace Melteria.Pacs
         }
         public async ValueTask<Result<List<SelectTwoDto<Guid>>>> Handle(GetLocalUsersSelectTwoListQuery query, CancellationToken cancellationToken)
         {
-            var ownDbQuery = await Repository.GetQueryableAsync().ConfigureAwait(false);
+            var dbQuery = await Repository.GetQueryableAsync().ConfigureAwait(false);
 
             // There is no paging, so the whole user table is returned in one call.
-            var selectTwoData = await AsyncExecuter.ToListAsync(ownDbQuery
+            var selectTwoData = await AsyncExecuter.ToListAsync(dbQuery
                 .OrderBy(p=>p.Name)
                 .Select(x => new SelectTwoDto<Guid> { id = x.Id, text = $"{x.Name} {x.Surname}" }),
                 cancellationToken)

@@ -61,9 +61,9 @@ public class GetPatientHistoryList : IQueryHandler<GetPatientHistoryListQuery, P
             .Take(query.MaxResultCount), cancellationToken).ConfigureAwait(false);
 
         IEnumerable<Guid> branchIds = studies.Select(x => x.BranchId).Distinct();
-        var branchs = (await BranchRepository.GetQueryableAsync().ConfigureAwait(false)).Where(x => branchIds.Contains(x.Id)).ToList();
-        var itmes = studies.Select(x => StudyMapper.ToPatientHistoryStudyDto(x, branchs.First(b => b.Id == x.BranchId))).ToList();
+        var branches = (await BranchRepository.GetQueryableAsync().ConfigureAwait(false)).Where(x => branchIds.Contains(x.Id)).ToList();
+        var items = studies.Select(x => StudyMapper.ToPatientHistoryStudyDto(x, branches.First(b => b.Id == x.BranchId))).ToList();
 
-        return new PagedResultDto<PatientHistoryStudyDto>(count, itmes);
+        return new PagedResultDto<PatientHistoryStudyDto>(count, items);
     }
 }

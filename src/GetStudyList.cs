@@ -86,16 +86,16 @@ namespace Melteria.Pacs
         {
             try
             {
-                var query1 = await Repository.GetQueryableAsync().ConfigureAwait(false);
+                var queryable = await Repository.GetQueryableAsync().ConfigureAwait(false);
                 // Apply date filters
                 var studyDateFrom = query.StudyDateFrom;
                 var studyDateTo = query.StudyDateTo;
                 var matchCancelledStudies = query.MatchCancelledStudies;
                 IQueryable<Study> dbQuery;
                 if (!matchCancelledStudies)
-                    dbQuery = query1.Where(x => (x.Status != EStudyStatus.Cancelled && x.Status != EStudyStatus.Deleted) && x.StudyDateTime >= studyDateFrom && x.StudyDateTime <= studyDateTo);
+                    dbQuery = queryable.Where(x => (x.Status != EStudyStatus.Cancelled && x.Status != EStudyStatus.Deleted) && x.StudyDateTime >= studyDateFrom && x.StudyDateTime <= studyDateTo);
                 else
-                    dbQuery = query1.Where(x => x.StudyDateTime >= studyDateFrom && x.StudyDateTime <= studyDateTo);
+                    dbQuery = queryable.Where(x => x.StudyDateTime >= studyDateFrom && x.StudyDateTime <= studyDateTo);
 
    
                 // Handle sorting
@@ -103,7 +103,7 @@ namespace Melteria.Pacs
 
                 sorting = NormalizeSorting(sorting);
 
-                var StudyReferenceData = await BranchAuthorityStore.GetBranchReferencesAsync();
+                var branchReferences = await BranchAuthorityStore.GetBranchReferencesAsync();
 
                 var ignoreBranchFilter = IgnoreBranchFilter(query);
                 // Get total count before pagination
@@ -115,7 +115,7 @@ namespace Melteria.Pacs
 
                 if ((query.ViewType == DomainEnums.EUserBranchView.AllBranches || query.ViewType == DomainEnums.EUserBranchView.MyBranch) && !ignoreBranchFilter)
                 {
-                    query.BranchId = StudyReferenceData.LoggedInReferenceBranchIds;
+                    query.BranchId = branchReferences.LoggedInReferenceBranchIds;
                     if (query.BranchId == null || query.BranchId.Length == 0)
                         return new Volo.Abp.Application.Dtos.PagedResultDto<StudyDto>();
                 }
@@ -201,7 +201,7 @@ namespace Melteria.Pacs
                 var branchIds = studies.Select(b => b.BranchId);
 
                 var branchQuery = await BranchRepository.GetQueryableAsync().ConfigureAwait(false);
-                var Branchs = branchQuery.Where(x => branchIds.Contains(x.Id)).ToList();
+                var branches = branchQuery.Where(x => branchIds.Contains(x.Id)).ToList();
 
 
                 var usersList = await UsersRepository
@@ -210,7 +210,7 @@ namespace Melteria.Pacs
 
                 var results = await Task.WhenAll(studies.Select(x =>
                             StudyMapper.ToStudyDtoWithUserNames(x,
-                            Branchs.First(b => b.Id == x.BranchId),
+                            branches.First(b => b.Id == x.BranchId),
                             usersList,SettingProvider)
                             )).ConfigureAwait(false);
 

@@ -23,8 +23,8 @@ namespace Melteria.Pacs
 
         public async ValueTask<Volo.Abp.Application.Dtos.PagedResultDto<StudyLogDto>> Handle(GetStudyLogQuery query, CancellationToken cancellationToken)
         {
-            var query1 = await Repository.GetQueryableAsync().ConfigureAwait(false);
-            var dbQuery = query1.Where(x => x.Id == query.StudyId).SelectMany(x => x.Logs);
+            var queryable = await Repository.GetQueryableAsync().ConfigureAwait(false);
+            var dbQuery = queryable.Where(x => x.Id == query.StudyId).SelectMany(x => x.Logs);
 
             //Paging && Sorting
             if (string.IsNullOrWhiteSpace(query.Sorting))

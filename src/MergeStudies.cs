@@ -418,11 +418,11 @@ public class MergeStudies(
         return Result.Ok();
     }
 
-    private async Task AddMergeLog(Study study, string relatedStudyId, Guid userId, bool isSourceStudy, CancellationToken cancellationToken)
+    private async Task AddMergeLog(Study study, string relatedStudyCode, Guid userId, bool isSourceStudy, CancellationToken cancellationToken)
     {
         var actionDescription = isSourceStudy
-            ? Localizer["MergeStudies:StudyMergedInto", relatedStudyId]
-            : Localizer["MergeStudies:StudyMergedFrom", relatedStudyId];
+            ? Localizer["MergeStudies:StudyMergedInto", relatedStudyCode]
+            : Localizer["MergeStudies:StudyMergedFrom", relatedStudyCode];
 
 
         var log = StudyLog.Create(

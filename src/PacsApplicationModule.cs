@@ -230,12 +230,12 @@ public class PacsApplicationModule : AbpModule
                 // ConfigureHttpClient has no async overload, so the setting is read synchronously here.
                 AsyncHelper.RunSync(async () =>
                 {
-                    var _logger = scope.ServiceProvider.GetRequiredService<ILogger<IOrthancClient>>();
-                    var _currentTenantAccessor = scope.ServiceProvider.GetRequiredService<ICurrentTenantAccessor>();
-                    _logger.LogInformation($"************************************CurrentTenant is :{_currentTenantAccessor.Current?.TenantId}");
+                    var logger = scope.ServiceProvider.GetRequiredService<ILogger<IOrthancClient>>();
+                    var currentTenantAccessor = scope.ServiceProvider.GetRequiredService<ICurrentTenantAccessor>();
+                    logger.LogInformation($"************************************CurrentTenant is :{currentTenantAccessor.Current?.TenantId}");
                     var settingProvider = scope.ServiceProvider.GetRequiredService<ISettingProvider>();
                     url = await settingProvider.GetOrNullAsync("Pacs.PacsEngineUrl").ConfigureAwait(false) ?? string.Empty;
-                    _logger.LogInformation("************************************Url is :" + url);
+                    logger.LogInformation("************************************Url is :" + url);
                 });
             };
 

@@ -17,7 +17,7 @@ public static class StudyMapper
 
         // Only whole hours parse, so a value such as "5.5" is rejected and the 2 hour default
         // applies.
-        var timeOffsetInHours = int.TryParse(timeOffsetStringValue, out var t) ? t : 2;
+        var timeOffsetInHours = int.TryParse(timeOffsetStringValue, out var parsedOffset) ? parsedOffset : 2;
 
         return input.ToStudyDto(branch, timeOffsetInHours);
     }

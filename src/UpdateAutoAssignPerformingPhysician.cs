@@ -15,9 +15,9 @@ public class UpdateAutoAssignPerformingPhysician : ICommandHandler<UpdateAutoAss
 
     public async ValueTask<ResultDto<AutoAssignPerformingPhysicianDto>> Handle(UpdateAutoAssignPerformingPhysicianDto command, CancellationToken cancellationToken) {
         // The args carry the same id that is passed separately to UpdateAsync.
-        AutoAssignPerformingPhysicianArgs modeltype = AutoAssignPerformingPhysicianMapper.ToArgs(command);
+        AutoAssignPerformingPhysicianArgs args = AutoAssignPerformingPhysicianMapper.ToArgs(command);
 
-        Result<AutoAssignPerformingPhysician> result = await Manager.UpdateAsync(command.Id, modeltype, cancellationToken).ConfigureAwait(false);
+        Result<AutoAssignPerformingPhysician> result = await Manager.UpdateAsync(command.Id, args, cancellationToken).ConfigureAwait(false);
         // Errors from the manager, such as a missing rule, are wrapped as a failed ResultDto and
         // no DTO is built.
         if (result.IsFailed) {

@@ -62,7 +62,7 @@ public class GetStudies : IQueryHandler<GetStudyStatisticsQuery, ListResultDto<S
 
         // Every filter is optional. An empty or null list, empty string or missing date disables
         // that filter.
-        var studyQuery = await AsyncQueryableExecuter.ToListAsync(
+        var studies = await AsyncQueryableExecuter.ToListAsync(
        queryable
       .Where(x =>
                 (query.DoctorIds == null || query.DoctorIds.Count == 0 ||
@@ -91,24 +91,24 @@ public class GetStudies : IQueryHandler<GetStudyStatisticsQuery, ListResultDto<S
         // The list keeps duplicates and Guid.Empty entries; the user lookup only checks
         // membership, so they do not change the result.
         var userIds = new List<Guid>();
-        userIds.AddRange(studyQuery.Select(x => x.StudyReadOnlyMetaData.ReportReporter ?? Guid.Empty));
-        userIds.AddRange(studyQuery.Select(x => x.StudyReadOnlyMetaData.ReportCreator ?? Guid.Empty));
-        userIds.AddRange(studyQuery.Select(x => x.StudyReadOnlyMetaData.ReportVerifier ?? Guid.Empty));
-        userIds.AddRange(studyQuery.Select(x => x.StudyReadOnlyMetaData.ReportReVerifier ?? Guid.Empty));
-        userIds.AddRange(studyQuery.Select(x => x.AssignedUserId ?? Guid.Empty));
+        userIds.AddRange(studies.Select(x => x.StudyReadOnlyMetaData.ReportReporter ?? Guid.Empty));
+        userIds.AddRange(studies.Select(x => x.StudyReadOnlyMetaData.ReportCreator ?? Guid.Empty));
+        userIds.AddRange(studies.Select(x => x.StudyReadOnlyMetaData.ReportVerifier ?? Guid.Empty));
+        userIds.AddRange(studies.Select(x => x.StudyReadOnlyMetaData.ReportReVerifier ?? Guid.Empty));
+        userIds.AddRange(studies.Select(x => x.AssignedUserId ?? Guid.Empty));
 
         var usersList = (await UsersRepository.GetListAsync(x => userIds.Contains(x.Id)).ConfigureAwait(false));
 
         // Deferred over the loaded list, then copied into the branch query as a value list.
-        var branchIds = studyQuery.Select(b => b.BranchId);
-        var branchquery = await BranchRepository
+        var branchIds = studies.Select(x => x.BranchId);
+        var branchQueryable = await BranchRepository
     .GetQueryableAsync().ConfigureAwait(false);
-        var queryBranch = branchquery.Where(b => branchIds.Contains(b.Id)).ToList();
+        var branches = branchQueryable.Where(b => branchIds.Contains(b.Id)).ToList();
 
         return new ListResultDto<StudyDto>(
-            (await Task.WhenAll(studyQuery
+            (await Task.WhenAll(studies
             .Select(x => StudyMapper.ToStudyDtoWithUserNames(x
-            , queryBranch.First(b => b.Id == x.BranchId)
+            , branches.First(b => b.Id == x.BranchId)
             , usersList, SettingProvider))).ConfigureAwait(false)).ToList());
     }
 }
