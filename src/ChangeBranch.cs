@@ -16,14 +16,14 @@ namespace Melteria.Pacs
     public class ChangeBranch : ICommandHandler<ChangeBranchCommand, FluentResults.Result<bool>>
     {
         private readonly IRepository<Study, System.Guid> Repository;
-        private readonly IEntityCache<Branch, System.Guid> BranchRepository;
+        private readonly IEntityCache<Branch, System.Guid> BranchCache;
         private readonly ILocalEventBus LocalEventBus;
 
-        public ChangeBranch(ILocalEventBus localEventBus, IEntityCache<Branch, Guid> branchRepository
+        public ChangeBranch(ILocalEventBus localEventBus, IEntityCache<Branch, Guid> branchCache
             , IRepository<Study, System.Guid> repository)
         {
             LocalEventBus = localEventBus;
-            BranchRepository = branchRepository;
+            BranchCache = branchCache;
             Repository = repository;
         }
 
@@ -32,7 +32,7 @@ namespace Melteria.Pacs
             // The branch lookup runs even when the study is missing; both must exist before any
             // change.
             var study = await Repository.FirstOrDefaultAsync(x => x.Id == command.studyId, cancellationToken).ConfigureAwait(false);
-            var branch = await BranchRepository.FindAsync(command.branchId).ConfigureAwait(false);
+            var branch = await BranchCache.FindAsync(command.branchId).ConfigureAwait(false);
 
             if (study == null)
             {

@@ -8,16 +8,16 @@ using Volo.Abp.Domain.Entities.Caching;
 namespace Melteria.Pacs;
 
 public class GetBranch : IQueryHandler<GetBranchQuery, Result<BranchDto>> {
-    private readonly IEntityCache<Branch, Guid> BranchRepository;
+    private readonly IEntityCache<Branch, Guid> BranchCache;
 
-    public GetBranch(IEntityCache<Branch, Guid> branchRepository ) {
-        BranchRepository = branchRepository;
+    public GetBranch(IEntityCache<Branch, Guid> branchCache ) {
+        BranchCache = branchCache;
     }
 
     public async ValueTask<Result<BranchDto>> Handle(GetBranchQuery query, CancellationToken cancellationToken) {
         // Reads go through the entity cache, so a recently changed branch may be served from
         // cached data.
-        var entity = await BranchRepository.FindAsync(query.BranchId).ConfigureAwait(false);
+        var entity = await BranchCache.FindAsync(query.BranchId).ConfigureAwait(false);
         // A null from the cache means no such branch and becomes a failed Result, not an
         // exception.
         if(entity is null) {

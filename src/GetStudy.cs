@@ -11,16 +11,16 @@ public class GetStudy : IQueryHandler<GetStudyQuery, FluentResults.Result<StudyD
 {
     private readonly IRepository<Study, Guid> Repository;
 
-    private readonly IEntityCache<Branch, Guid> BranchRepository;
+    private readonly IEntityCache<Branch, Guid> BranchCache;
 
     private readonly IRepository<Files, Guid> FilesRepository;
 
     private readonly ISettingProvider SettingProvider;
 
-    public GetStudy(IRepository<Study, Guid> repository, IEntityCache<Branch, Guid> branchRepository, IRepository<Files, Guid> filesRepository, ISettingProvider settingProvider)
+    public GetStudy(IRepository<Study, Guid> repository, IEntityCache<Branch, Guid> branchCache, IRepository<Files, Guid> filesRepository, ISettingProvider settingProvider)
     {
         Repository = repository;
-        BranchRepository = branchRepository;
+        BranchCache = branchCache;
         FilesRepository = filesRepository;
         SettingProvider = settingProvider;
     }
@@ -32,7 +32,7 @@ public class GetStudy : IQueryHandler<GetStudyQuery, FluentResults.Result<StudyD
         {
             return FluentResults.Result.Fail<StudyDto>("Study is not exists");
         }
-        var branch = await BranchRepository.GetAsync(study.BranchId).ConfigureAwait(false);
+        var branch = await BranchCache.GetAsync(study.BranchId).ConfigureAwait(false);
         var studyDto = await StudyMapper.ToStudyDto(study, branch, SettingProvider).ConfigureAwait(false);
 
         // Enrich study files with actual upload dates from the Files table

@@ -11,12 +11,12 @@ public class GetStudyByDicomId : ICommandHandler<GetStudyByDicomIdQuery, Result<
 {
     private readonly IRepository<Study, Guid> Repository;
 
-    private readonly IEntityCache<Branch, Guid> BranchRepository;
+    private readonly IEntityCache<Branch, Guid> BranchCache;
     private readonly ISettingProvider SettingProvider;
-    public GetStudyByDicomId(IRepository<Study, Guid> repository, IEntityCache<Branch, Guid> branchRepository, ISettingProvider settingProvider)
+    public GetStudyByDicomId(IRepository<Study, Guid> repository, IEntityCache<Branch, Guid> branchCache, ISettingProvider settingProvider)
     {
         Repository = repository;
-        BranchRepository = branchRepository;
+        BranchCache = branchCache;
         SettingProvider = settingProvider;
     }
     public async ValueTask<Result<StudyDto>> Handle(GetStudyByDicomIdQuery command, CancellationToken cancellationToken)
@@ -26,7 +26,7 @@ public class GetStudyByDicomId : ICommandHandler<GetStudyByDicomIdQuery, Result<
         {
             return Result.Fail<StudyDto>("study not found");
         }
-        var branch = await BranchRepository.GetAsync(study.BranchId).ConfigureAwait(false);
+        var branch = await BranchCache.GetAsync(study.BranchId).ConfigureAwait(false);
         return Result.Ok(await StudyMapper.ToStudyDto(study, branch, SettingProvider).ConfigureAwait(false));
     }
 }

@@ -18,7 +18,7 @@ namespace Melteria.Pacs;
 /// </summary>
 public class MergeStudies(
     IRepository<Study, Guid> Repository,
-    IEntityCache<Branch, Guid> BranchRepository,
+    IEntityCache<Branch, Guid> BranchCache,
     ICurrentUser CurrentUser,
     ILogger<MergeStudies> Logger,
     IOrthancClient OrthancClient,
@@ -433,7 +433,7 @@ public class MergeStudies(
             actionType: StudyActionType.StudyMerging,
             action: actionDescription,
             actionTime: DateTime.UtcNow,
-            contactName: (await BranchRepository.GetAsync(study.BranchId).ConfigureAwait(false))?.Name ?? string.Empty,
+            contactName: (await BranchCache.GetAsync(study.BranchId).ConfigureAwait(false))?.Name ?? string.Empty,
             priority: study.Priority,
             studyStatus: study.StudyStatus
         );

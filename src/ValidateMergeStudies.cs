@@ -18,7 +18,7 @@ namespace Melteria.Pacs
     /// show all problems at once.
     /// </summary>
     public class ValidateMergeStudies(IRepository<Study, Guid> Repository,
-        IEntityCache<Branch, Guid> BranchRepository,
+        IEntityCache<Branch, Guid> BranchCache,
         IStringLocalizer<PacsResource> Localizer) : IQueryHandler<ValidateMergeStudiesQuery, Result<MergeStudiesValidationDto>>
     {
         public async ValueTask<Result<MergeStudiesValidationDto>> Handle(ValidateMergeStudiesQuery query, CancellationToken cancellationToken)
@@ -44,13 +44,13 @@ namespace Melteria.Pacs
                 var sourceStudies = studies.Where(s => query.SourceStudyIds.Contains(s.Id)).ToList();
 
                 // Get branch information
-                var destinationBranch = await BranchRepository.GetAsync(destinationStudy.BranchId);
+                var destinationBranch = await BranchCache.GetAsync(destinationStudy.BranchId);
                 // Each source branch is fetched from the cache one at a time. The list is filled
                 // but not used by the checks below.
                 var sourceBranches = new List<Branch>();
                 foreach (var sourceStudy in sourceStudies)
                 {
-                    var branch = await BranchRepository.GetAsync(sourceStudy.BranchId);
+                    var branch = await BranchCache.GetAsync(sourceStudy.BranchId);
                     sourceBranches.Add(branch);
                 }
 
