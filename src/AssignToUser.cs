@@ -78,7 +78,7 @@ namespace Melteria.Pacs
                 // changes.
                 foreach (var item in studies.DistinctBy(x => x.StudyStatus).ToList())
                 {
-                    var permission = StudyStatusPermessionMapper.GetStudyStatusRelatedPermission((Guid)command.userId, item.StudyStatus);
+                    var permission = StudyStatusPermissionMapper.GetStudyStatusRelatedPermission((Guid)command.userId, item.StudyStatus);
 
                     if (!await AuthorizationService.IsGrantedAsync(permission).ConfigureAwait(false))
                     {

@@ -144,7 +144,7 @@ public enum StudyAssigneePermissions
 }
 
 /// <summary>The permission needed to assign a study of a status to a user.</summary>
-public static class StudyStatusPermessionMapper
+public static class StudyStatusPermissionMapper
 {
     public static string GetStudyStatusRelatedPermission(Guid userId, StudyStatus status) => $"Pacs.study.Assign.{status}";
 }
