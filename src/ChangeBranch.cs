@@ -13,14 +13,14 @@ using Volo.Abp.EventBus.Local;
 
 namespace Melteria.Pacs
 {
-    public class ChangeBranch : ICommandHandler<ChangeBranchCommand, FluentResults.Result<bool>>
+    public class ChangeBranch : ICommandHandler<ChangeBranchCommand, Result<bool>>
     {
-        private readonly IRepository<Study, System.Guid> Repository;
-        private readonly IEntityCache<Branch, System.Guid> BranchCache;
+        private readonly IRepository<Study, Guid> Repository;
+        private readonly IEntityCache<Branch, Guid> BranchCache;
         private readonly ILocalEventBus LocalEventBus;
 
         public ChangeBranch(ILocalEventBus localEventBus, IEntityCache<Branch, Guid> branchCache
-            , IRepository<Study, System.Guid> repository)
+            , IRepository<Study, Guid> repository)
         {
             LocalEventBus = localEventBus;
             BranchCache = branchCache;

@@ -13,9 +13,9 @@ namespace Melteria.Pacs
 {
     public class ChangeListOfStudiesPriority : ICommandHandler<ChangeListOfStudiesPriorityCommand, Result>
     {
-        private readonly IRepository<Entities.Study, System.Guid> Repository;
+        private readonly IRepository<Entities.Study, Guid> Repository;
 
-        public ChangeListOfStudiesPriority(IRepository<Entities.Study, System.Guid> repository)
+        public ChangeListOfStudiesPriority(IRepository<Entities.Study, Guid> repository)
         {
             Repository = repository;
         }

@@ -16,7 +16,7 @@ using Volo.Abp.Users;
 
 namespace Melteria.Pacs
 {
-    public class ChangeStatus : ICommandHandler<ChangeStudyStatusCommand, FluentResults.Result>
+    public class ChangeStatus : ICommandHandler<ChangeStudyStatusCommand, Result>
     {
         private readonly IRepository<Entities.Study, Guid> Repository;
         private readonly ICurrentUser CurrentUser;

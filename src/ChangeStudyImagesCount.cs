@@ -11,7 +11,7 @@ using Volo.Abp.Domain.Repositories;
 
 namespace Melteria.Pacs
 {
-    public class ChangeStudyImagesCount : ICommandHandler<ChangeImagesCount, FluentResults.Result>
+    public class ChangeStudyImagesCount : ICommandHandler<ChangeImagesCount, Result>
     {
         private readonly IRepository<Entities.Study, Guid> Repository;
         private readonly IOrthancClient OrthancClient;
@@ -28,7 +28,7 @@ namespace Melteria.Pacs
 
             if (study == null)
             {
-                return FluentResults.Result.Fail("study not found");
+                return Result.Fail("study not found");
             }
 
             // Default path counts one more image per command.

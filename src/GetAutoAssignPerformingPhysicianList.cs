@@ -10,11 +10,11 @@ using Volo.Abp.Linq;
 namespace Melteria.Pacs;
 
 public class GetAutoAssignPerformingPhysicianList : IQueryHandler<GetAutoAssignPerformingPhysicianListQuery, PagedResultDto<AutoAssignPerformingPhysicianDto>> {
-    private readonly IRepository<AutoAssignPerformingPhysician, System.Guid> Repository;
+    private readonly IRepository<AutoAssignPerformingPhysician, Guid> Repository;
     private readonly IAsyncQueryableExecuter AsyncExecuter;
 
     public GetAutoAssignPerformingPhysicianList(
-        IRepository<AutoAssignPerformingPhysician, System.Guid> repository,
+        IRepository<AutoAssignPerformingPhysician, Guid> repository,
         IAsyncQueryableExecuter asyncExecuter) {
         Repository = repository;
         AsyncExecuter = asyncExecuter;

@@ -254,7 +254,7 @@ namespace Melteria.Pacs
                 sorting = sorting.Replace(
                     "reportReVerifierName",
                     "StudyReadOnlyMetaData.ReportReVerifier",
-                    System.StringComparison.OrdinalIgnoreCase
+                    StringComparison.OrdinalIgnoreCase
                 );
             }
             if (sorting.Contains("reportReporterName"))
@@ -262,7 +262,7 @@ namespace Melteria.Pacs
                 sorting = sorting.Replace(
                     "reportReporterName",
                     "StudyReadOnlyMetaData.ReportReporter",
-                    System.StringComparison.OrdinalIgnoreCase
+                    StringComparison.OrdinalIgnoreCase
                 );
             }
             return sorting;

@@ -40,10 +40,7 @@ namespace Melteria.Pacs
             var entities = await AsyncExecuter.ToListAsync(dbQuery, cancellationToken).ConfigureAwait(false);
 
             var dtos = entities
-                        .Select(new Func<StudyLog, StudyLogDto>(x =>
-                        {
-                            return StudyMapper.ToStudyLogDto(x);
-                        })).ToImmutableList();
+                        .Select(x => StudyMapper.ToStudyLogDto(x)).ToImmutableList();
             return new Volo.Abp.Application.Dtos.PagedResultDto<StudyLogDto>(
                 totalCount,
                 dtos);

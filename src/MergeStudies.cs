@@ -116,18 +116,17 @@ public class MergeStudies(
         var sourceStudies = await Repository.GetListAsync(
             s => command.SourceStudyIds.Contains(s.Id) && s.Id != command.DestinationStudyId,
             cancellationToken: cancellationToken).ConfigureAwait(false);
-        var sourceStudiesList = sourceStudies;
 
         // Duplicate source ids, or the destination among the sources, make the requested count
         // larger than the rows found, so they fail as "not found"; so does an empty list.
-        if (sourceStudiesList.Count == 0 || sourceStudiesList.Count != command.SourceStudyIds.Count())
+        if (sourceStudies.Count == 0 || sourceStudies.Count != command.SourceStudyIds.Count())
         {
             return Result.Fail(Localizer["MergeStudies:SomeSourceStudiesNotFound"]);
         }
 
         // All sources must share the destination's tenant; a null tenant only matches another null
         // tenant.
-        if (sourceStudiesList.Any(a => a.TenantId != destinationStudy.TenantId))
+        if (sourceStudies.Any(a => a.TenantId != destinationStudy.TenantId))
         {
             return Result.Fail(Localizer["MergeStudies:CannotMergeAcrossDifferentTenants"]);
         }

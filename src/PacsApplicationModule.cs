@@ -210,9 +210,9 @@ public class PacsApplicationModule : AbpModule
 
         // Named clients carry no base address here; callers resolve them by these exact names
         // through IHttpClientFactory.
-        context.Services.AddHttpClient("BranchDicomEngine");
+        context.Services.AddHttpClient(BranchOrthancClientFactory.HttpClientName);
 
-        context.Services.AddHttpClient("DicomEngineArchiveJobs");
+        context.Services.AddHttpClient(StudyArchiveJobClient.HttpClientName);
 
 
         context.Services.AddRefitClient<IOrthancClient>(provider =>

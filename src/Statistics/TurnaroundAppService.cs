@@ -178,7 +178,7 @@ public partial class TurnaroundAppService : PacsAppService, ITurnaroundAppServic
         => grouping switch
         {
             Grouping.Branch => ("Unknown", study.BranchId),
-            Grouping.Reporter => ((string?)(study.Reporter?.ToString()) ?? "Unassigned", study.Reporter),
+            Grouping.Reporter => (study.Reporter?.ToString() ?? "Unassigned", study.Reporter),
             _ => (string.IsNullOrWhiteSpace(study.Modality) ? "N/A" : study.Modality, null)
         };
 

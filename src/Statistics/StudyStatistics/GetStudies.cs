@@ -35,7 +35,7 @@ public class GetStudies : IQueryHandler<GetStudyStatisticsQuery, ListResultDto<S
     /// </summary>
     public GetStudies(
         IReadOnlyRepository<Study, Guid> repository,
-        Volo.Abp.Linq.IAsyncQueryableExecuter asyncExecuter,
+        IAsyncQueryableExecuter asyncExecuter,
         IRepository<Branch, Guid> branchRepository,
         IRepository<LocalUser, Guid> usersRepository,
         ICurrentUser currentUser,
