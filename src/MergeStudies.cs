@@ -62,7 +62,7 @@ public class MergeStudies(
         else
         {
             // Without an ambient unit of work a new one is opened, and it completes only after the
-            // Orthanc merge runs, whatever that merge returns.
+            // Orthanc merge succeeds.
             using var uow = UnitOfWorkManager.Begin();
             operationResult = await PerformMergeOperation(destinationStudy, sourceStudies, cancellationToken).ConfigureAwait(false);
 

@@ -21,7 +21,7 @@ public class BranchAppService : PacsAppService, IBranchAppService
 
     public async Task<ResultDto<BranchDto>> CreateAsync(CreateBranchDto input)
     {
-        // The create and delete results are wrapped with ToResultDto here, while update and list
+        // The delete and get results are wrapped with ToResultDto here, while create, update and list
         // results are returned as the handler produced them.
         return await Mediator.Send(input).ConfigureAwait(false);
     }

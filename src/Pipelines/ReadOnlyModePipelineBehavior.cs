@@ -17,7 +17,7 @@ namespace Melteria.Pacs.Pipelines;
 /// Trigger sources, in priority order:
 ///   1. <c>Pacs.ReadOnlyMode</c> setting (admin-configurable, can toggle live)
 ///   2. <c>PacsReplicationState.ForceReadOnly</c> for the current tenant; set during
-///      the Phase 5 split-brain conflict flow to lock the losing site until an admin
+///      the split-brain conflict flow to lock the losing site until an admin
 ///      runs resolve-conflict
 ///
 /// Only blocks commands whose NAME contains <c>UploadFile</c>, <c>UploadReport</c>,
