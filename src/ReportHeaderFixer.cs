@@ -102,9 +102,9 @@ namespace Melteria.Pacs
 			srcStream.Position = 0;
 			dstStream.Position = 0;
 			// The destination is opened for writing and the source is opened read-only further on.
-			using (WordprocessingDocument sourceWordDocument = WordprocessingDocument.Open(dstStream, true))
+			using (WordprocessingDocument destinationWordDocument = WordprocessingDocument.Open(dstStream, true))
 			{
-				MainDocumentPart mainDocumentPart = sourceWordDocument.MainDocumentPart;
+				MainDocumentPart mainDocumentPart = destinationWordDocument.MainDocumentPart;
 
 				// Remove pre existing header
 				mainDocumentPart.DeleteParts(mainDocumentPart.HeaderParts);

@@ -60,7 +60,7 @@ public class RollbackReportStatus(
             priority: study.Priority,
             studyStatus: study.StudyStatus
         ));
-        var orderEto = new StudyStatusUpdatedDistributedEventEto
+        var studyStatusUpdatedEto = new StudyStatusUpdatedDistributedEventEto
         {
             TenantId = study.TenantId,
             CurrentUser = new CurrentUserEto
@@ -79,7 +79,7 @@ public class RollbackReportStatus(
         };
         // The event is published with the unit of work (onUnitOfWorkComplete true), so subscribers
         // see it only if the rollback commits.
-        await DistributedEventBus.PublishAsync(orderEto, true, true).ConfigureAwait(false);
+        await DistributedEventBus.PublishAsync(studyStatusUpdatedEto, true, true).ConfigureAwait(false);
 
         return Result.Ok();
     }

@@ -31,18 +31,18 @@ public class ReportSignatureFixer(IAbpLazyServiceProvider LazyServiceProvider)
     public async Task<Stream> InsertUserSignatureFromFileAsync(Stream docToBeSigned, Stream userSignature)
     {
         var service = LazyServiceProvider.LazyGetRequiredService<IReportHeaderFixer>();
-        using var outputStream = new NonTimeoutMemoryStream();
-        await userSignature.CopyToAsync(outputStream).ConfigureAwait(false);
+        using var signatureCopy = new NonTimeoutMemoryStream();
+        await userSignature.CopyToAsync(signatureCopy).ConfigureAwait(false);
         // Headers are stripped from the copy of the signature document, not from the caller's
         // stream, before its body is cloned in.
-        await service.RemoveHeadersAsync(outputStream).ConfigureAwait(false);
+        await service.RemoveHeadersAsync(signatureCopy).ConfigureAwait(false);
         // The copy was just written and changed, so it must be rewound before Open reads it.
-        outputStream.Position = 0;
+        signatureCopy.Position = 0;
 
         docToBeSigned.Position = 0;
 
 
-        using (WordprocessingDocument userSigDocument = WordprocessingDocument.Open(outputStream, false))
+        using (WordprocessingDocument userSigDocument = WordprocessingDocument.Open(signatureCopy, false))
         using(WordprocessingDocument document = WordprocessingDocument.Open(docToBeSigned, true))
         {
             // Nothing is added when either body is missing or the report has no visible text; the
@@ -128,10 +128,10 @@ public class ReportSignatureFixer(IAbpLazyServiceProvider LazyServiceProvider)
                 }
                 // A line break paragraph keeps the text signature apart from the report's last
                 // line.
-                var p = new Paragraph(
+                var lineBreakParagraph = new Paragraph(
                     new Run(new Break() { Type = BreakValues.TextWrapping })
                 );
-                body.AppendChild(p);
+                body.AppendChild(lineBreakParagraph);
 
                 var newPara = new Paragraph(
                     new Run(

@@ -340,7 +340,7 @@ public static class StudyReportMapper
                 new ReportVersionDto(x.ReportFileName, x.ReportStatus, x.CreatorId, string.Empty, x.DateTime)).ToList());
 
 
-    public static StudyReportDto MapToDtoWithUserName(this StudyReport studyReport, IEnumerable<LocalUser> user)
+    public static StudyReportDto MapToDtoWithUserName(this StudyReport studyReport, IEnumerable<LocalUser> users)
     {
         return new StudyReportDto(studyReport.Id,
             studyReport.StudyIdentifier,
@@ -355,8 +355,8 @@ public static class StudyReportMapper
             studyReport.ReportStatus,
             studyReport.ReportVersions.Select(x =>
                 new ReportVersionDto(x.ReportFileName, x.ReportStatus, x.CreatorId,
-                    string.Join(" ", user.FirstOrDefault(m => m.Id == x.CreatorId)?.Name ?? string.Empty,
-                        user.FirstOrDefault(m => m.Id == x.CreatorId)?.Surname ?? string.Empty),
+                    string.Join(" ", users.FirstOrDefault(m => m.Id == x.CreatorId)?.Name ?? string.Empty,
+                        users.FirstOrDefault(m => m.Id == x.CreatorId)?.Surname ?? string.Empty),
                     x.DateTime)).ToList());
     }
 }

@@ -14,12 +14,12 @@ namespace Melteria.Pacs.Reporting
     public class TemplatesAppService : PacsAppService, ITemplatesAppService
     {
         private readonly string UserTemplatesBasePath;
-        private readonly string InstituationTemplatesBasePath;
+        private readonly string InstitutionTemplatesBasePath;
         public TemplatesAppService(IConfiguration configuration)
         {
             var templateBasePath = configuration.GetSection("Reporting").GetValue<string>("TemplateDirectory");
             UserTemplatesBasePath = $"{templateBasePath}{Path.AltDirectorySeparatorChar}User";
-            InstituationTemplatesBasePath = $"{templateBasePath}{Path.AltDirectorySeparatorChar}Instituation";
+            InstitutionTemplatesBasePath = $"{templateBasePath}{Path.AltDirectorySeparatorChar}Instituation";
         }
 
         /// <summary>
@@ -336,7 +336,7 @@ namespace Melteria.Pacs.Reporting
         private string GetCurrentTenantTemplatePath()
         {
             var tenantId = this.CurrentTenant.Id.HasValue ? this.CurrentTenant.Id.ToString() : "host";
-            return InstituationTemplatesBasePath.EnsureEndsWith(Path.AltDirectorySeparatorChar) + tenantId.EnsureEndsWith(Path.AltDirectorySeparatorChar);
+            return InstitutionTemplatesBasePath.EnsureEndsWith(Path.AltDirectorySeparatorChar) + tenantId.EnsureEndsWith(Path.AltDirectorySeparatorChar);
         }
         /// <summary>
         /// Retrieves the file system path to the user's template directory

@@ -43,8 +43,8 @@ public class WopiWebAppService : ApplicationService, IWopiWebAppService
     {
         var wopiActionEnum = Enum.Parse<WopiActionEnum>(wopiWebGetFileDto.WopiAction);
 
-        var filePath = StorageProvider.GetWopiFile(wopiWebGetFileDto.Id);
-        var fileExtension = filePath.Extension.TrimStart('.');
+        var wopiFile = StorageProvider.GetWopiFile(wopiWebGetFileDto.Id);
+        var fileExtension = wopiFile.Extension.TrimStart('.');
 
         var tenantStore = LazyServiceProvider.GetRequiredService<ITenantStore>();
         var tenantName = (await tenantStore.FindAsync((CurrentTenant.Id ?? Guid.Empty)).ConfigureAwait(false))?.Name ?? string.Empty;
