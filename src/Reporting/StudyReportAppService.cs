@@ -267,7 +267,7 @@ public partial class StudyReportAppService : PacsAppService, IStudyReportAppServ
             .ComposeAsync(docx.GetStream(), docx.FileName).ConfigureAwait(false);
 
         return new RemoteStreamContent(new MemoryStream(pdf), Path.ChangeExtension(docx.FileName, ".pdf"),
-            "application/pdf");
+            MediaTypeNames.Application.Pdf);
     }
 
     public async Task<RemoteStreamContent> GetReportDocxListAsync(string[] studyIdentifiers, string[] patientIdentifiers)
@@ -315,7 +315,7 @@ public partial class StudyReportAppService : PacsAppService, IStudyReportAppServ
         }
 
         memoryStream.Position = 0;
-        return new RemoteStreamContent(memoryStream, "archive.zip", "application/zip");
+        return new RemoteStreamContent(memoryStream, "archive.zip", MediaTypeNames.Application.Zip);
     }
 }
 

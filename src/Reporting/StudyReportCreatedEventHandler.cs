@@ -24,8 +24,8 @@ public class StudyReportCreatedEventHandler : ILocalEventHandler<ReportCreatedEv
 {
     private readonly string WopiRoot;
     private readonly string MasterTemplate;
-    private readonly Melteria.Pacs.IStudyAppService StudyAppService;
-    private readonly Melteria.Pacs.IReportHeaderFixer ReportHeaderFixer;
+    private readonly IStudyAppService StudyAppService;
+    private readonly IReportHeaderFixer ReportHeaderFixer;
     private readonly IRepository<StudyReport> Repository;
     private readonly IWopiStorageProvider StorageProvider;
     private readonly ICurrentTenant CurrentTenant;
@@ -35,8 +35,8 @@ public class StudyReportCreatedEventHandler : ILocalEventHandler<ReportCreatedEv
 
     public StudyReportCreatedEventHandler(
         IOptions<WopiStorageProviderOptions> storageProviderOptions,
-        Melteria.Pacs.IStudyAppService studyAppService,
-        Melteria.Pacs.IReportHeaderFixer reportHeaderFixer,
+        IStudyAppService studyAppService,
+        IReportHeaderFixer reportHeaderFixer,
         IRepository<StudyReport> repository,
         IWopiStorageProvider storageProvider,
         IConfiguration configuration,
@@ -105,7 +105,6 @@ public class StudyReportCreatedEventHandler : ILocalEventHandler<ReportCreatedEv
             var priorStudies = await StudyAppService.GetPriorStudiesAsync(new PriorStudyRequestDto() { PatientId = study.DicomPatientId, PageSize = 2, Page = 1 });
             if (priorStudies.Items.Count > 1 && priorStudies.Items[1].StudyReports.Where(x => x.ReportStatus == ReportStatusEnum.Published).Any())
             {
-                var priorReport = priorStudies.Items[1].StudyReports.Where(x => x.ReportStatus == ReportStatusEnum.Published).First();
                 // A seeded copy of the prior report replaces the template before it is uploaded,
                 // so the seeded content is part of the new file.
                 var seeded = new NonTimeoutMemoryStream();

@@ -82,7 +82,7 @@ public class WopiWebAppService : ApplicationService, IWopiWebAppService
         await templateStream.CopyToAsync(memoryStream);
 
         var memoryBytes = memoryStream.ToArray();
-        System.IO.File.WriteAllBytes(wopiFile.Path, memoryBytes);
+        File.WriteAllBytes(wopiFile.Path, memoryBytes);
 
         return new WopiWebGetFileResultDto(reportResultDto?.Url, reportResultDto.WopiHostIconUrl);
     }
