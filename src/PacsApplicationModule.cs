@@ -246,7 +246,7 @@ public class PacsApplicationModule : AbpModule
             // default could cut off.
             client.Timeout = TimeSpan.FromMinutes(3);
         })
-        .AddHttpMessageHandler<RiftCustomHttpMessageHandler>();
+        .AddHttpMessageHandler<RefitCustomHttpMessageHandler>();
 
         Configure<AbpDistributedLockOptions>(options =>
         {

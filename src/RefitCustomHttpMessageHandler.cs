@@ -8,11 +8,11 @@ namespace Melteria.Pacs;
 /// Sends the DICOM engine calls of <see cref="IOrthancClient"/> with the Authorization header that
 /// <see cref="IUserAccessTokenProvider"/> gives for the DICOM engine, when it gives one.
 /// </summary>
-public class RiftCustomHttpMessageHandler : DelegatingHandler, ITransientDependency
+public class RefitCustomHttpMessageHandler : DelegatingHandler, ITransientDependency
 {
     private readonly IUserAccessTokenProvider _userAccessTokenProvider;
 
-    public RiftCustomHttpMessageHandler(IUserAccessTokenProvider userAccessTokenProvider)
+    public RefitCustomHttpMessageHandler(IUserAccessTokenProvider userAccessTokenProvider)
     {
         _userAccessTokenProvider = userAccessTokenProvider;
     }
