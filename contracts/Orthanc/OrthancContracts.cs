@@ -29,7 +29,7 @@ namespace Melteria.Pacs
         Task<Stream> GetInstanceDicomStreamAsync(string instanceId);
 
         [Get("/instances/{instanceId}/study")]
-        Task<GetStudyResponse> GetStudyByInstancdeIdAsync(string instanceId);
+        Task<GetStudyResponse> GetStudyByInstanceIdAsync(string instanceId);
 
         /// <summary>The AE title of the modality that sent the instance; 404 when it came another way.</summary>
         [Get("/instances/{instanceId}/metadata/RemoteAET")]

@@ -188,8 +188,7 @@ public partial class OrthancEventHandler : IDistributedEventHandler<OrthancEvent
             return;
         }
 
-        var q = Mediator.Send(new GetStudyByDicomIdQuery { StudyId = studyResponse.ID }).ConfigureAwait(false);
-        Result<StudyDto> studyResult = await q;
+        Result<StudyDto> studyResult = await Mediator.Send(new GetStudyByDicomIdQuery { StudyId = studyResponse.ID }).ConfigureAwait(false);
 
         // A study already registered is left alone, so repeated NewStudy events do not create
         // duplicates.
@@ -202,18 +201,18 @@ public partial class OrthancEventHandler : IDistributedEventHandler<OrthancEvent
         GetStudyResponse studySearchResponse = await OrthancClient.GetStudyByAccessionNoAsync(seriesResponse.MainDicomTags.AccessionNumber).ConfigureAwait(false);
 
         // Each series ID is split on '+' and the pieces counted; for series "a" and "b+c" the
-        // count is 3, and the study is created with 3 - 1 = 2.
-        long? studyUnidCount = (studyResponse.Series?.ToList() ?? new List<string>()).Sum(x => x.Split("+").Length);
+        // count is 3. Nothing reads the count.
+        long? studyUnitCount = (studyResponse.Series?.ToList() ?? new List<string>()).Sum(x => x.Split("+").Length);
 
         // server can receive bulk of files. everytime one file comes then only add the study.
         if (studySearchResponse.PrimaryDicomTags.Count() == 1 && studySearchResponse.PrimaryDicomTags.First() == studyId)
         {
             // If the server returns no instances or no StudyInstanceUid, the study is created with
             // an empty UID array.
-            string[] stutyUids = (await OrthancClient.GetChildInstancesAsync(studyId).ConfigureAwait(false))?.LastOrDefault()?.MainDicomTags?.StudyInstanceUid?.Split('+') ?? new string[0];
+            string[] studyUids = (await OrthancClient.GetChildInstancesAsync(studyId).ConfigureAwait(false))?.LastOrDefault()?.MainDicomTags?.StudyInstanceUid?.Split('+') ?? new string[0];
 
-            var studyResult2 = await
-                Mediator.Send(await ToCreateStudyCommandAsync(studyResponse, seriesResponse, stutyUids).ConfigureAwait(false)).ConfigureAwait(false);
+            var createStudyResult = await
+                Mediator.Send(await ToCreateStudyCommandAsync(studyResponse, seriesResponse, studyUids).ConfigureAwait(false)).ConfigureAwait(false);
         }
     }
 
@@ -221,15 +220,14 @@ public partial class OrthancEventHandler : IDistributedEventHandler<OrthancEvent
     {
         GetInstanceResponse instanceResponse = await this.OrthancClient.GetInstanceAsync(instanceId).ConfigureAwait(false);
 
-        GetStudyResponse studyResponse = await this.OrthancClient.GetStudyByInstancdeIdAsync(instanceId).ConfigureAwait(false);
+        GetStudyResponse studyResponse = await this.OrthancClient.GetStudyByInstanceIdAsync(instanceId).ConfigureAwait(false);
 
-        var q = Mediator.Send(new GetStudyByDicomIdQuery { StudyId = studyResponse.ID }).ConfigureAwait(false);
-        Result<StudyDto> studyResult = await q;
+        Result<StudyDto> studyResult = await Mediator.Send(new GetStudyByDicomIdQuery { StudyId = studyResponse.ID }).ConfigureAwait(false);
 
         if (studyResult.IsSuccess) return;
         // Same count as in HandleNewStudyAsync: the number of '+'-separated parts over all series,
-        // reduced by one when stored.
-        long? studyUnidCount = (studyResponse.Series?.ToList() ?? new List<string>()).Sum(x => x.Split("+").Length);
+        // which nothing reads.
+        long? studyUnitCount = (studyResponse.Series?.ToList() ?? new List<string>()).Sum(x => x.Split("+").Length);
 
         // Only the first instance of a study triggers creation, so later instances of the same
         // upload do not.
@@ -243,7 +241,7 @@ public partial class OrthancEventHandler : IDistributedEventHandler<OrthancEvent
 
             if (studySearchResponse.PrimaryDicomTags!.Count() == 1 && studySearchResponse.PrimaryDicomTags!.First() == studyResponse.ID)
             {
-                var studyResult2 = await Mediator.Send(await ToCreateStudyCommandAsync(studyResponse, seriesResponse,
+                var createStudyResult = await Mediator.Send(await ToCreateStudyCommandAsync(studyResponse, seriesResponse,
                     childInstances.LastOrDefault()!.MainDicomTags!.StudyInstanceUid!.Split('+')).ConfigureAwait(false)).ConfigureAwait(false);
             }
         }

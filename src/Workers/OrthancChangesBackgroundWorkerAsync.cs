@@ -42,7 +42,7 @@ namespace Melteria.Pacs.Workers
         /// Highest change sequence already handled; it is passed as the "since" cursor so changes
         /// are never requested twice.
         /// </summary>
-        private int Sequance;
+        private int Sequence;
 
         private async Task<int> ReadLastSequenceNumberAsync(CancellationToken cancellationToken = default)
         {
@@ -63,11 +63,9 @@ namespace Melteria.Pacs.Workers
         {
             await base.StartAsync(cancellationToken).ConfigureAwait(false);
 
-            // Read after the base start, so the first tick may already have polled with Sequance
+            // Read after the base start, so the first tick may already have polled with Sequence
             // at 0 before the stored value is loaded.
-            int lastSequanceNumber = await ReadLastSequenceNumberAsync(cancellationToken).ConfigureAwait(false);
-
-            Sequance = lastSequanceNumber;
+            Sequence = await ReadLastSequenceNumberAsync(cancellationToken).ConfigureAwait(false);
         }
 
         private async Task SaveLastSequenceNumberAsync(int sequence, CancellationToken cancellationToken = default)
@@ -78,7 +76,7 @@ namespace Melteria.Pacs.Workers
         public override async Task StopAsync(CancellationToken cancellationToken = default)
         {
             // Persists the cursor before stopping so a restart continues where this run stopped.
-            await SaveLastSequenceNumberAsync(Sequance, cancellationToken).ConfigureAwait(false);
+            await SaveLastSequenceNumberAsync(Sequence, cancellationToken).ConfigureAwait(false);
             await base.StopAsync(cancellationToken).ConfigureAwait(false);
         }
 
@@ -95,7 +93,7 @@ namespace Melteria.Pacs.Workers
                 workerContext.ServiceProvider.GetRequiredService<IUnitOfWorkManager>();
 
             // Asks for up to 10000 changes after the current sequence in a single call.
-            OrthancChanges changes = await OrthancClient.GetOrthancChangesAsync(10000, Sequance).ConfigureAwait(false);
+            OrthancChanges changes = await OrthancClient.GetOrthancChangesAsync(10000, Sequence).ConfigureAwait(false);
 
             foreach (var change in changes.Changes)
             {
@@ -153,10 +151,10 @@ namespace Melteria.Pacs.Workers
 
                 // The cursor advances for every change, handled or not, so ignored change types
                 // are skipped for good.
-                Sequance = change.Seq;
+                Sequence = change.Seq;
                 // Saved after each change: if a handler throws, the loop stops here and the
                 // failing change is fetched again on the next tick.
-                await SaveLastSequenceNumberAsync(Sequance).ConfigureAwait(false);
+                await SaveLastSequenceNumberAsync(Sequence).ConfigureAwait(false);
             }
         }
     }
