@@ -46,7 +46,7 @@ public class StudyDownloadCacheItem
     public string? FailureReason { get; set; }
 
     /// <summary>
-    /// Queued, RequestingToEngine and Downloading count as active; every other status is settled.
+    /// Queued, Building and Spooling count as active; every other status is settled.
     /// </summary>
     public bool IsInFlight()
     {
