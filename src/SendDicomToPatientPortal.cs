@@ -144,7 +144,7 @@ namespace Melteria.Pacs
                 {
                     PlatformUniqueId = study.DicomPatientId,
                     Code = string.IsNullOrWhiteSpace(study.PatientId) ? null : study.PatientId,
-                    Gender = study.PatientSex == "F" ? Melteria.Gender.Female : Gender.Male,
+                    Gender = study.PatientSex == "F" ? Gender.Female : Gender.Male,
                     Notes = string.Empty,
                     FirstName = study.PatientName,
                     LastName = string.Empty,
@@ -181,7 +181,7 @@ namespace Melteria.Pacs
                     RegionName = string.Empty,
                     StateName = string.Empty
                 };
-                var result = await PatientAppService.CreateAsync(patientInfo).ConfigureAwait(false);
+                await PatientAppService.CreateAsync(patientInfo).ConfigureAwait(false);
             }
 
             // Only mobile and email change; the other patient fields are written back with their

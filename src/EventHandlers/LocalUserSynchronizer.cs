@@ -11,7 +11,7 @@ using Volo.Abp.ObjectMapping;
 
 namespace Melteria.Pacs.EventHandlers
 {
-    public class LocalUserSynchronizer : EntitySynchronizer<LocalUser, System.Guid, LocalUserEto>
+    public class LocalUserSynchronizer : EntitySynchronizer<LocalUser, Guid, LocalUserEto>
     {
 
         private readonly ILocalEventBus LocalEventBus;

@@ -80,7 +80,7 @@ public partial class OrthancEventHandler : IDistributedEventHandler<OrthancEvent
             // Every change is processed as the "admin" user of that tenant, so audit fields and
             // authorization see that user; if no such user exists the exception is logged below
             // and passed on to the caller.
-            using (CurrentPrincipalAccessor.Change(new Guid(callerUser.Id.ToString()), callerUser.UserName))
+            using (CurrentPrincipalAccessor.Change(callerUser.Id, callerUser.UserName))
             {
                 // Resolved here, after the tenant and principal are switched, and stored in a
                 // field that the helper methods read.

@@ -47,7 +47,7 @@ public class PerformingPhysicianModalityRestrictionHandler
             // A null list becomes empty, so the user ends up with no restricted groups; blank
             // names are dropped and the rest trimmed, and " CT" and "CT" collapse into one entry,
             // while "ct" stays separate because the comparison is ordinal.
-            var names = (eventData.ModalityGroupNames ?? new System.Collections.Generic.List<string>())
+            var names = (eventData.ModalityGroupNames ?? new List<string>())
                         .Where(x => !string.IsNullOrWhiteSpace(x))
                         .Select(x => x.Trim())
                         .Distinct(StringComparer.Ordinal)

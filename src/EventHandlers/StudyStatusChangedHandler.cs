@@ -105,7 +105,7 @@ public class StudyStatusChangedHandler : ILocalEventHandler<StudyStatusChanged>,
 			var distributedEvent = new StudyStatusUpdatedDistributedEventEto()
 			{
 				TenantId = study.TenantId,
-				CurrentUser = new DistributedEventArgs.CurrentUserEto()
+				CurrentUser = new CurrentUserEto()
 				{
 					Id = CurrentUser.Id,
 					UserName = CurrentUser.UserName

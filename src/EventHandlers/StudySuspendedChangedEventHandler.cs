@@ -77,7 +77,7 @@ public class StudySuspendedChangedEventHandler : ILocalEventHandler<StudySuspend
 			var distributedEvent = new StudySuspensionChangedDistributedEventEto()
 			{
 				TenantId = study.TenantId,
-				CurrentUser = new DistributedEventArgs.CurrentUserEto()
+				CurrentUser = new CurrentUserEto()
 				{
 					Id = CurrentUser.Id,
 					UserName = CurrentUser.UserName

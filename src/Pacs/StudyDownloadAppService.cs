@@ -160,9 +160,9 @@ namespace Melteria.Pacs.Pacs
             index.RequestIds.Add(requestId);
 
             // Keeps only the 20 most recent ids; for example, 23 entries lose the first 3.
-            if (index.RequestIds.Count > 20)
+            if (index.RequestIds.Count > StudyDownloadIndexCacheItem.MaxEntries)
             {
-                index.RequestIds.RemoveRange(0, index.RequestIds.Count - 20);
+                index.RequestIds.RemoveRange(0, index.RequestIds.Count - StudyDownloadIndexCacheItem.MaxEntries);
             }
 
             await _indexCache.SetAsync(key, index, EntryOptions());

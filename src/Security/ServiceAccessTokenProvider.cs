@@ -29,7 +29,7 @@ public class ServiceAccessTokenProvider : IUserAccessTokenProvider
         IHttpContextAccessor httpContextAccessor,
         ICurrentUser currentUser,
         ICurrentTenant currentTenant,
-        Volo.Abp.IdentityModel.IIdentityModelAuthenticationService identityModelAuthenticationService,
+        IIdentityModelAuthenticationService identityModelAuthenticationService,
         IOptions<AbpIdentityClientOptions> identityClientOptions,
         IOptions<ServiceAccessTokenOptions> options)
     {

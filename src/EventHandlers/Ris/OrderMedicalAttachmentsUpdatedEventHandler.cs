@@ -100,13 +100,13 @@ public class OrderMedicalAttachmentsUpdatedEventHandler : IDistributedEventHandl
 				}).ConfigureAwait(false);
 
 				// Step 2: Apply full upsert logic
-				foreach (var file in sharedFilesPage.Items.Select(@file => new Files(@file.Id)
+				foreach (var file in sharedFilesPage.Items.Select(file => new Files(file.Id)
 				{
-					FilePath = @file.FilePath,
-					OriginalName = @file.OriginalName,
-					ContentType = @file.ContentType,
-					Code = @file.Code,
-					Description = @file.Description,
+					FilePath = file.FilePath,
+					OriginalName = file.OriginalName,
+					ContentType = file.ContentType,
+					Code = file.Code,
+					Description = file.Description,
 				}))
 				{
 					// Upsert keyed by the shared file id, so a repeated event updates existing
@@ -115,14 +115,14 @@ public class OrderMedicalAttachmentsUpdatedEventHandler : IDistributedEventHandl
 				}
 
 				// Step 3: Convert and assign StudyFile objects
-				var sharedFiles = sharedFilesPage.Items.Where(@file => !eventData.RemovedFiles.Any(x => x.FileId == @file.Id)).ToList();
+				var sharedFiles = sharedFilesPage.Items.Where(file => !eventData.RemovedFiles.Any(x => x.FileId == file.Id)).ToList();
 
 				// The new set is built only from returned files not listed as removed, so they are left out
 				// whatever ApplyDeletions says. Files StudyFile.TryCreate rejects are skipped, and
 				// the comparer drops duplicates. Example: 3 returned, 1 invalid, gives 2
 				// attachments.
 				study.OrderMedicalAttachments = sharedFiles
-					.Select(@file => StudyFile.TryCreate(@file.FilePath, @file.OriginalName, @file.ContentType))
+					.Select(file => StudyFile.TryCreate(file.FilePath, file.OriginalName, file.ContentType))
 					.Where(result => result.IsSuccess)
 					.Select(result => result.Value)
 					.ToHashSet(OrderMedicalAttachmentValueComparer.Instance);

@@ -57,7 +57,7 @@ public class WorkListItemCancelledEventHandler(
                 if (study is not null)
                 {
                     // The skip keeps repeated cancel events from sending a second status change.
-                    if (study.CurrentWorkflow?.State?.Id != (int)StudyTransferStatus.Cancelled.Id)
+                    if (study.CurrentWorkflow?.State?.Id != StudyTransferStatus.Cancelled.Id)
                     {
                         var StudyWorkFlowStatusUpdateResult = await Mediator.Send(new ChangeStudyTransferStatusCommand(
                                                                                     [study.Id],
