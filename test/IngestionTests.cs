@@ -192,11 +192,10 @@ public class OrthancEventTests
         Assert.Equal(tenant, studies.Items().Single().GetProperty("tenantId").GetGuid());
         Assert.Empty((await host.Client().GetJsonAsync($"api/app/study/get-list?PatinetId={patient}")).Items());
 
-        // A change for a study that Orthanc does not have fails to its caller, so the poller takes it again.
+        // A change for a study that Orthanc does not have is logged and the handler returns, so the poller moves on.
         using var scope = host.Services.CreateScope();
-        var failed = await Assert.ThrowsAnyAsync<Refit.ApiException>(() => scope.ServiceProvider.GetRequiredService<EventHandlers.OrthancEventHandler>()
-            .HandleEventAsync(new OrthancEvent { data = new EventData { change_type = Enums.ChangeType.NewStudy, resource_id = "no-such-study" }, source = "engine" }));
-        Assert.Equal(HttpStatusCode.NotFound, failed.StatusCode);
+        await scope.ServiceProvider.GetRequiredService<EventHandlers.OrthancEventHandler>()
+            .HandleEventAsync(new OrthancEvent { data = new EventData { change_type = Enums.ChangeType.NewStudy, resource_id = "no-such-study" }, source = "engine" });
     }
 }
 

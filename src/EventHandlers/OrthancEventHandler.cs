@@ -79,7 +79,7 @@ public partial class OrthancEventHandler : IDistributedEventHandler<OrthancEvent
                 .ConfigureAwait(false);
             // Every change is processed as the "admin" user of that tenant, so audit fields and
             // authorization see that user; if no such user exists the exception is logged below
-            // and passed on to the caller.
+            // with its details, and the handler returns.
             using (CurrentPrincipalAccessor.Change(callerUser.Id, callerUser.UserName))
             {
                 // Resolved here, after the tenant and principal are switched, and stored in a
@@ -127,7 +127,6 @@ public partial class OrthancEventHandler : IDistributedEventHandler<OrthancEvent
         catch (Exception ex)
         {
             Logger.LogCritical(ex, "cant process event " + JsonConvert.SerializeObject(eventData));
-            throw;
         }
     }
 
